@@ -6,9 +6,9 @@ namespace IxvaRen.Secrets;
 /// </summary>
 public interface ISecretStore
 {
-    string Get(string key);
+    string? Get(string key);
 
-    void Set(string key, string value);
+    void Set(string key, string? value);
 
     void RemovePrefix(string prefix);
 }

@@ -57,7 +57,7 @@ public sealed class MicrosoftSignIn
     {
         // Checked before the gate, so a build without an ID fails without waiting.
         if (clientId.Length == 0)
-            throw new AppException("This copy of " + _identity!.DisplayName + " was built without a Microsoft application ID, so it can't sign in to Microsoft 365 or Outlook.com. The README says how to set one up.");
+            throw new AppException("This copy of " + _identity!.Name + " was built without a Microsoft application ID, so it can't sign in to Microsoft 365 or Outlook.com. The README says how to set one up.");
         await _gate.WaitAsync();
         try
         {
@@ -109,7 +109,7 @@ public sealed class MicrosoftSignIn
             .WithSystemWebViewOptions(new SystemWebViewOptions
             {
                 // The page shown after the redirect names the app to return to.
-                HtmlMessageSuccess = "<html><body style=\"font-family:-apple-system,'Segoe UI',system-ui,sans-serif;background:#F0F0F0;padding:64px 24px\"><div style=\"max-width:440px;margin:auto;background:#fff;border:1px solid #E0E0E0;border-radius:8px;padding:28px 32px\"><h2 style=\"margin:0 0 8px;color:#0B4F72;font-weight:600\">You're signed in</h2><p style=\"margin:0;color:#424242\">You can close this tab and return to " + WebUtility.HtmlEncode(_identity!.DisplayName) + ".</p></div></body></html>",
+                HtmlMessageSuccess = "<html><body style=\"font-family:-apple-system,'Segoe UI',system-ui,sans-serif;background:#F0F0F0;padding:64px 24px\"><div style=\"max-width:440px;margin:auto;background:#fff;border:1px solid #E0E0E0;border-radius:8px;padding:28px 32px\"><h2 style=\"margin:0 0 8px;color:#0B4F72;font-weight:600\">You're signed in</h2><p style=\"margin:0;color:#424242\">You can close this tab and return to " + WebUtility.HtmlEncode(_identity!.Name) + ".</p></div></body></html>",
             });
         // A blank hint is ignored, and the hint is trimmed before use.
         if (!string.IsNullOrWhiteSpace(loginHint)) interactive = interactive.WithLoginHint(loginHint.Trim());

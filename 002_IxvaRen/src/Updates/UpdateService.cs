@@ -29,7 +29,7 @@ public sealed class UpdateService
     /// <param name="version">The current version; a second field of 0 marks a development build that doesn't self-update.</param>
     /// <param name="publicKey">The signing key's public half; empty means the build wasn't made to self-update.</param>
     /// <param name="baseUrl">The feed's folder on the app's site; empty leaves this copy without a feed.</param>
-    public UpdateService(UpdateProduct product, string version, string publicKey, string baseUrl)
+    public UpdateService(UpdateProduct product, string version, string? publicKey = "", string? baseUrl = "")
     {
         // When the feed URL is empty, the key is cleared below, so this build reports that it
         // wasn't built to update itself. A Store copy is the exception.
@@ -231,7 +231,7 @@ public sealed class UpdateService
     /// deleted first.
     /// </summary>
     public async Task<string> DownloadAsync(AvailableUpdate update, IProgress<int> progress,
-        CancellationToken cancellationToken, string? folder = null)
+        CancellationToken cancellationToken = default, string? folder = null)
     {
         var item = update.Item;
         // Only https is accepted. Plain http is allowed only to a loopback host.
