@@ -2,10 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Mail.Core;
 
-public enum AccountKind { Pop3, Imap, ExchangeOnline, ExchangeServer }
-
-public enum AuthMethod { Password, OAuth }
-
 /// <summary>One mailbox end (POP3/IMAP/SMTP server).</summary>
 public sealed class ServerSettings
 {

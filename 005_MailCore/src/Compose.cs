@@ -9,7 +9,11 @@ namespace Mail.Core;
 /// An attachment on an outgoing message — either an existing mime part
 /// (carried over from a draft) or a file on disk.
 /// </summary>
-public sealed record OutgoingAttachment(string FileName, string? Path, MimeEntity? Entity, long Size);
+public sealed record OutgoingAttachment(string FileName, string? Path, MimeEntity? Entity, long Size)
+{
+  /// <summary>A file on disk, attached by the composer.</summary>
+  public OutgoingAttachment(string fileName, string? path, long size) : this(fileName, path, null, size) { }
+}
 
 /// <summary>A message being written in the composer window.</summary>
 public sealed class Draft

@@ -29,10 +29,10 @@ public interface IMailAccount : IAsyncDisposable
     Task MoveAsync(MailFolder folder, IReadOnlyList<string> ids, MailFolder destination, CancellationToken ct);
     Task DeleteAsync(MailFolder folder, IReadOnlyList<string> ids, CancellationToken ct);
 
-    Task SendAsync(MimeMessage message, CancellationToken ct);
+    Task SendAsync(MimeMessage message, CancellationToken ct = default);
 
     /// <summary>Returns the id the copy was given, so a re-save can replace it.</summary>
-    Task<string> SaveDraftAsync(MimeMessage message, string? replacesId, CancellationToken ct);
+    Task<string?> SaveDraftAsync(MimeMessage message, string? replacesId, CancellationToken ct = default);
 
     /// <summary>Marks the message as replied to. By default it does nothing.</summary>
 #pragma warning disable MA0042 // a default implementation

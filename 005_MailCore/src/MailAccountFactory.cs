@@ -61,7 +61,7 @@ internal static class MailCommon
         // Sorted again because strays were appended after the top-level special folders.
         ordered.AddRange(top.OrderBy(f => f.Role));
         ordered.AddRange(rest);
-        return new ReadOnlyListView<MailFolder>(ordered);
+        return ordered.AsReadOnly();
     }
 
     public static MessageSummary FromMime(MimeMessage message, Guid accountId, string folderId,

@@ -201,7 +201,6 @@ public static partial class MessageRenderer
 
         var sanitized = Convert(new HtmlToHtml
         {
-            OutputHtmlFragment = false,
             FilterComments = true,
             HtmlTagCallback = (ctx, writer) =>
             {

@@ -27,7 +27,7 @@ internal sealed class Credentials(ISecretStore secrets, OAuthService? oauth)
         // The incoming and outgoing servers may each sign in under a different user name.
         var user = outgoing ? account.OutgoingUserName : account.IncomingUserName;
 
-        if (account.Auth == AuthMethod.OAuth)
+        if (account.Auth == AuthMethod.OAuth2)
         {
             if (oauth is null)
                 throw new AppException("OAuth sign-in isn't available.");
@@ -70,7 +70,7 @@ internal sealed class Credentials(ISecretStore secrets, OAuthService? oauth)
     /// OAuth accounts always count as having a secret, since their token is fetched when they
     /// connect. For the others, the secret must exist and not be empty.
     /// </summary>
-    public bool HasOutgoingSecret(AccountSettings account) => account.Auth == AuthMethod.OAuth
+    public bool HasOutgoingSecret(AccountSettings account) => account.Auth == AuthMethod.OAuth2
         ? true
         : !string.IsNullOrEmpty(account.OutgoingUsesIncomingCredentials
             ? Secrets.Get(SecretKeys.Incoming(account.Id))

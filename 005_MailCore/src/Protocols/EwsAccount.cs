@@ -116,7 +116,7 @@ internal sealed class EwsAccount : IMailAccount
             {
                 Id = f.Id, Name = f.Name, Path = path, Depth = path.Count(c => c == '/'),
                 Role = roles.GetValueOrDefault(f.Id,
-                    f.Name.Equals("Archive", StringComparison.OrdinalIgnoreCase) ? FolderRole.Archive : FolderRole.None),
+                    f.Name.Equals("Archive", StringComparison.OrdinalIgnoreCase) ? FolderRole.Archive : FolderRole.Other),
                 UnreadCount = f.Unread, TotalCount = f.Total,
             };
         }

@@ -1,5 +1,6 @@
 using IxvaRen;
 using IxvaRen.SignIn;
+using Microsoft.Identity.Client;
 
 namespace Mail.Core.Protocols;
 
@@ -43,9 +44,9 @@ public sealed class GraphAuth
 			// once.
 			return await _signIn.GetTokenAsync(Of(account), ct);
 		}
-		catch (AppException e) when (e.IsAuthentication)
+		catch (MsalUiRequiredException)
 		{
-			// Only authentication failures start interactive sign-in; the mailbox address is
+			// Only the sign-in-again failure starts interactive sign-in; the mailbox address is
 			// passed as the login hint.
 			var (acct, _) = await SignInAsync(ClientIdFor(account), account.EmailAddress, ct);
 			// Saves the signed-in account ID on the settings so the retry and later silent calls

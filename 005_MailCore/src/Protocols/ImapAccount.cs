@@ -139,7 +139,7 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
 
     /// <summary>A server-side body/subject/sender search, capped at max results, newest first.</summary>
     public Task<IReadOnlyList<MessageSummary>> SearchAsync(MailFolder folder, string query, int max, CancellationToken ct) =>
-        RunAsync(async client =>
+        RunAsync<IReadOnlyList<MessageSummary>>(async client =>
         {
             IMailFolder imapFolder = await OpenAsync(client, folder.Id, ct);
             SearchQuery? q = null;
@@ -230,7 +230,7 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
             // With UIDPLUS, only these UIDs are expunged. Without it, a plain EXPUNGE removes
             // every message in the folder already flagged Deleted, including ones this call didn't
             // mark.
-            if (client.Capabilities.Contains(ImapCapability.UidPlus)) await f.ExpungeAsync(uids, ct);
+            if (client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await f.ExpungeAsync(uids, ct);
             else await f.ExpungeAsync(ct);
             return 0;
         }, ct);
@@ -359,9 +359,9 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
             ServerSettings incoming = Settings.Incoming;
             if (incoming.Host.Length == 0) throw new AppException("No incoming (IMAP) server is set for this account.");
             // When no port is set, 993 is used for implicit TLS and 143 for everything else.
-            int port = incoming.Port > 0 ? incoming.Port : incoming.Security == ConnectionSecurity.Tls ? 993 : 143;
+            int port = incoming.Port > 0 ? incoming.Port : incoming.Security == ConnectionSecurity.SslTls ? 993 : 143;
             await client.ConnectAsync(incoming.Host, port, Smtp.Options(incoming.Security), ct);
-            await _credentials.AuthenticateAsync(client, Settings, smtp: false, ct);
+            await _credentials.AuthenticateAsync(client, Settings, outgoing: false, ct);
             _client = client;
             return client;
         }

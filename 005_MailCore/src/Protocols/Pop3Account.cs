@@ -64,7 +64,7 @@ internal sealed class Pop3Account : IMailAccount
             if (count > 0)
             {
                 // The order is stable for as long as the session lasts, which is all that is needed.
-                var uids = client.Capabilities.Contains(Pop3Capability.UIDL)
+                var uids = client.Capabilities.HasFlag(Pop3Capabilities.UIDL)
                          ? await client.GetMessageUidsAsync(ct)
                          : null;
 
@@ -128,7 +128,7 @@ internal sealed class Pop3Account : IMailAccount
             // Port 0 or below means use the default: 995 for SSL/TLS, 110 otherwise.
             int port = server.Port > 0 ? server.Port : server.Security == ConnectionSecurity.SslTls ? 995 : 110;
             await client.ConnectAsync(server.Host, port, Smtp.Options(server.Security), ct);
-            await _credentials.AuthenticateAsync(client, Settings, forOutgoing: false, ct);
+            await _credentials.AuthenticateAsync(client, Settings, outgoing: false, ct);
             return client;
         }
         catch

@@ -32,8 +32,8 @@ internal static class Smtp
             await smtp.ConnectAsync(server.Host, port, Options(server.Security), ct);
 
             // Sign in only when the server offers authentication and there is something to sign in with.
-            if (smtp.Capabilities.Contains(SmtpCapability.Authentication) && credentials.HasOutgoingSecret(account))
-                await credentials.AuthenticateAsync(smtp, account, forOutgoing: true, ct);
+            if (smtp.Capabilities.HasFlag(SmtpCapabilities.Authentication) && credentials.HasOutgoingSecret(account))
+                await credentials.AuthenticateAsync(smtp, account, outgoing: true, ct);
 
             return smtp;
         }
