@@ -65,6 +65,10 @@ public static class ContactLabels
     public static bool IsCustom(string label, IReadOnlyList<string> builtIn)
         => !builtIn.Contains(label, StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Custom against every built-in list, so a label offered for any field is not custom.</summary>
+    public static bool IsCustom(string label)
+        => IsCustom(label, [.. Phone, .. Email, .. Url, .. Address, .. Date, .. Related]);
+
     // The spelling-blind form services are compared by: letters and digits, lower case.
     private static string Squash(string s) => new(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 

@@ -36,7 +36,7 @@ public static class ContactNames
         // decide the order.
         string first = string.IsNullOrWhiteSpace(c.PhoneticFirstName) ? c.FirstName : c.PhoneticFirstName;
         string last = string.IsNullOrWhiteSpace(c.PhoneticLastName) ? c.LastName : c.PhoneticLastName;
-        string key = sort == SortOrder.LastFirst ? Join(last, first) : Join(first, last);
+        string key = sort == SortOrder.LastName ? Join(last, first) : Join(first, last);
         if (key.Length > 0) return key;
         string shown = Display(c, NameOrder.FirstLast);
         // "No Name" is filtered out so that unnamed cards get an empty key and sort as "#".

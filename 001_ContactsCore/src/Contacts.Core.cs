@@ -2,7 +2,7 @@ using Contacts.Core.Accounts;
 
 namespace Contacts.Core;
 
-public enum AccountKind { Local, CardDav, Google, Microsoft, Exchange }
+public enum AccountKind { Local, CardDav, OAuthGoogle, OAuthMicrosoft, Exchange }
 public enum SortOrder { LastName, FirstName }
 public enum NameOrder { FirstLast, LastFirst }
 

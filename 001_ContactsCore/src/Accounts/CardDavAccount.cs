@@ -2,7 +2,7 @@ using Contacts.Core.Accounts;
 
 namespace Contacts.Core.Accounts;
 
-/// <summary>An account synced over CardDAV (<see cref="AccountKind.CardDav"/> or <see cref="AccountKind.Google"/>).</summary>
+/// <summary>An account synced over CardDAV (<see cref="AccountKind.CardDav"/> or <see cref="AccountKind.OAuthGoogle"/>).</summary>
 public sealed class CardDavAccount : IContactAccount
 {
     private CardDavClient client;
@@ -14,7 +14,7 @@ public sealed class CardDavAccount : IContactAccount
     }
 
     public AccountSettings Settings { get; }
-    private bool IsGoogle => Settings.Kind == AccountKind.Google;
+    private bool IsGoogle => Settings.Kind == AccountKind.OAuthGoogle;
 
     // Google keeps labels, not CardDAV groups, so it doesn't offer groups.
     public bool SupportsGroups => !IsGoogle;
@@ -126,17 +126,17 @@ public sealed class CardDavAccount : IContactAccount
         // Download only what's new or changed; the rest is reused.
         var toFetch = remote.Where(e => !cached.TryGetValue(Key(e.Key), out var c) || c.ETag != e.Value || e.Value == null).Select(e => e.Key).ToList();
         var fetched = toFetch.Count == 0
-            ? new List<(string Href, string ETag, string Vcf)>()
+            ? new List<(string Uri, string? ETag, string VCard)>()
             : await client.GetCardsAsync(href, toFetch, ct);
 
         var cards = new List<StoredCard>();
-        var freshByKey = fetched.ToDictionary(f => Key(f.Href), StringComparer.Ordinal);
+        var freshByKey = fetched.ToDictionary(f => Key(f.Uri), StringComparer.Ordinal);
         // The loop goes over the server's list, so cards deleted on the server drop out. A listed
         // card that is neither fetched nor cached is also dropped.
         foreach (var (cardHref, etag) in remote)
         {
             if (freshByKey.TryGetValue(Key(cardHref), out var f))
-                cards.Add(new StoredCard { Href = cardHref, ETag = f.ETag ?? etag, Vcf = f.Vcf });
+                cards.Add(new StoredCard { Href = cardHref, ETag = f.ETag ?? etag, Vcf = f.VCard });
             else if (cached.TryGetValue(Key(cardHref), out var old))
                 cards.Add(old);
         }

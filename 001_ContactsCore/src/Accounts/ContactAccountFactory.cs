@@ -49,10 +49,10 @@ public sealed class ContactAccountFactory
         AccountKind.CardDav  => new CardDavAccount(settings, new CardDavClient(http, settings.UserName, Password(settings))),
         // Google speaks CardDAV too, signed in with OAuth instead of the
         // account password.
-        AccountKind.Google   => new CardDavAccount(settings, new CardDavClient(http, GoogleAuthorization(settings))),
+        AccountKind.OAuthGoogle => new CardDavAccount(settings, new CardDavClient(http, GoogleAuthorization(settings))),
         // Microsoft Graph, signed in through the Microsoft sign-in. A factory
         // built with no sign-in service gets a delegate that says so.
-        AccountKind.Microsoft => new GraphContactAccount(
+        AccountKind.OAuthMicrosoft => new GraphContactAccount(
             settings,
             ct => MicrosoftOrThrow(settings).GetTokenAsync(settings, ct),
             http),
@@ -113,8 +113,8 @@ public sealed class ContactAccountFactory
         ct => OAuthAccounts.GetAccessTokenAsync(OAuthOrThrow(settings), SignInProviders.Google, settings, secrets ?? Secrets, ct),
         // A refusal is one of two things: the stored sign-in has gone bad, or Google's API itself is switched
         // off for the account.
-        invalidate: () => OAuth?.Forget(settings.Id),
-        rejected: "Google didn't accept the sign-in. Choose Edit Account… and sign in again. " +
+        forget: () => OAuth?.Forget(settings.Id),
+        rejectedMessage: "Google didn't accept the sign-in. Choose Edit Account… and sign in again. " +
                   "If it keeps happening, check that the CardDAV API is turned on for this app.");
 
     OAuthService OAuthOrThrow(AccountSettings settings)

@@ -4,6 +4,7 @@ using Contacts.Core.VCard;
 using IxvaRen;
 using IxvaRen.Exchange;
 using static IxvaRen.Exchange.EwsClient;
+using System.Xml.Linq;
 using Diag = System.Diagnostics;
 using X = System.Xml.Linq;
 

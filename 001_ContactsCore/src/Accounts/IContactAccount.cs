@@ -11,7 +11,7 @@ public interface IHttpAuthorization
     /// when it shouldn't.
     /// </summary>
     bool Reject();
-    string RejectedMessage { get; }
+    string? RejectedMessage { get; }
 }
 
 /// <summary>

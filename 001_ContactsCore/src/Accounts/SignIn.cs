@@ -71,7 +71,7 @@ public sealed class MicrosoftAuth(string cacheDirectory, string clientId)
     /// Sign-in takes a client id directly because a new account has no settings to read one from
     /// yet.
     /// </summary>
-    public Task<(string token, string username)> SignInAsync(string clientId, string? loginHint, CancellationToken ct) =>
+    public Task<(string HomeAccountId, string UserName)> SignInAsync(string clientId, string? loginHint, CancellationToken ct) =>
         _signIn.SignInAsync(clientId, loginHint, ct);
     public Task<string> GetTokenAsync(AccountSettings account, CancellationToken ct) =>
         _signIn.GetTokenAsync(Of(account), ct);

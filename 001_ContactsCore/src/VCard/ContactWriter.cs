@@ -286,7 +286,7 @@ namespace Contacts.Core.VCard
                         string uri = ImScheme(m.Label) + ":" + m.Value.Trim();
                         // X-SERVICE-TYPE keeps the service name.
                         var p = VProperty.FromText("IMPP", uri);
-                        p.SetParam("X-SERVICE-TYPE", ContactLabels.ServiceType(m.Label, lower: false));
+                        p.SetParam("X-SERVICE-TYPE", ContactLabels.ServiceType(m.Label, social: false));
                         return p;
                     }).ToList());
                 changed = true;
@@ -305,7 +305,7 @@ namespace Contacts.Core.VCard
                         // A label with no URL pattern keeps the raw value under the x-apple
                         // scheme.
                         var p = VProperty.FromText("X-SOCIALPROFILE", ContactLabels.SocialProfileUrl(m.Label, value) ?? "x-apple:" + value);
-                        p.SetParam("type", ContactLabels.ServiceType(m.Label, lower: true));
+                        p.SetParam("type", ContactLabels.ServiceType(m.Label, social: true));
                         if (bareHandle) p.SetParam("x-user", value.TrimStart('@'));
                         return p;
                     }).ToList());
