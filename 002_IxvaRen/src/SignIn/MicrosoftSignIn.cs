@@ -138,9 +138,11 @@ public sealed class MicrosoftSignIn
     public async Task<string> GetTokenAsync(MicrosoftAccount account, CancellationToken ct)
     {
         var app = await AppAsync(ClientIdFor(account.ClientId));
-        // The cached account is matched by user name, ignoring case. No match raises the same
-        // error as an expired sign-in, so callers ask the user to sign in again.
-        var user = (await app.GetAccountsAsync()).FirstOrDefault(
+        // The cached account is looked up by the home ID SignInAsync returned, else matched by user
+        // name, ignoring case. No match raises the same error as an expired sign-in, so callers
+        // ask the user to sign in again.
+        var user = (account.HomeAccountId is { Length: > 0 } id ? await app.GetAccountAsync(id) : null)
+            ?? (await app.GetAccountsAsync()).FirstOrDefault(
             a => a.Username.Equals(account.UserName, StringComparison.OrdinalIgnoreCase))
             ?? throw new MsalUiRequiredException("no-account", "This Microsoft account needs to sign in again.");
         try
