@@ -159,7 +159,7 @@ public sealed class OAuthService(
                 // entry is dropped so the next call also refreshes and fails rather than serving a
                 // token.
                 _tokens.TryRemove(account.Id, out _);
-                throw new AppException(SignInAgain(provider.Name));
+                throw new AppException(SignInAgain(provider.Name)) { IsAuthentication = true };
             }
 
             string access = response["access_token"]?.GetValue<string>()
