@@ -350,15 +350,15 @@ public sealed partial class AccountEditorViewModel : ObservableObject
         var wasStandard = IncomingPort is "" or "993" or "143" or "995" or "110";
         if (!wasStandard) return;
         IncomingPort = Kind == AccountKind.Pop3
-            ? (value.Value == ConnectionSecurity.Ssl ? "995" : "110")
-            : (value.Value == ConnectionSecurity.Ssl ? "993" : "143");
+            ? (value.Value == ConnectionSecurity.SslTls ? "995" : "110")
+            : (value.Value == ConnectionSecurity.SslTls ? "993" : "143");
     }
 
     partial void OnOutgoingSecurityChanged(SecurityOption value)
     {
         // 465 for TLS straight away, 587 for STARTTLS - the ports those ranges were chosen for.
         if (OutgoingPort is "" or "465" or "587" or "25")
-            OutgoingPort = value.Value == ConnectionSecurity.Ssl ? "465" : "587";
+            OutgoingPort = value.Value == ConnectionSecurity.SslTls ? "465" : "587";
     }
 
     // MARK: Commands

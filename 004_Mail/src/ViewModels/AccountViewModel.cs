@@ -39,9 +39,9 @@ public sealed partial class AccountViewModel : ObservableObject
     /// </summary>
     public string KindLabel => Settings.Kind switch
     {
-        AccountKind.IMAP => "IMAP",
-        AccountKind.POP3 => "POP3",
-        AccountKind.Outlook => "Microsoft 365",
+        AccountKind.Imap => "IMAP",
+        AccountKind.Pop3 => "POP3",
+        AccountKind.ExchangeOnline => "Microsoft 365",
         _ => "Exchange Server"
     };
 

@@ -87,7 +87,7 @@ public sealed partial class ComposeViewModel : ObservableObject
 
 	public string WindowTitle => Subject.Trim().Length > 0 ? Subject.Trim() : "New Message";
 
-	public bool CaretAtStart => Mode != ComposeMode.EditDraft;
+	public bool CaretAtStart => Mode != ComposeMode.Draft;
 
 	public IReadOnlyList<string> RecentAddresses => _host.RecentAddresses;
 
@@ -150,7 +150,7 @@ public sealed partial class ComposeViewModel : ObservableObject
 		MimeKit.MimeMessage message;
 		try
 		{
-			message = MessageComposer.Build(draft, From.Settings, encrypt: true);
+			message = MessageComposer.Build(draft, From.Settings, requireRecipients: true);
 		}
 		catch (Exception e) when (e is IxvaRen.AppException or IOException)
 		{
@@ -195,7 +195,7 @@ public sealed partial class ComposeViewModel : ObservableObject
 		try
 		{
 			var draft = CurrentDraft();
-			var message = MessageComposer.Build(draft, From.Settings, encrypt: false);
+			var message = MessageComposer.Build(draft, From.Settings, requireRecipients: false);
 			// The id the server returns replaces the old one, so the next save updates the same
 			// draft instead of making another.
 			draft.DraftId = await From.Mail.SaveDraftAsync(message, draft.DraftId);

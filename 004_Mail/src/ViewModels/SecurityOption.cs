@@ -13,7 +13,7 @@ public sealed record SecurityOption(ConnectionSecurity Value, string Label)
     /// </summary>
     public static readonly IReadOnlyList<SecurityOption> All =
     [
-        new(ConnectionSecurity.Ssl,       "SSL/TLS"),
+        new(ConnectionSecurity.SslTls,       "SSL/TLS"),
         new(ConnectionSecurity.StartTls,  "STARTTLS"),
         new(ConnectionSecurity.None,      "None (unencrypted)"),
     ];

@@ -6,17 +6,19 @@ namespace Mail.Views
 {
 	public partial class MainWindow : Window
 	{
+		private sealed record Shortcut(string Menu, string Header, Key Key, KeyModifiers Modifiers, ICommand Command);
+
 		/// <summary>
 		/// IsEnabled is read once from CanExecute(null) at build time; later CanExecuteChanged is
 		/// not re-read here. InputGesture only shows the shortcut text.
 		/// </summary>
-		internal static MenuItem MenuItem(string header,ICommand command,Key? key=null,KeyModifiers mods=KeyModifiers.None)
+		internal static MenuItem Item(string header,ICommand command,Key? key=null,KeyModifiers mods=KeyModifiers.None)
 			=> new MenuItem { Header=header,Command=command,IsEnabled=command.CanExecute(null),InputGesture=key.HasValue ? new KeyGesture(key.Value,mods) : null };
 
 		/// <summary>
 		/// The "p" format gives the platform-specific gesture text, e.g. Ctrl+N on Windows, ⌘N on
 		/// macOS.
 		/// </summary>
-		internal static string Shortcut(string header,Key key,KeyModifiers mods) => header+" ("+new KeyGesture(key,mods).ToString("p",null)+")";
+		internal static string Hint(string header,Key key,KeyModifiers mods) => header+" ("+new KeyGesture(key,mods).ToString("p",null)+")";
 	}
 }

@@ -196,7 +196,7 @@ public partial class MainWindow : Window
 		{
 			menu.Items.Add(Item(vm.Updates.UpdateLabel, vm.Updates.InstallCommand));
 		}
-		menu.Items.Add(Item("About Norridor Mail", new RelayAction(ShowAbout)));
+		menu.Items.Add(Item("About Cheaha Mail", new RelayAction(ShowAbout)));
 		menu.Open(target);
 	}
 
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
 		{
 			var item = new MenuItem
 			{
-				Header = folder.Role == FolderRole.Custom ? folder.Path : folder.Name,
+				Header = folder.Role == FolderRole.Other ? folder.Path : folder.Name,
 				Icon = new Path { Classes = { "icon", "small" }, Data = Geometry.Parse(Icons.ForRole(folder.Role)) },
 			};
 			// The folder is captured per iteration, so each item moves to its own target.
