@@ -2,84 +2,102 @@
 // requests of 001_ContactsCore/src/Accounts/GraphContactAccount.cs and the mail folder, message, move,
 // flag, delete and send requests of 005_MailCore/src/Protocols/GraphAccount.cs, under /v1.0/me/.
 // Everything is kept in memory, one mailbox per user; the bearer token of each request is checked with
-// the sign-in stand-in's POST /introspect. Plain HTTP on 127.0.0.1.
-// Usage: GraphServer --port 8702 --sign-in http://127.0.0.1:8701
+// the sign-in stand-in's POST /introspect. HTTP on 127.0.0.1, or HTTPS with a PEM certificate and key,
+// so that the absolute https:// @odata.nextLink links the clients follow point back here.
+//
+//   dotnet run --project stubs/GraphServer -- --port 5310 --sign-in http://127.0.0.1:5300 [--cert cert.pem --key key.pem]
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MimeKit;
 
-string Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length
-    ? args[i + 1] : throw new ArgumentException("usage: GraphServer --port N --sign-in URL");
-var port = int.Parse(Arg("--port"));
-var signIn = Arg("--sign-in").TrimEnd('/');
+namespace GraphServer;
 
-var builder = WebApplication.CreateSlimBuilder();
-builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-builder.Logging.SetMinimumLevel(LogLevel.Warning);
-var app = builder.Build();
-var http = new HttpClient();
-var graph = new Graph();
-
-app.Run(async cx =>
+public static class GraphStandIn
 {
-    Reply reply;
-    try
+    public static void Main(string[] args)
     {
-        var user = await UserAsync(cx.Request.Headers.Authorization.ToString());
-        if (user is null)
-        {
-            cx.Response.Headers.WWWAuthenticate = "Bearer";
-            reply = Graph.Error(401, "InvalidAuthenticationToken", "Access token is empty or not valid.");
-        }
-        else if (!cx.Request.Path.StartsWithSegments("/v1.0/me", out var rest))
-            reply = Graph.Error(404, "ResourceNotFound", "Only /v1.0/me/ is served here.");
-        else
-        {
-            using var buffer = new MemoryStream();
-            await cx.Request.Body.CopyToAsync(buffer);
-            var url = $"{cx.Request.Scheme}://{cx.Request.Host}{cx.Request.Path}";
-            var segments = rest.Value!.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            lock (graph) reply = graph.Handle(user, cx.Request.Method, segments, cx.Request.Query, url, buffer.ToArray(), cx.Request.ContentType);
-        }
+        string? Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        if (Arg("--port") is not { } port || Arg("--sign-in") is not { } signIn)
+            throw new ArgumentException("usage: GraphServer --port N --sign-in URL [--cert PEM --key PEM]");
+        var cert = Arg("--cert") is { } pem ? X509Certificate2.CreateFromPemFile(pem, Arg("--key")) : null;
+        Build(int.Parse(port), signIn, cert).Run();
     }
-    catch (GraphError e) { reply = Graph.Error(e.Status, e.Code, e.Message); }
-    catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
-    { reply = Graph.Error(400, "BadRequest", e.Message); }
-    cx.Response.StatusCode = reply.Status;
-    if (reply.Json is not null)
-    {
-        cx.Response.ContentType = "application/json; odata.metadata=minimal";
-        await cx.Response.WriteAsync(reply.Json.ToJsonString(Graph.Options));
-    }
-    else if (reply.Bytes is not null)
-    {
-        cx.Response.ContentType = reply.Type;
-        await cx.Response.Body.WriteAsync(reply.Bytes);
-    }
-});
-app.Run();
 
-// The user the sign-in stand-in says the bearer token belongs to; null for a missing or refused token.
-async Task<string?> UserAsync(string authorization)
-{
-    if (!authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
-    using var response = await http.PostAsync(signIn + "/introspect",
-        new FormUrlEncodedContent([new("token", authorization[7..].Trim())]));
-    if (!response.IsSuccessStatusCode) return null;
-    var node = JsonNode.Parse(await response.Content.ReadAsStringAsync());
-    return node?["active"]?.GetValue<bool>() == true ? node["username"]?.GetValue<string>() : null;
+    /// <summary>The stand-in on 127.0.0.1:<paramref name="port"/>; HTTPS with <paramref name="certificate"/> when one is given.</summary>
+    public static WebApplication Build(int port, string signIn, X509Certificate2? certificate = null)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => { if (certificate is not null) l.UseHttps(certificate); }));
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        var http = new HttpClient();
+        var graph = new Graph();
+        signIn = signIn.TrimEnd('/');
+
+        app.Run(async cx =>
+        {
+            Reply reply;
+            try
+            {
+                var user = await UserAsync(cx.Request.Headers.Authorization.ToString());
+                if (user is null)
+                {
+                    cx.Response.Headers.WWWAuthenticate = "Bearer";
+                    reply = Graph.Error(401, "InvalidAuthenticationToken", "Access token is empty or not valid.");
+                }
+                else if (!cx.Request.Path.StartsWithSegments("/v1.0/me", out var rest))
+                    reply = Graph.Error(404, "ResourceNotFound", "Only /v1.0/me/ is served here.");
+                else
+                {
+                    using var buffer = new MemoryStream();
+                    await cx.Request.Body.CopyToAsync(buffer);
+                    var url = $"{cx.Request.Scheme}://{cx.Request.Host}{cx.Request.Path}";
+                    var segments = rest.Value!.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                    lock (graph) reply = graph.Handle(user, cx.Request.Method, segments, cx.Request.Query, url, buffer.ToArray(), cx.Request.ContentType);
+                }
+            }
+            catch (GraphError e) { reply = Graph.Error(e.Status, e.Code, e.Message); }
+            catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
+            { reply = Graph.Error(400, "BadRequest", e.Message); }
+            cx.Response.StatusCode = reply.Status;
+            if (reply.Json is not null)
+            {
+                cx.Response.ContentType = "application/json; odata.metadata=minimal";
+                await cx.Response.WriteAsync(reply.Json.ToJsonString(Graph.Options));
+            }
+            else if (reply.Bytes is not null)
+            {
+                cx.Response.ContentType = reply.Type;
+                await cx.Response.Body.WriteAsync(reply.Bytes);
+            }
+        });
+        return app;
+
+        // The user the sign-in stand-in says the bearer token belongs to; null for a missing or refused token.
+        async Task<string?> UserAsync(string authorization)
+        {
+            if (!authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
+            using var response = await http.PostAsync(signIn + "/introspect",
+                new FormUrlEncodedContent([new("token", authorization[7..].Trim())]));
+            if (!response.IsSuccessStatusCode) return null;
+            var node = JsonNode.Parse(await response.Content.ReadAsStringAsync());
+            return node?["active"]?.GetValue<bool>() == true ? node["username"]?.GetValue<string>() : null;
+        }
+    }
 }
 
-record Reply(int Status, JsonNode? Json = null, byte[]? Bytes = null, string? Type = null);
+internal record Reply(int Status, JsonNode? Json = null, byte[]? Bytes = null, string? Type = null);
 
-sealed class GraphError(int status, string code, string message) : Exception(message)
+internal sealed class GraphError(int status, string code, string message) : Exception(message)
 {
     public int Status => status;
     public string Code => code;
 }
 
-sealed class MailFolder(string id, string name, string? parent, string? wellKnown)
+internal sealed class MailFolder(string id, string name, string? parent, string? wellKnown)
 {
     public string Id => id;
     public string? Parent => parent;
@@ -87,7 +105,7 @@ sealed class MailFolder(string id, string name, string? parent, string? wellKnow
     public string Name { get; set; } = name;
 }
 
-sealed class Message(string folder, byte[] mime, bool isRead, bool isDraft)
+internal sealed class Message(string folder, byte[] mime, bool isRead, bool isDraft)
 {
     public string Id { get; set; } = Graph.NewId();
     public string Folder { get; set; } = folder;
@@ -99,7 +117,7 @@ sealed class Message(string folder, byte[] mime, bool isRead, bool isDraft)
     public string FlagStatus { get; set; } = "notFlagged";
 }
 
-sealed class Mailbox
+internal sealed class Mailbox
 {
     public readonly string ContactsRoot = Graph.NewId();
     public readonly List<JsonObject> ContactFolders = [];
@@ -116,7 +134,7 @@ sealed class Mailbox
     }
 }
 
-sealed class Graph
+internal sealed class Graph
 {
     public static readonly JsonSerializerOptions Options = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly Dictionary<string, Mailbox> boxes = new(StringComparer.OrdinalIgnoreCase);
