@@ -62,10 +62,14 @@ public sealed class MicrosoftSignIn
         try
         {
             if (_apps.TryGetValue(clientId, out var existing)) return existing;
-            var app = PublicClientApplicationBuilder.Create(clientId)
+            var builder = PublicClientApplicationBuilder.Create(clientId)
                 .WithAuthority(AzureCloudInstance.AzurePublic, AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount)
-                .WithRedirectUri("http://localhost")
-                .Build();
+                .WithRedirectUri("http://localhost");
+            // A development launch signs in at the authority its settings name, without instance
+            // discovery (which asks login.microsoftonline.com about the host).
+            if (AppMode.Setting(_identity!, typeof(MicrosoftSignIn).Assembly, "MicrosoftAuthority") is { } authority)
+                builder = builder.WithAuthority(authority).WithInstanceDiscovery(false);
+            var app = builder.Build();
             try
             {
                 // The refresh token lives in the platform's secret store where there is one;
