@@ -21,7 +21,7 @@ internal sealed class GraphAccount : IMailAccount, IAsyncDisposable
 		("archive", FolderRole.Archive), ("junkemail", FolderRole.Junk), ("deleteditems", FolderRole.Trash)
 	];
 
-	private const string Base = "https://graph.microsoft.com/v1.0/me/";
+	private readonly string Base = (AppMode.Setting(MailApp.Identity, typeof(GraphAccount).Assembly, "GraphRoot") ?? "https://graph.microsoft.com/v1.0/") + "me/";
 
 	public AccountSettings Settings { get; }
 	private readonly GraphAuth _auth;
