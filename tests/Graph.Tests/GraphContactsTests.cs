@@ -1,0 +1,138 @@
+using System.Net;
+using System.Net.Sockets;
+using Contacts.Core;
+using Contacts.Core.Accounts;
+using Contacts.Core.VCard;
+using IxvaRen;
+using IxvaRen.SignIn;
+using Microsoft.AspNetCore.Builder;
+
+namespace Graph.Tests;
+
+/// <summary>The sign-in stand-in (signing in alice) and the Graph stand-in checking its tokens, on free ports.</summary>
+public sealed class StandIns : IAsyncLifetime
+{
+    readonly List<WebApplication> _apps = [];
+    public Uri SignIn { get; private set; } = null!;
+    /// <summary>Graph's root on the stand-in, in the form of the clients' fixed root.</summary>
+    public string GraphRoot { get; private set; } = null!;
+    public HttpClient Http { get; } = new();
+
+    static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        int signInPort = FreePort(), graphPort = FreePort();
+        _apps.Add(SignInServer.SignInStandIn.Build(signInPort, "alice"));
+        _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"http://127.0.0.1:{signInPort}"));
+        foreach (var app in _apps) await app.StartAsync();
+        SignIn = new Uri($"http://127.0.0.1:{signInPort}/");
+        GraphRoot = $"http://127.0.0.1:{graphPort}/v1.0/";
+    }
+
+    /// <summary>An access token from the stand-in's sign-in, as OAuthService gets one (the browser follows the redirect).</summary>
+    public async Task<string> SignInAsync()
+    {
+        var provider = OAuthProvider.Microsoft("https://graph.microsoft.com/Contacts.ReadWrite") is var p ? p with
+        {
+            AuthorizationEndpoint = new Uri(SignIn, p.AuthorizationEndpoint.AbsolutePath),
+            TokenEndpoint = new Uri(SignIn, p.TokenEndpoint.AbsolutePath),
+        } : null!;
+        var oauth = new OAuthService(Http, uri => { _ = Task.Run(() => Http.GetAsync(uri)); return Task.CompletedTask; },
+            new Dictionary<string, OAuthClient>(), new AppIdentity("Contacts", "com.obtara.contacts"));
+        return (await oauth.SignInAsync(provider, new OAuthClient("graph-tests"), null, Soon)).AccessToken;
+    }
+
+    public Task RevokeAsync(string token) => Http.PostAsync(new Uri(SignIn, "revoke"),
+        new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = token }));
+
+    public static CancellationToken Soon => new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
+
+    public async Task DisposeAsync()
+    {
+        foreach (var app in _apps) await app.DisposeAsync();
+    }
+}
+
+/// <summary>Sends the clients' requests for https://graph.microsoft.com/v1.0/ to the stand-in.</summary>
+sealed class ToStandIn(string root) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        request.RequestUri = new Uri(request.RequestUri!.ToString().Replace("https://graph.microsoft.com/v1.0/", root));
+        return base.SendAsync(request, ct);
+    }
+}
+
+public sealed class GraphContactsTests(StandIns standIns) : IClassFixture<StandIns>
+{
+    GraphContactAccount Account(string token) => new(new AccountSettings { Kind = AccountKind.OAuthMicrosoft, UserName = "alice@localhost" },
+        _ => Task.FromResult(token), new HttpClient(new ToStandIn(standIns.GraphRoot)));
+
+    static ContactData Read(StoredCard card) => ContactReader.Read(VCardParser.ParseOne(card.Vcf));
+
+    [Fact]
+    public async Task BookAndContactAreCreatedChangedAndDeleted()
+    {
+        var account = Account(await standIns.SignInAsync());
+        var ct = StandIns.Soon;
+        var name = "Graph " + Guid.NewGuid().ToString("N");
+        var created = await account.CreateBookAsync(name, ct);
+        var data = new AccountData();
+        await account.SyncAsync(data, ct);
+        Assert.True(data.Books[0] is { Id: GraphContactAccount.DefaultBookId, IsDefault: true });
+        var book = data.Books.Single(b => b.Id == created.Id);
+        Assert.Equal(name, book.Name);
+
+        var contact = new ContactData { FirstName = "Ann", LastName = "Lee" };
+        contact.Emails.Add(new LabeledValue("other", "ann@example.com"));
+        var saved = await account.PutAsync(book, account.NewHref(book, "u1"), ContactWriter.Create(contact).Serialize(), null, true, ct);
+        await account.SyncAsync(data, ct);
+        var card = Assert.Single(data.Books.Single(b => b.Id == created.Id).Cards);
+        Assert.Equal((saved.Href, saved.ETag), (card.Href, card.ETag));
+        Assert.Equal(["ann@example.com"], Read(card).Emails.Select(e => e.Value));
+
+        // A changed name, a cleared email and a new picture; the picture comes back by itself.
+        var changed = Read(card);
+        changed.LastName = "Berg";
+        changed.Emails.Clear();
+        changed.Photo = [0x89, 0x50, 0x4E, 0x47];
+        changed.PhotoType = "image/png";
+        book = data.Books.Single(b => b.Id == created.Id);
+        var resaved = await account.PutAsync(book, card.Href, ContactWriter.Create(changed).Serialize(), card.ETag, false, ct);
+        Assert.NotEqual(card.ETag, resaved.ETag);
+        await account.SyncAsync(data, ct);
+        var again = Read(Assert.Single(data.Books.Single(b => b.Id == created.Id).Cards));
+        Assert.Equal(("Ann", "Berg"), (again.FirstName, again.LastName));
+        Assert.Empty(again.Emails);
+        var photo = await account.GetPhotoAsync(book, card.Href, ct);
+        Assert.Equal(changed.Photo, photo!.Data);
+        Assert.Equal("image/png", photo.MediaType);
+
+        await account.DeleteAsync(book, card.Href, resaved.ETag, ct);
+        await account.SyncAsync(data, ct);
+        Assert.Empty(data.Books.Single(b => b.Id == created.Id).Cards);
+        await account.DeleteBookAsync(book, ct);
+        await account.SyncAsync(data, ct);
+        Assert.DoesNotContain(data.Books, b => b.Id == created.Id);
+    }
+
+    [Fact]
+    public async Task RefusedTokenAsksToSignInAgain()
+    {
+        var token = await standIns.SignInAsync();
+        await standIns.RevokeAsync(token);
+
+        var error = await Assert.ThrowsAsync<AppException>(() => Account(token).SyncAsync(new AccountData(), StandIns.Soon));
+
+        Assert.True(error.IsAuthentication);
+        Assert.Contains("sign in again", error.Message);
+    }
+}
