@@ -26,7 +26,7 @@ public class ImapTests
         var mine = page.Messages.Where(m => m.Subject.StartsWith(tag)).ToList();
         Assert.Equal([tag + " two", tag + " one"], mine.Select(m => m.Subject));
         Assert.True(mine[1].HasAttachments);
-        Assert.Equal("carol@example.org", mine[1].FromAddress);
+        Assert.Equal(("carol@example.org", "Hello from the tests."), (mine[1].FromAddress, mine[0].Preview));
 
         var rendered = MessageRenderer.Render(await mail.GetMessageAsync(folders[0], mine[1].Id, None), new RenderOptions());
         Assert.True(rendered.HasBlockedContent);
