@@ -93,8 +93,3 @@ public enum CompactPage { Sources, List, Card }
 /// The kind of value a contact field holds; Text is the plain-string case.
 /// </summary>
 public enum FieldKind { Phone, Email, Url, Address, Date, Related, InstantMessage, SocialProfile, Text }
-
-/// <summary>
-/// The kinds of account that can be added.
-/// </summary>
-public enum AccountChoice { ICloud, Google, Microsoft, Exchange, Fastmail, Yahoo, Other }

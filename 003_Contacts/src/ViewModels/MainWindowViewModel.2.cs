@@ -269,7 +269,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	/// Asks for the text of a custom label. The user may cancel.
 	public Task<string?> AskCustomLabelAsync(string current)
 		=> _ui.PromptAsync("Custom Label", "Enter a label for this field.",
-			ContactLabels.IsCustom(current) ? current : string.Empty);
+			ContactLabels.IsCustom(current) ? current : string.Empty, "OK");
 
 	public async Task ChoosePhotoAsync(ContactCardViewModel card)
 	{

@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                 else if (group is not null) {
                     // The copies join the group and the originals leave it; the leave isn't
                     // recorded on its own, since it's part of this same undo step.
-                    await ChangeMembershipAsync(group, made, join: true);
+                    await ChangeMembershipAsync(group, [.. target.Contacts.Where(c => made.Any(s => s.Href == c.Stored.Href))], join: true);
                     await ChangeMembershipAsync(group, outside, join: false, undoable: false);
                 }
             });
@@ -173,7 +173,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             SelectedContacts = [.. made.Select(s => target.Contacts.FirstOrDefault(c => c.Stored.Href == s.Href)).OfType<ContactItem>()];
             Refresh();
             // Moving them somewhere the filter doesn't show leaves it without anything to show, the same as a merge.
-            if (SelectedContacts.Count == 0 || !Rows.Any(r => r.Section == target.Account)) {
+            if (SelectedContacts.Count == 0 || !Rows.Any(r => r.Item?.Book == target)) {
                 SelectedContacts = [];
                 RebuildList();
             }
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         // Stored normalized, since MyCardItem compares it with NormalizedUid.
         _state.MyCardUid = ContactReader.NormalizeUid(item.Data.Uid) is { Length: > 0 } uid ? uid : null;
         SaveNow();
-        RebuildList(resetScroll: false);
+        RebuildList();
         Card?.NotifyIsMe();
         NotifySelection();
         Status($"“{item.Display}” is now your card.");
@@ -240,7 +240,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         if (!SourceContacts().Any(c => c.Key == me.Key)) SelectedSource = Sources.FirstOrDefault(s => s.Kind == SourceKind.All);
         SelectedContacts = [me];
         Card = null;
-        RebuildList(resetScroll: false);
+        RebuildList();
         NotifySelection();
     }
 
@@ -314,7 +314,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             string prefix = book.Key + "/";
             foreach (ContactItem item in book.Contacts)
                 visit(item, new SmartCardContext(book.Key,
-                       uid => members.GetOrAdd(uid, _ => MembershipOf(item, prefix)).Contains(item.Key), today));
+                       uid => uid.StartsWith(prefix, StringComparison.Ordinal) && members.GetOrAdd(uid, MembershipOf).Contains(item.Key), today));
         }
     }
 
@@ -345,7 +345,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         string needle = SearchText.Trim();
         return CreateSmartGroupAsync(new SmartGroupDefinition {
             Name = needle,
-            Rules = [new SmartRule { Field = SmartField.Any, Operator = SmartOperator.Contains, Value = needle }]
+            Rules = [new SmartRule { Field = SmartField.AnyField, Operator = SmartOperator.Contains, Value = needle }]
         });
     }
 
@@ -379,7 +379,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         _smartGroupsVersion++;
         SaveNow();
         RebuildSources();
-        RebuildList(resetScroll: true);
+        RebuildList(true);
     }
 
     public async Task DeleteSmartGroupAsync(SourceItem source) {

@@ -12,59 +12,6 @@ namespace Contacts.ViewModels;
 /// <summary>The single window's view model. It never touches a visual element, and it knows nothing of dialogs or of any particular window: what it needs asking is asked through the <see cref="IAppUi"/> the window supplies. The window itself is three panes — the navigation, the list, and the card — and which of them are shown, and whether the card is open, is all in here: the UI owns what the screen looks like, the core owns what is true.</summary>
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    // -------- state the window binds to
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ListMargin))]
-    private bool _isNavCollapsed;
-
-    [ObservableProperty]
-    private string _statusText = string.Empty;
-
-    [ObservableProperty]
-    private bool _statusIsError;
-
-    [ObservableProperty]
-    private bool _isBusy;
-
-    [ObservableProperty]
-    private SourceItem? _selectedSource;
-
-    [ObservableProperty]
-    private IReadOnlyList<ContactRow> _rows = [];
-
-    [ObservableProperty]
-    private string _listSummary = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasCard))]
-    [NotifyPropertyChangedFor(nameof(IsMultipleSelection))]
-    [NotifyPropertyChangedFor(nameof(NothingSelected))]
-    private ContactCardViewModel? _card;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSearching))]
-    private string _searchText = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsNav))]
-    [NotifyPropertyChangedFor(nameof(ShowsList))]
-    [NotifyPropertyChangedFor(nameof(ShowsCardPane))]
-    [NotifyPropertyChangedFor(nameof(ShowsBack))]
-    [NotifyPropertyChangedFor(nameof(ShowsSearch))]
-    [NotifyPropertyChangedFor(nameof(ListMargin))]
-    [NotifyPropertyChangedFor(nameof(CardMargin))]
-    private bool _isCompact;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsNav))]
-    [NotifyPropertyChangedFor(nameof(ShowsList))]
-    [NotifyPropertyChangedFor(nameof(ShowsCardPane))]
-    [NotifyPropertyChangedFor(nameof(ShowsBack))]
-    [NotifyPropertyChangedFor(nameof(ShowsSearch))]
-    [NotifyPropertyChangedFor(nameof(BackLabel))]
-    private CompactPage _page;
-
     partial void OnIsNavCollapsedChanged(bool value)
         => OnPropertyChanged(nameof(ShowsNav));
 
@@ -106,7 +53,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     partial void OnSearchTextChanged(string value)
     {
         // Only a non-empty search moves pages, so clearing the box stays on the navigation page.
-        if (IsCompact && Page == CompactPage.Nav && value.Length > 0) {
+        if (IsCompact && Page == CompactPage.Sources && value.Length > 0) {
             Page = CompactPage.List;
         }
         RebuildList(true, true);

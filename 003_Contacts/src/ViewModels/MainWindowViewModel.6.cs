@@ -86,7 +86,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     // membership is left unchanged.
                     var members = target.Groups.FirstOrDefault(g => g.Stored.Href == group.Stored.Href);
                     if (members != null)
-                        await ChangeMembershipAsync(members, created, true, true, true);
+                        await ChangeMembershipAsync(members, created, true);
                 }
             }
         }

@@ -57,7 +57,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	private int _smartGroupsVersion;
 
 	private const int UndoLimit = 50;
-	private List<CardChange>? _recording;
 	private bool _undoing;
 
 	public ObservableCollection<AccountViewModel> Accounts { get; } = [];
@@ -76,8 +75,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	[ObservableProperty] [NotifyPropertyChangedFor(nameof(ShowsNav), nameof(ShowsList), nameof(ShowsCardPane), nameof(ShowsBack), nameof(ShowsSearch), nameof(BackLabel))] private CompactPage _page = CompactPage.List;
 
 	private readonly SemaphoreSlim _opening = new(1, 1);
-	private readonly List<UndoStep> _undo = [];
-	private readonly List<UndoStep> _redo = [];
 
 	public MainWindowViewModel(AppDataStore store, ContactAccountFactory factory, IUiServices ui,
 		UpdateService? updates = null, Action? close = null)
@@ -189,7 +186,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			// Don't pull the list out from under an open editor.
 			//
 			if (Card?.IsEditing != true)
-				RebuildList(keepPage: true);
+				RebuildList();
 		}
 		// Facts shown rather than stored are stale too: a card on screen is
 		// redrawn so it reads against the new day.
@@ -202,7 +199,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		SaveNow();
 		RebuildSources();
-		RebuildList(keepPage: true);
+		RebuildList();
 		Card?.RefreshDisplay();
 	}
 
@@ -518,7 +515,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		? SelectedSource.Title : "All Contacts";
 	public IEnumerable<ContactItem> AllContacts() => Accounts.SelectMany(account => account.Books).SelectMany(book => book.Contacts);
 
-	private IEnumerable<ContactItem> SourceContacts() => SelectedSource switch
+	private IEnumerable<ContactItem> SourceContacts(SourceItem? source = null) => (source ?? SelectedSource) switch
 	{
 		{ Kind: SourceKind.Book, Book: { } book } => book.Contacts,
 		{ Kind: SourceKind.Group, Book: { } book, Group: { } group } => book.Members(group),
@@ -527,4 +524,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	};
 
 	public event Action<IReadOnlyList<ContactItem>, bool>? SelectionRequested;
+
+	/// <summary>A count written with the current culture's group separators,
+	/// or empty when there is none.</summary>
+	internal static string CountText(int n)
+	{
+		// Zero gives an empty string rather than "0", so an empty group or book shows no count at
+		// all; 1234567 shows as "1,234,567" under en-US and "1.234.567" under de-DE.
+		if (n != 0)
+			return n.ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
+		return string.Empty;
+	}
 }

@@ -26,8 +26,8 @@ public sealed partial class SettingsViewModel : ObservableObject
 	];
 
 	public IReadOnlyList<Option<NameOrder>> NameOrders { get; } = [
-		new(NameOrder.Before, "Before last name"),
-		new(NameOrder.After, "Following last name"),
+		new(NameOrder.FirstLast, "Before last name"),
+		new(NameOrder.LastFirst, "Following last name"),
 	];
 
 	public IReadOnlyList<IntervalOption> Intervals { get; } = [

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Contacts.Core;
-using IxvaRen.UI.Desktop;
 
 namespace Contacts.ViewModels;
 
@@ -110,9 +109,9 @@ public sealed partial class SmartGroupEditorViewModel : ObservableObject
         // back to the field's first operator.
         if (!SmartRules.NeedsValue(next.Operator))
             next.Operator = SmartRules.OperatorsFor(next.Field)[0];
-        // OlderThanDays gets a starting value of "30", so that row is complete the moment it
+        // IsInNextDays gets a starting value of "30", so that row is complete the moment it
         // appears.
-        if (next.Operator == SmartOperator.OlderThanDays)
+        if (next.Operator == SmartOperator.IsInNextDays)
             next.Value = "30";
         // Inserting at the clicked row's index plus one keeps the new row directly below it.
         Rules.Insert(Rules.IndexOf(row) + 1, new SmartRuleEditor(this, next));

@@ -40,13 +40,13 @@ public sealed partial class SmartRuleEditor : ObservableObject
 
     public static IReadOnlyList<Choice<SmartField>> Fields { get; } =
     [
-        new(SmartField.Any, "Any field"),
-        new(SmartField.FullName, "Name"),
-        new(SmartField.GivenName, "First name"),
-        new(SmartField.FamilyName, "Last name"),
+        new(SmartField.AnyField, "Any field"),
+        new(SmartField.Name, "Name"),
+        new(SmartField.FirstName, "First name"),
+        new(SmartField.LastName, "Last name"),
         new(SmartField.Nickname, "Nickname"),
-        new(SmartField.Organization, "Company"),
-        new(SmartField.Title, "Job title"),
+        new(SmartField.Company, "Company"),
+        new(SmartField.JobTitle, "Job title"),
         new(SmartField.Department, "Department"),
         new(SmartField.Email, "Email"),
         new(SmartField.Phone, "Phone"),
@@ -56,14 +56,14 @@ public sealed partial class SmartRuleEditor : ObservableObject
         new(SmartField.Country, "Country"),
         new(SmartField.Url, "URL"),
         new(SmartField.RelatedName, "Related name"),
-        new(SmartField.Social, "Social profile"),
+        new(SmartField.SocialProfile, "Social profile"),
         new(SmartField.InstantMessage, "Instant message"),
         new(SmartField.Note, "Note"),
         new(SmartField.Birthday, "Birthday"),
         new(SmartField.Group, "Group"),
         new(SmartField.AddressBook, "Address book"),
         new(SmartField.CardType, "Card"),
-        new(SmartField.Photo, "Picture"),
+        new(SmartField.Picture, "Picture"),
     ];
 
     private static readonly IReadOnlyList<Choice<string>> CardTypes =
@@ -101,7 +101,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
             .Select(op => new Choice<SmartOperator>(op, op switch
             {
                 SmartOperator.Contains => "contains",
-                SmartOperator.NotContains => "does not contain",
+                SmartOperator.DoesNotContain => "does not contain",
                 SmartOperator.Is => "is",
                 SmartOperator.IsNot => "is not",
                 SmartOperator.BeginsWith => "begins with",
@@ -110,7 +110,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
                 SmartOperator.IsNotSet => "is not set",
                 SmartOperator.IsToday => "is today",
                 SmartOperator.IsThisMonth => "is this month",
-                SmartOperator.IsInTheNext => "is in the next",
+                SmartOperator.IsInNextDays => "is in the next",
                 SmartOperator.IsMemberOf => "is member of",
                 SmartOperator.IsNotMemberOf => "is not member of",
                 _ => op.ToString(),
@@ -150,7 +150,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
     /// swapped before the selection resets) can't null-crash a save.
     /// </summary>
     private SmartOperator CurrentOperator => Operator?.Value ?? Operators[0].Value;
-    public bool ShowsDays => CurrentOperator == SmartOperator.IsInTheNext;
+    public bool ShowsDays => CurrentOperator == SmartOperator.IsInNextDays;
 
     /// <summary>
     /// Type what to look for. Not for "is in the next": the count there is part of the rule
@@ -218,7 +218,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
 
         // Text left from a typed condition is kept if it already parses as a number; otherwise the
         // days box starts at 30.
-        if (value.Value == SmartOperator.IsInTheNext && !int.TryParse(Text, out _))
+        if (value.Value == SmartOperator.IsInNextDays && !int.TryParse(Text, out _))
             Text = "30";
 
         _editor.Recount();

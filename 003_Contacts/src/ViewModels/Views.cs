@@ -155,8 +155,8 @@ public sealed partial class AccountViewModel(AccountSettings settings, IContactA
     public string KindLabel => Settings.Kind switch
     {
         AccountKind.Local => "On this computer",
-        AccountKind.Google => "Google",
-        AccountKind.Microsoft => "Microsoft 365",
+        AccountKind.OAuthGoogle => "Google",
+        AccountKind.OAuthMicrosoft => "Microsoft 365",
         AccountKind.Exchange => "Exchange",
         _ => CardDavProvider.ById(Settings.Provider).Name is var p && p != CardDavProvider.Other.Name ? p : "CardDAV",
     };

@@ -50,9 +50,9 @@ public partial class MainWindow : Window
             new Shortcut("File", "Export vCard…", Key.E,
                 cmd | KeyModifiers.Shift, vm.ExportSelectedCommand),
             new Shortcut("Edit", "Undo", Key.Z, cmd,
-                new RelayAction(() => vm.Undo())),
+                new RelayAction(() => UndoOrRedo(true))),
             new Shortcut("Edit", "Redo", Key.Z,
-                cmd | KeyModifiers.Shift, new RelayAction(() => vm.Redo())),
+                cmd | KeyModifiers.Shift, new RelayAction(() => UndoOrRedo(false))),
             new Shortcut("Card", "Edit Card", Key.L, cmd, vm.EditCardCommand),
             new Shortcut("Card", "Go to My Card", Key.M,
                 cmd | KeyModifiers.Shift, vm.GoToMyCardCommand),
@@ -128,8 +128,8 @@ public partial class MainWindow : Window
             // The Undo/Redo headers follow the view model's labels.
             void Sync()
             {
-                if (undoItem is not null) undoItem.Header = vm.UndoLabel;
-                if (redoItem is not null) redoItem.Header = vm.RedoLabel;
+                if (undoItem is not null) undoItem.Header = vm.UndoTitle;
+                if (redoItem is not null) redoItem.Header = vm.RedoTitle;
             }
             // Sync runs once now so the headers are right before the first change event.
             vm.UndoChanged += Sync;
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
     }
 
     internal static string Tip(string header, Key key, KeyModifiers mods)
-        => header + " (" + new KeyGesture(key, mods).ToString("p") + ")";
+        => header + " (" + new KeyGesture(key, mods).ToString("p", null) + ")";
 
     private void OnClosing(object? sender, WindowClosingEventArgs e)
     {

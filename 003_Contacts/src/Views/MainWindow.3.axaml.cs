@@ -15,6 +15,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Contacts.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Contacts.Views;
 
@@ -120,7 +121,7 @@ public partial class MainWindow : Window {
 		// from the view model.
 		this.Styles.Add(Rule(
 			x => x.OfType<ListBox>().Class("sources").Descendant().OfType<ListBoxItem>(),
-			new Setter(InputElement.IsEnabledProperty, new Binding("IsEnabled"))));
+			new Setter(InputElement.IsEnabledProperty, new Binding("IsSelectable"))));
 		// Disabled group rows keep a transparent background in their template, so they show no
 		// hover or selection fill.
 		this.Styles.Add(Rule(
@@ -135,7 +136,7 @@ public partial class MainWindow : Window {
 		// compact mode, decides the row height.
 		this.Styles.Add(Rule(
 			x => x.OfType<ListBox>().Class("contacts").Descendant().OfType<ListBoxItem>(),
-			new Setter(InputElement.IsEnabledProperty, new Binding("IsEnabled")),
+			new Setter(InputElement.IsEnabledProperty, new Binding("IsItem")),
 			new Setter(TemplatedControl.PaddingProperty, new Thickness(10, 0, 10, 0)),
 			new Setter(Layoutable.MinHeightProperty, 0d),
 			new Setter(Layoutable.MarginProperty, new Thickness(6, 0, 6, 0))));
@@ -257,7 +258,7 @@ public partial class MainWindow : Window {
 			MaxWidth = 150,
 			TextTrimming = TextTrimming.CharacterEllipsis,
 		};
-		BindPath(backTitle, TextBlock.TextProperty, "BackTitle");
+		BindPath(backTitle, TextBlock.TextProperty, "BackLabel");
 		BindResource(backTitle, TextBlock.ForegroundProperty, "HeaderForeground");
 		var backContent = new StackPanel {
 			Orientation = Orientation.Horizontal,
@@ -267,7 +268,7 @@ public partial class MainWindow : Window {
 		backContent.Children.Add(backTitle);
 		var backButton = ClassedButton("header", backContent);
 		BindPath(backButton, Button.CommandProperty, "BackCommand");
-		BindPath(backButton, IsVisibleProperty, "ShowBackButton");
+		BindPath(backButton, IsVisibleProperty, "ShowsBack");
 		AutomationProperties.SetName(backButton, "Back");
 		backButton.Padding = new Thickness(4, 6, 10, 6);
 		left.Children.Add(backButton);
@@ -300,7 +301,7 @@ public partial class MainWindow : Window {
 		BindPath(searchBox, TextBox.TextProperty, "SearchText");
 		// The box stretches across the middle column but never grows past 520.
 		searchBox.MaxWidth = 520;
-		BindPath(searchBox, IsVisibleProperty, "IsSearchVisible");
+		BindPath(searchBox, IsVisibleProperty, "ShowsSearch");
 		searchBox.HorizontalAlignment = HorizontalAlignment.Stretch;
 		searchBox.VerticalAlignment = VerticalAlignment.Center;
 		searchBox.PlaceholderText = "Search contacts";
@@ -314,7 +315,7 @@ public partial class MainWindow : Window {
 		clearSearchButton.Padding = new Thickness(6);
 		clearSearchButton.Margin = new Thickness(0, 0, 2, 0);
 		BindPath(clearSearchButton, Button.CommandProperty, "ClearSearchCommand");
-		BindPath(clearSearchButton, IsVisibleProperty, "HasSearchText");
+		BindPath(clearSearchButton, IsVisibleProperty, "IsSearching");
 		ToolTip.SetTip(clearSearchButton, "Clear search");
 		AutomationProperties.SetName(clearSearchButton, "Clear search");
 		searchBox.InnerRightContent = clearSearchButton;
@@ -330,13 +331,13 @@ public partial class MainWindow : Window {
 
 		// Named so that code elsewhere in the window can reach the refresh button.
 		var refreshButton = Named(nameScope, ClassedButton("header", Icon("M19.5,12 A7.5,7.5 0 1 1 17.3,6.7 M18,2.8 L17.6,6.9 L13.5,6.5")), "RefreshButton");
-		BindPath(refreshButton, Button.CommandProperty, "RefreshCommand");
+		BindPath(refreshButton, Button.CommandProperty, "RefreshAccountsCommand");
 		AutomationProperties.SetName(refreshButton, "Refresh contacts");
 		BindPath(refreshButton, IsVisibleProperty, "!IsCompact");
 		right.Children.Add(refreshButton);
 
 		var settingsButton = ClassedButton("header", Icon("M4,7 L14,7 M18,7 L20,7 M4,17 L6,17 M10,17 L20,17 M14,5 L14,9 M18,5 L18,9 M6,15 L6,19 M10,15 L10,19 M4,12 L20,12"));
-		BindPath(settingsButton, Button.CommandProperty, "SettingsCommand");
+		BindPath(settingsButton, Button.CommandProperty, "OpenSettingsCommand");
 		ToolTip.SetTip(settingsButton, "Settings");
 		AutomationProperties.SetName(settingsButton, "Settings");
 		BindPath(settingsButton, IsVisibleProperty, "!IsCompact");
@@ -386,7 +387,7 @@ public partial class MainWindow : Window {
 		}, "NavPane");
 		Grid.SetColumn(navPane, 0);
 		navPane.Classes.Add("navPane");
-		BindPath(navPane, IsVisibleProperty, "IsNavVisible");
+		BindPath(navPane, IsVisibleProperty, "ShowsNav");
 
 		var dock = new DockPanel();
 		navPane.Child = dock;
@@ -478,8 +479,8 @@ public partial class MainWindow : Window {
 		listPane.Classes.Add("pane");
 		// The list and card margins come from the view model, so spacing can change with the
 		// layout.
-		BindPath(listPane, MarginProperty, "ListPaneMargin");
-		BindPath(listPane, IsVisibleProperty, "IsListVisible");
+		BindPath(listPane, MarginProperty, "ListMargin");
+		BindPath(listPane, IsVisibleProperty, "ShowsList");
 
 		var dock = new DockPanel();
 		listPane.Child = dock;
@@ -514,7 +515,7 @@ public partial class MainWindow : Window {
 			HorizontalAlignment = HorizontalAlignment.Center,
 		};
 		countText.Classes.Add("muted");
-		BindPath(countText, TextBlock.TextProperty, "CountText");
+		BindPath(countText, TextBlock.TextProperty, "ListSummary");
 		footer.Child = countText;
 		dock.Children.Add(footer);
 
@@ -525,7 +526,7 @@ public partial class MainWindow : Window {
 
 		var contactList = Named(nameScope, new ListBox(), "ContactList");
 		contactList.Classes.Add("contacts");
-		BindPath(contactList, ItemsControl.ItemsSourceProperty, "Contacts");
+		BindPath(contactList, ItemsControl.ItemsSourceProperty, "Rows");
 		// Multiple selection lets several cards be selected at once, which the card pane shows
 		// through HasMultipleSelection.
 		contactList.SelectionMode = SelectionMode.Multiple;
@@ -545,8 +546,8 @@ public partial class MainWindow : Window {
 			FontSize = 13,
 		};
 		emptyText.Classes.Add("muted");
-		BindPath(emptyText, TextBlock.TextProperty, "EmptyText");
-		BindPath(emptyText, IsVisibleProperty, "IsEmpty");
+		BindPath(emptyText, TextBlock.TextProperty, "EmptyListText");
+		BindPath(emptyText, IsVisibleProperty, "IsListEmpty");
 		content.Children.Add(emptyText);
 
 		return listPane;
@@ -560,8 +561,8 @@ public partial class MainWindow : Window {
 		}, "CardPane");
 		Grid.SetColumn(cardPane, 2);
 		cardPane.Classes.Add("pane");
-		BindPath(cardPane, MarginProperty, "CardPaneMargin");
-		BindPath(cardPane, IsVisibleProperty, "IsCardVisible");
+		BindPath(cardPane, MarginProperty, "CardMargin");
+		BindPath(cardPane, IsVisibleProperty, "ShowsCardPane");
 
 		// The no-card view, the multi-selection view and the card host are stacked in the same
 		// cell. Their visibility bindings alone decide which one shows.
@@ -573,7 +574,7 @@ public partial class MainWindow : Window {
 			VerticalAlignment = VerticalAlignment.Center,
 			Spacing = 10,
 		};
-		BindPath(noCard, IsVisibleProperty, "ShowNoCard");
+		BindPath(noCard, IsVisibleProperty, "NothingSelected");
 		var noCardIcon = Icon("M12,3.5 A4,4 0 1 1 11.99,3.5 Z M4.5,20.5 C4.5,16.9 7.9,14 12,14 C16.1,14 19.5,16.9 19.5,20.5");
 		noCardIcon.Width = 44;
 		noCardIcon.Height = 44;
@@ -594,7 +595,7 @@ public partial class MainWindow : Window {
 			VerticalAlignment = VerticalAlignment.Center,
 			Spacing = 14,
 		};
-		BindPath(multiple, IsVisibleProperty, "HasMultipleSelection");
+		BindPath(multiple, IsVisibleProperty, "IsMultipleSelection");
 		var multipleIcon = Icon("M9,5 A3.5,3.5 0 1 1 8.99,5 Z M3,19.5 C3,16.5 5.7,14 9,14 C12.3,14 15,16.5 15,19.5 M16,5.2 A3.2,3.2 0 0 1 16,11.4 M17.5,14.2 C19.6,14.8 21,16.9 21,19.5");
 		multipleIcon.Width = 48;
 		multipleIcon.Height = 48;
@@ -632,7 +633,7 @@ public partial class MainWindow : Window {
 		mergeButton.Click += this.OnMergeSelection;
 		// Merge shows only when CanMerge is true. The other selection actions are always shown and
 		// rely on their commands.
-		BindPath(mergeButton, IsVisibleProperty, "CanMerge");
+		BindPath(mergeButton, IsVisibleProperty, "CanMergeSelection");
 		ToolTip.SetTip(mergeButton, "Make these cards one card, with all of their information");
 		actions.Children.Add(mergeButton);
 
@@ -640,20 +641,20 @@ public partial class MainWindow : Window {
 			Icon("M12,15 L12,4 M7.5,8.5 L12,4 L16.5,8.5 M4,15 L4,19 C4,19.6 4.4,20 5,20 L19,20 C19.6,20 20,19.6 20,19 L20,15", "small"),
 			new TextBlock { Text = "Export vCard…" },
 			6));
-		BindPath(exportButton, Button.CommandProperty, "ExportSelectionCommand");
+		BindPath(exportButton, Button.CommandProperty, "ExportSelectedCommand");
 		actions.Children.Add(exportButton);
 
 		var deleteButton = ClassedButton("command", IconLabel(
 			Icon("M5,7 L19,7 M10,7 L10,4.5 L14,4.5 L14,7 M7,7 L8,20 L16,20 L17,7 M10.5,10.5 L10.5,16.5 M13.5,10.5 L13.5,16.5", "small"),
 			new TextBlock { Text = "Delete" },
 			6));
-		BindPath(deleteButton, Button.CommandProperty, "DeleteSelectionCommand");
+		BindPath(deleteButton, Button.CommandProperty, "DeleteSelectedCommand");
 		actions.Children.Add(deleteButton);
 
 		content.Children.Add(multiple);
 
 		var cardHost = new ContentControl();
-		BindPath(cardHost, ContentControl.ContentProperty, "SelectedCard");
+		BindPath(cardHost, ContentControl.ContentProperty, "Card");
 		BindPath(cardHost, IsVisibleProperty, "HasCard");
 		// Registered only for lookup; the return value is not needed here.
 		Named(nameScope, cardHost, "CardHost");
@@ -688,7 +689,7 @@ public partial class MainWindow : Window {
 		Grid.SetColumn(statusText, 1);
 		BindPath(statusText, TextBlock.TextProperty, "StatusText");
 		statusText.Classes.Add("muted");
-		statusText.BindClass("error", new Binding("HasError"), null);
+		statusText.BindClass("error", new Binding("StatusIsError"), null);
 		statusText.VerticalAlignment = VerticalAlignment.Center;
 		statusText.TextTrimming = TextTrimming.CharacterEllipsis;
 		// The text is trimmed with an ellipsis, so the tooltip repeats it in full.
@@ -700,11 +701,11 @@ public partial class MainWindow : Window {
 		statusActionButton.Classes.Add("command");
 		// The label, command, visibility and tooltip all read from StatusAction. Replacing that
 		// object updates the button as one unit.
-		BindPath(statusActionButton, ContentControl.ContentProperty, "StatusAction.Label");
+		BindPath(statusActionButton, ContentControl.ContentProperty, "Updates.UpdateLabel");
 		BindResource(statusActionButton, TemplatedControl.ForegroundProperty, "BrandBrush");
-		BindPath(statusActionButton, Button.CommandProperty, "StatusAction.Command");
-		BindPath(statusActionButton, IsVisibleProperty, "StatusAction.IsVisible");
-		BindPath(statusActionButton, ToolTip.TipProperty, "StatusAction.ToolTip");
+		BindPath(statusActionButton, Button.CommandProperty, "Updates.InstallCommand");
+		BindPath(statusActionButton, IsVisibleProperty, "Updates.HasUpdate");
+		BindPath(statusActionButton, ToolTip.TipProperty, "Updates.UpdateTip");
 		statusActionButton.Margin = new Thickness(12, 0, 0, 0);
 		statusBar.Children.Add(statusActionButton);
 

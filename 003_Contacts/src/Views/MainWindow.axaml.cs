@@ -7,7 +7,6 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Contacts.ViewModels;
-using Contacts.ViewModels.Settings;
 using Contacts.Services;
 using IxvaRen.UI;
 
@@ -67,6 +66,7 @@ public partial class MainWindow : Window
         SourceList.AddHandler(DragDrop.DropEvent, OnSourceDrop, RoutingStrategies.Bubble);
         AddHandler(DragDrop.DragOverEvent, OnWindowDragOver, RoutingStrategies.Bubble, handledEventsToo: false);
         AddHandler(DragDrop.DropEvent, OnWindowDrop, RoutingStrategies.Bubble, handledEventsToo: false);
+        CardHost.KeyDown += OnCardKeyDown;
     }
 
     private MainWindowViewModel? Vm => DataContext as MainWindowViewModel;
@@ -129,7 +129,6 @@ public partial class MainWindow : Window
     private void OnMoreClick(object? sender, RoutedEventArgs e)
     {
         if (Vm is not { } vm || sender is not Control anchor) return;
-        // cmd is computed but the menu entries below pass plain modifiers.
         var cmd = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
         var selection = SelectedItems;
 
@@ -137,9 +136,9 @@ public partial class MainWindow : Window
         // fresh one.
         _moreMenu?.Close();
         var menu = _moreMenu = new ContextMenu();
-        menu.Items.Add(Entry("New Card", vm.NewContactCommand, Key.N, KeyModifiers.None));
-        menu.Items.Add(Entry("New Group", vm.NewGroupCommand, Key.N, KeyModifiers.Shift));
-        menu.Items.Add(Entry("New Smart Group…", vm.NewSmartGroupCommand, Key.N, KeyModifiers.Alt));
+        menu.Items.Add(Entry("New Card", vm.NewContactCommand, Key.N, cmd));
+        menu.Items.Add(Entry("New Group", vm.NewGroupCommand, Key.N, cmd | KeyModifiers.Shift));
+        menu.Items.Add(Entry("New Smart Group…", vm.NewSmartGroupCommand, Key.N, cmd | KeyModifiers.Alt));
         if (vm.IsSearching)
             menu.Items.Add(Entry("New Smart Group from Current Search", vm.NewSmartGroupFromSearchCommand));
         menu.Items.Add(Entry("New Address Book…", vm.NewAddressBookCommand));
@@ -147,24 +146,24 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         // Undo and redo run the async methods unawaited, using the commands only to decide whether
         // the entries are enabled.
-        menu.Items.Add(Entry(vm.UndoTitle, new RelayAction(() => _ = vm.UndoLastChangeAsync(), () => vm.UndoCommand.CanExecute(null)), Key.Z, KeyModifiers.None));
-        menu.Items.Add(Entry(vm.RedoTitle, new RelayAction(() => _ = vm.RedoLastChangeAsync(), () => vm.RedoCommand.CanExecute(null)), Key.Z, KeyModifiers.Shift));
+        menu.Items.Add(Entry(vm.UndoTitle, new RelayAction(() => _ = vm.UndoCommand.ExecuteAsync(null), () => vm.UndoCommand.CanExecute(null)), Key.Z, cmd));
+        menu.Items.Add(Entry(vm.RedoTitle, new RelayAction(() => _ = vm.RedoCommand.ExecuteAsync(null), () => vm.RedoCommand.CanExecute(null)), Key.Z, cmd | KeyModifiers.Shift));
 
         menu.Items.Add(new Separator());
         if (vm.Card is { IsEditing: false, CanEdit: true })
-            menu.Items.Add(Entry("Edit Card", vm.EditCardCommand, Key.L));
+            menu.Items.Add(Entry("Edit Card", vm.EditCardCommand, Key.L, cmd));
         // Merging needs at least two cards, so the entry appears only for a multi-selection and
         // names the count, for example "Merge 3 Cards".
         if (selection.Count > 1)
             menu.Items.Add(Entry($"Merge {selection.Count} Cards", vm.MergeSelectedCommand));
         menu.Items.Add(Entry("Make This My Card", vm.MakeMyCardCommand));
-        menu.Items.Add(Entry("Go to My Card", vm.GoToMyCardCommand, Key.M, KeyModifiers.Shift));
+        menu.Items.Add(Entry("Go to My Card", vm.GoToMyCardCommand, Key.M, cmd | KeyModifiers.Shift));
         menu.Items.Add(Entry("Look for Duplicates…", vm.LookForDuplicatesCommand));
 
         menu.Items.Add(new Separator());
-        menu.Items.Add(Entry("Import…", vm.ImportCommand, Key.O));
+        menu.Items.Add(Entry("Import…", vm.ImportCommand, Key.O, cmd));
         menu.Items.Add(Entry(selection.Count > 1 ? $"Export {selection.Count} vCards…" : "Export vCard…",
-            vm.ExportSelectedCommand, Key.E, KeyModifiers.Shift));
+            vm.ExportSelectedCommand, Key.E, cmd | KeyModifiers.Shift));
         // Header rows in the source list are not a group of cards and offer no export.
         if (vm.SelectedSource is { Kind: not SourceKind.Header } source)
             menu.Items.Add(new MenuItem
@@ -174,10 +173,10 @@ public partial class MainWindow : Window
             });
 
         menu.Items.Add(new Separator());
-        menu.Items.Add(Entry("Refresh", vm.RefreshAccountsCommand, Key.R));
+        menu.Items.Add(Entry("Refresh", vm.RefreshAccountsCommand, Key.R, cmd));
         // The groups pane cannot be hidden on a phone, where it is a page of its own.
         if (!vm.IsCompact)
-            menu.Items.Add(Entry(vm.IsNavCollapsed ? "Show Groups" : "Hide Groups", vm.ToggleNavCommand, Key.L, KeyModifiers.Alt));
+            menu.Items.Add(Entry(vm.IsNavCollapsed ? "Show Groups" : "Hide Groups", vm.ToggleNavCommand, Key.L, cmd | KeyModifiers.Alt));
 
         menu.Items.Add(Entry("Add Account…", vm.AddAccountCommand));
         menu.Items.Add(Entry("Settings…", vm.OpenSettingsCommand));

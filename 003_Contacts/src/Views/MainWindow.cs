@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         {
             var addTo = new MenuItem { Header = "Add to Group" };
             foreach (var g in groups)
-                addTo.Items.Add(Item(g.Display, () => _ = vm.ChangeMembershipAsync(g, items, add: true, copy: false), enabled: true));
+                addTo.Items.Add(Item(g.Display, () => _ = vm.ChangeMembershipAsync(g, items, join: true), enabled: true));
             menu.Items.Add(addTo);
         }
 
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         if (vm.SelectedSource is { Kind: SourceKind.Group } source
             && source.Group is { } group
             && !group.Book.IsReadOnly)
-            menu.Items.Add(Item($"Remove from “{group.Display}”", () => _ = vm.ChangeMembershipAsync(group, items, add: false, copy: false)));
+            menu.Items.Add(Item($"Remove from “{group.Display}”", () => _ = vm.ChangeMembershipAsync(group, items, join: false)));
 
         // A new group needs all cards in one address book that supports groups.
         if (items.Select(i => i.Book).Distinct().Count() == 1 && items[0].Book.SupportsGroups)
@@ -103,25 +103,25 @@ public partial class MainWindow : Window
         switch (source.Kind)
         {
             case SourceKind.Group:
-                menu.Items.Add(Item("Rename Group…", () => _ = vm.RenameGroupAsync(), source.Book?.IsReadOnly == false));
-                menu.Items.Add(Item("Export Group…", () => _ = vm.ExportSourceAsync(), enabled: true));
+                menu.Items.Add(Item("Rename Group…", () => _ = vm.RenameGroupAsync(source), source.Book?.IsReadOnly == false));
+                menu.Items.Add(Item("Export Group…", () => _ = vm.ExportSourceAsync(source), enabled: true));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Delete Group…", () => _ = vm.DeleteGroupAsync(), source.Book?.IsReadOnly == false));
+                menu.Items.Add(Item("Delete Group…", () => _ = vm.DeleteGroupAsync(source), source.Book?.IsReadOnly == false));
                 break;
             case SourceKind.Book:
                 if (source.Book is { SupportsGroups: true })
-                    menu.Items.Add(Item("New Group…", () => _ = vm.NewGroupAsync(), enabled: true));
+                    menu.Items.Add(Item("New Group…", () => _ = vm.NewGroupAsync(into: source.Book), enabled: true));
                 if (source.Book is { IsReadOnly: false } book)
-                    menu.Items.Add(Item("Use for New Contacts", () => _ = vm.MakeDefaultAddressBookAsync(book), enabled: true));
-                menu.Items.Add(Item("Export…", () => _ = vm.ExportSourceAsync(), enabled: true));
+                    menu.Items.Add(Item("Use for New Contacts", () => vm.SetDefaultBook(book), enabled: true));
+                menu.Items.Add(Item("Export…", () => _ = vm.ExportSourceAsync(source), enabled: true));
                 if (source.Book is { IsReadOnly: false } searchIn)
                     menu.Items.Add(Item("Look for Duplicates…", () => _ = vm.FindDuplicatesAsync(searchIn), enabled: true));
                 if (source.Book is { } thisBook)
                 {
                     menu.Items.Add(new Separator());
-                    menu.Items.Add(Item("New Address Book…", () => _ = vm.NewAddressBookAsync(thisBook.Account), enabled: true));
-                    menu.Items.Add(Item("Rename Address Book…", () => _ = vm.RenameAddressBookAsync(thisBook), enabled: true));
-                    menu.Items.Add(Item("Delete Address Book…", () => _ = vm.DeleteAddressBookAsync(thisBook), enabled: true));
+                    menu.Items.Add(Item("New Address Book…", () => _ = vm.NewBookAsync(thisBook.Account), enabled: true));
+                    menu.Items.Add(Item("Rename Address Book…", () => _ = vm.RenameBookAsync(thisBook), enabled: true));
+                    menu.Items.Add(Item("Delete Address Book…", () => _ = vm.DeleteBookAsync(thisBook), enabled: true));
                 }
                 if (source.Account is { IsLocal: false } remote)
                 {
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             // The Header case is split on Account: a header with an account is an account heading,
             // one without is the smart group heading.
             case SourceKind.Header when source.Account is { } account:
-                menu.Items.Add(Item("New Address Book…", () => _ = vm.NewAddressBookAsync(account), enabled: true));
+                menu.Items.Add(Item("New Address Book…", () => _ = vm.NewBookAsync(account), enabled: true));
                 if (!account.IsLocal)
                 {
                     menu.Items.Add(new Separator());
@@ -140,16 +140,16 @@ public partial class MainWindow : Window
                 }
                 break;
             case SourceKind.Header when source.Account is null:
-                menu.Items.Add(Item("New Smart Group…", () => _ = vm.NewSmartGroupAsync(), enabled: true));
+                menu.Items.Add(Item("New Smart Group…", () => _ = vm.NewSmartGroupCommand.ExecuteAsync(null), enabled: true));
                 break;
             case SourceKind.SmartGroup:
-                menu.Items.Add(Item("Edit Smart Group…", () => _ = vm.EditSmartGroupAsync(), enabled: true));
-                menu.Items.Add(Item("Export Smart Group…", () => _ = vm.ExportSourceAsync(), enabled: true));
+                menu.Items.Add(Item("Edit Smart Group…", () => _ = vm.EditSmartGroupAsync(source), enabled: true));
+                menu.Items.Add(Item("Export Smart Group…", () => _ = vm.ExportSourceAsync(source), enabled: true));
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Item("Delete Smart Group…", () => _ = vm.DeleteSmartGroupAsync(), enabled: true));
+                menu.Items.Add(Item("Delete Smart Group…", () => _ = vm.DeleteSmartGroupAsync(source), enabled: true));
                 break;
             case SourceKind.All:
-                menu.Items.Add(Item("Export All…", () => _ = vm.ExportSourceAsync(), enabled: true));
+                menu.Items.Add(Item("Export All…", () => _ = vm.ExportSourceAsync(source), enabled: true));
                 menu.Items.Add(Item("Look for Duplicates…", () => _ = vm.FindDuplicatesAsync(), enabled: true));
                 break;
         }
@@ -210,8 +210,8 @@ public partial class MainWindow : Window
         var here = e.GetPosition(this);
         // The pointer must leave a square of the platform drag distance on either axis before a
         // drag begins, so an ordinary click never starts one.
-        if (Math.Abs(here.X - _pressedAt.X) <= DragDrop.Thresholds.DragDistance
-            && Math.Abs(here.Y - _pressedAt.Y) <= DragDrop.Thresholds.DragDistance)
+        if (Math.Abs(here.X - _pressedAt.X) <= DragDistance
+            && Math.Abs(here.Y - _pressedAt.Y) <= DragDistance)
             return;
 
         // The press is cleared before the drag starts so further move events during the drag
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
         // transferred, and the target group, if any, is passed so the copies land in it. A
         // same-book drop on the book itself never reaches here because its effect is None.
         if (items.All(i => ReferenceEquals(i.Book, book)) && target.Group is { } group)
-            await vm.ChangeMembershipAsync(group, items, add: true, copy: false);
+            await vm.ChangeMembershipAsync(group, items, join: true);
         else
             await vm.TransferAsync(items, book, move: effect == DragDropEffects.Move, group: target.Group);
     }

@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using Contacts.Core;
-using IxvaRen.Core;
 using IxvaRen.UI;
 
 namespace Contacts.Views;
@@ -27,8 +26,8 @@ internal static class Product
     /// Contacts assembly under Assets.
     /// </summary>
     public static readonly AboutInfo About = new(
-        name: "Norridor Contacts",
-        description: "Simple, focused contacts for iCloud, Google, Microsoft 365, Exchange and CardDAV",
-        iconUri: "avares://Contacts/Assets/contacts.png",
-        privacyNote: "Norridor Contacts talks only to your contacts servers. Passwords are kept in your system's secure storage, and your contacts stay on this computer and your own accounts.");
+        "Norridor Contacts",
+        "Simple, focused contacts for iCloud, Google, Microsoft 365, Exchange and CardDAV",
+        "avares://Contacts/Assets/contacts.png",
+        "Norridor Contacts talks only to your contacts servers. Passwords are kept in your system's secure storage, and your contacts stay on this computer and your own accounts.");
 }

@@ -14,10 +14,10 @@ namespace Contacts.Views
     {
         /// <summary>
         /// Builds one reusable item for both list entry kinds; the two layers share a Panel and
-        /// IsSectionHeader / IsContactRow bindings decide which one shows, so a bound item should
+        /// IsHeader / IsItem bindings decide which one shows, so a bound item should
         /// set exactly one of them.
         /// </summary>
-        private Control BuildContactListItem()
+        private Control BuildContactRowTemplate()
         {
             var root = new Panel();
 
@@ -29,7 +29,7 @@ namespace Contacts.Views
                 Padding = new Thickness(12, 2, 12, 2),
                 CornerRadius = new CornerRadius(4)
             };
-            sectionHeader.Bind(IsVisibleProperty, new Binding("IsSectionHeader"));
+            sectionHeader.Bind(IsVisibleProperty, new Binding("IsHeader"));
             // Resource observables follow theme changes, so the header colours update without
             // rebuilding the item.
             sectionHeader.Bind(Border.BackgroundProperty, sectionHeader.GetResourceObservable("SectionBackground"));
@@ -39,7 +39,7 @@ namespace Contacts.Views
                 FontWeight = FontWeight.SemiBold,
                 FontSize = 12
             };
-            sectionTitle.Bind(TextBlock.TextProperty, new Binding("SectionTitle"));
+            sectionTitle.Bind(TextBlock.TextProperty, new Binding("Letter"));
             sectionTitle.Bind(TextBlock.ForegroundProperty, sectionTitle.GetResourceObservable("SectionForeground"));
             sectionHeader.Child = sectionTitle;
             root.Children.Add(sectionHeader);
@@ -51,7 +51,7 @@ namespace Contacts.Views
             };
             // A transparent background makes the whole row hit-testable; with a null background,
             // clicks in empty space would not reach the handler.
-            row.Bind(IsVisibleProperty, new Binding("IsContactRow"));
+            row.Bind(IsVisibleProperty, new Binding("IsItem"));
             row.Classes.Add("contactRow");
             // Direct plus Bubble so presses on the avatar or name runs still reach
             // OnContactPointerPressed.
@@ -67,8 +67,8 @@ namespace Contacts.Views
             };
             // Fallbacks cover section-header items, where Contact does not resolve; initials ""
             // and a null photo leave the hidden avatar empty.
-            avatar.Bind(Avatar.PhotoProperty, new Binding("Contact.Photo") { FallbackValue = null });
-            avatar.Bind(Avatar.InitialsProperty, new Binding("Contact.Initials") { FallbackValue = "" });
+            avatar.Bind(Avatar.PhotoProperty, new Binding("Item.Thumbnail") { FallbackValue = null });
+            avatar.Bind(Avatar.InitialsProperty, new Binding("Item.Initials") { FallbackValue = "" });
             row.Children.Add(avatar);
 
             var name = new TextBlock
@@ -83,15 +83,15 @@ namespace Contacts.Views
             // The name is split into three runs so only the middle part is semi-bold; each falls
             // back to "" so a missing part adds no text.
             var leadRun = new Run();
-            leadRun.Bind(Run.TextProperty, new Binding("Contact.NameLead") { FallbackValue = "" });
+            leadRun.Bind(Run.TextProperty, new Binding("Item.NameStart") { FallbackValue = "" });
             name.Inlines!.Add(leadRun);
 
             var emphasisRun = new Run { FontWeight = FontWeight.SemiBold };
-            emphasisRun.Bind(Run.TextProperty, new Binding("Contact.NameEmphasis") { FallbackValue = "" });
+            emphasisRun.Bind(Run.TextProperty, new Binding("Item.NameBold") { FallbackValue = "" });
             name.Inlines!.Add(emphasisRun);
 
             var tailRun = new Run();
-            tailRun.Bind(Run.TextProperty, new Binding("Contact.NameTail") { FallbackValue = "" });
+            tailRun.Bind(Run.TextProperty, new Binding("Item.NameEnd") { FallbackValue = "" });
             name.Inlines!.Add(tailRun);
 
             row.Children.Add(name);
@@ -105,7 +105,7 @@ namespace Contacts.Views
             };
             Grid.SetColumn(meBadge, 2);
             // The badge stays hidden unless the bound contact's IsMe is true.
-            meBadge.Bind(IsVisibleProperty, new Binding("Contact.IsMe") { FallbackValue = false });
+            meBadge.Bind(IsVisibleProperty, new Binding("Item.IsMe") { FallbackValue = false });
             meBadge.Bind(Border.BackgroundProperty, meBadge.GetResourceObservable("SectionBackground"));
             ToolTip.SetTip(meBadge, "My Card");
 
