@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Contacts.Core;
 using Contacts.Core.Accounts;
 using Contacts.Core.VCard;
@@ -31,10 +33,34 @@ public sealed class StandIns : IAsyncLifetime
     {
         int signInPort = FreePort(), graphPort = FreePort();
         _apps.Add(SignInServer.SignInStandIn.Build(signInPort, "alice"));
-        _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"http://127.0.0.1:{signInPort}"));
+        _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"http://127.0.0.1:{signInPort}", Certificate()));
         foreach (var app in _apps) await app.StartAsync();
         SignIn = new Uri($"http://127.0.0.1:{signInPort}/");
-        GraphRoot = $"http://127.0.0.1:{graphPort}/v1.0/";
+        GraphRoot = $"https://127.0.0.1:{graphPort}/v1.0/";
+    }
+
+    /// <summary>
+    /// A certificate for 127.0.0.1 and localhost from a new CA, written to the SSL_CERT_FILE the test host was started
+    /// with (graph.runsettings), so this process trusts the stand-ins as a try trusts them with SSL_CERT_FILE.
+    /// </summary>
+    static X509Certificate2 Certificate()
+    {
+        var trusted = Environment.GetEnvironmentVariable("SSL_CERT_FILE")
+            ?? throw new InvalidOperationException("Run with graph.runsettings, which names SSL_CERT_FILE.");
+        DateTimeOffset from = DateTimeOffset.UtcNow.AddDays(-1), to = from.AddDays(8);
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Graph.Tests CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+        using var ca = caRequest.CreateSelfSigned(from, to);
+        var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        File.WriteAllText(trusted, ca.ExportCertificatePem());
+        return request.Create(ca, from, to, RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
     }
 
     /// <summary>An access token from the stand-in's sign-in, as OAuthService gets one (the browser follows the redirect).</summary>
