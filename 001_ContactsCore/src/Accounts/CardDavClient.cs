@@ -494,6 +494,7 @@ public sealed class CardDavClient
     {
         var current = uri;
         var retried = false;
+        var resent = false;
         for (var hop = 0; ; hop++)
         {
             using var request = new HttpRequestMessage(method, current);
@@ -514,6 +515,15 @@ public sealed class CardDavClient
             try
             {
                 response = await _http.SendAsync(request, ct);
+            }
+            catch (HttpRequestException ex) when (ex.HttpRequestError == HttpRequestError.ResponseEnded && !resent)
+            {
+                // A server that answers HTTP/1.0 (radicale) closes each connection after its answer,
+                // and a pooled one can close just as it is reused. HttpClient only resends bodiless
+                // requests itself, so a request with a body goes once more on a new connection.
+                resent = true;
+                hop--;
+                continue;
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
