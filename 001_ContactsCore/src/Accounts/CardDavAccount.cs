@@ -30,8 +30,10 @@ public sealed class CardDavAccount : IContactAccount
     /// </summary>
     public bool FetchesPhotosSeparately => false;
 
+    /// <summary>A development build may point Google's CardDAV address elsewhere (CONTACTS_GOOGLE_CARDDAV_URL).</summary>
     public static string GoogleServerUrl(string email) =>
-        "https://www.googleapis.com/carddav/v1/principals/" + Uri.EscapeDataString(email.Trim()) + "/";
+        (IxvaRen.AppMode.Setting(ContactsApp.Identity, typeof(CardDavAccount).Assembly, "GoogleCarddavUrl") ?? "https://www.googleapis.com/carddav/v1/principals/")
+        + Uri.EscapeDataString(email.Trim()) + "/";
 
     private Uri ServerUri => NormalizeServer(Settings.ServerUrl);
 

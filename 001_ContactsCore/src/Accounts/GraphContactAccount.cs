@@ -21,7 +21,8 @@ public sealed class GraphContactAccount : IContactAccount
 
     /// <summary>The account's own Contacts folder — which Graph calls "contacts" with no folder.</summary>
     public const string DefaultBookId = "default";
-    private const string Root = "https://graph.microsoft.com/v1.0/";
+    /// <summary>Graph's address; a development build may point it elsewhere (CONTACTS_GRAPH_ROOT).</summary>
+    private readonly string Root = AppMode.Setting(ContactsApp.Identity, typeof(GraphContactAccount).Assembly, "GraphRoot") ?? "https://graph.microsoft.com/v1.0/";
 
     private const string Fields =
         "id,changeKey,displayName,givenName,middleName,surname,title,generation,nickName,yomiGivenName,yomiSurname," +
