@@ -68,18 +68,22 @@ public sealed class EwsStandIn : IAsyncDisposable
             Console.Error.WriteLine("usage: EwsServer --port N [--https-port N] --user NAME:PASSWORD ... [--host NAME ...] [--cert-out FILE]");
             Environment.Exit(2);
         }
-        await using var server = await StartAsync(port, httpsPort, users, hosts);
-        if (certOut != null) await File.WriteAllTextAsync(certOut, server.Certificate!.ExportCertificatePem() + "\n");
+        await using var server = await StartAsync(port, httpsPort, users, hosts, certOut);
         Console.WriteLine("EWS stand-in: " + server.EwsUrl + (httpsPort is null ? "" : ", HTTPS on port " + server.HttpsPort));
         await server._app.WaitForShutdownAsync();
     }
 
     /// <param name="users">"name:password" each.</param>
     /// <param name="hosts">Extra DNS names for the certificate.</param>
+    /// <param name="certOut">
+    /// Where to write the certificate, before listening: the first TLS use in a process reads the trusted
+    /// certificates once, and starting HTTPS is one.
+    /// </param>
     public static async Task<EwsStandIn> StartAsync(int port, int? httpsPort, IEnumerable<string> users,
-        IEnumerable<string>? hosts = null)
+        IEnumerable<string>? hosts = null, string? certOut = null)
     {
         var certificate = httpsPort is null ? null : MakeCertificate(hosts ?? []);
+        if (certOut != null) await File.WriteAllTextAsync(certOut, certificate!.ExportCertificatePem() + "\n");
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k =>
@@ -128,8 +132,8 @@ public sealed class EwsStandIn : IAsyncDisposable
         if (!ews && !path.Equals("/autodiscover/autodiscover.xml", StringComparison.OrdinalIgnoreCase))
         {
             response.StatusCode = 404;
-            response.ContentType = "text/html";
-            await response.WriteAsync("<html><body>404 Not Found</body></html>");
+            response.ContentType = "text/plain";
+            await response.WriteAsync("404 Not Found");
             return;
         }
         if (request.Method != "POST")
