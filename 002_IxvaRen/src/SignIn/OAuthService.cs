@@ -59,7 +59,7 @@ public sealed class OAuthService(
         // Provider parameters go in last, so they override any standard key of the same name.
         foreach ((string key, string value) in provider.ExtraParameters) parameters[key] = value;
         Uri authorizeUrl = new(
-            provider.AuthorizationEndpoint + "?" + string.Join("&",
+            Endpoint(provider, provider.AuthorizationEndpoint) + "?" + string.Join("&",
                 parameters.Select(kv => kv.Key + "=" + Uri.EscapeDataString(kv.Value))));
         await openBrowser(authorizeUrl);
 
@@ -183,9 +183,14 @@ public sealed class OAuthService(
 
     private string SignInAgain(string provider) => $"Your {provider} sign-in has expired or was revoked. {app.SignInAgainHint}";
 
+    /// A development launch reaches the provider's endpoints, under their own paths, at the GoogleSignInUrl or
+    /// MicrosoftSignInUrl setting (the stand-in in stubs/SignInServer); otherwise each endpoint is used as given.
+    private Uri Endpoint(OAuthProvider provider, Uri endpoint) =>
+        AppMode.Setting(app, typeof(OAuthService).Assembly, provider.Name + "SignInUrl") is { } local ? new Uri(new Uri(local), endpoint.AbsolutePath) : endpoint;
+
     /// POSTs to the provider's token endpoint and returns the JSON body, or throws carrying the provider's error code.
     private async Task<JsonNode> PostTokenAsync(OAuthProvider provider, Dictionary<string, string> form, CancellationToken ct) {
-        using HttpResponseMessage response = await http.PostAsync(provider.TokenEndpoint, new FormUrlEncodedContent(form), ct);
+        using HttpResponseMessage response = await http.PostAsync(Endpoint(provider, provider.TokenEndpoint), new FormUrlEncodedContent(form), ct);
         string body = await response.Content.ReadAsStringAsync(ct);
         JsonNode? json = null;
         // A body that isn't JSON is treated like an error response and reported by its HTTP
