@@ -35,12 +35,7 @@ public partial class MainWindow
         };
 
     /// <summary>The card pane's view of the card, read or edited.</summary>
-    private Control BuildContactCardTemplate()
-    {
-        TextBlock name = new() { FontSize = 24, Margin = new Avalonia.Thickness(32, 26) };
-        name.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("DisplayName"));
-        return name;
-    }
+    private Control BuildContactCardTemplate() => new ContactCardView();
 
     /// <summary>Find: to the search box.</summary>
     private void MoreStuff()

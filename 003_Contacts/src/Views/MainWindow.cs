@@ -171,14 +171,14 @@ public partial class MainWindow : Window
         if (Vm is { } vm) _ = vm.MergeContactsAsync(SelectedItems);
     }
 
-    private void OnExportCard(object? sender, RoutedEventArgs e)
+    internal void OnExportCard(object? sender, RoutedEventArgs e)
     {
         if (Vm is { } vm) _ = vm.ExportSelectedCommand.ExecuteAsync(null);
     }
 
     // ---- the card pane's own controls (code-behind, not commands) -----------------------
 
-    private void OnAddFieldClick(object? sender, RoutedEventArgs e)
+    internal void OnAddFieldClick(object? sender, RoutedEventArgs e)
     {
         if (Vm?.Card is not { } card || sender is not Control placement) return;
         var menu = new ContextMenu();
