@@ -16,8 +16,6 @@ public sealed class StandIns : IAsyncLifetime
 {
     readonly List<WebApplication> _apps = [];
     public Uri SignIn { get; private set; } = null!;
-    /// <summary>Graph's root on the stand-in, in the form of the clients' fixed root.</summary>
-    public string GraphRoot { get; private set; } = null!;
     public HttpClient Http { get; } = new();
 
     static int FreePort()
@@ -36,7 +34,9 @@ public sealed class StandIns : IAsyncLifetime
         _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"http://127.0.0.1:{signInPort}", Certificate()));
         foreach (var app in _apps) await app.StartAsync();
         SignIn = new Uri($"http://127.0.0.1:{signInPort}/");
-        GraphRoot = $"https://127.0.0.1:{graphPort}/v1.0/";
+        // The development settings a try sets under --dev.
+        Environment.SetEnvironmentVariable("CONTACTS_GRAPH_ROOT", $"https://127.0.0.1:{graphPort}/v1.0/");
+        AppMode.Initialize(ContactsApp.Identity, ["--dev"]);
     }
 
     /// <summary>
@@ -87,20 +87,10 @@ public sealed class StandIns : IAsyncLifetime
     }
 }
 
-/// <summary>Sends the clients' requests for https://graph.microsoft.com/v1.0/ to the stand-in.</summary>
-sealed class ToStandIn(string root) : DelegatingHandler(new HttpClientHandler())
-{
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-    {
-        request.RequestUri = new Uri(request.RequestUri!.ToString().Replace("https://graph.microsoft.com/v1.0/", root));
-        return base.SendAsync(request, ct);
-    }
-}
-
 public sealed class GraphContactsTests(StandIns standIns) : IClassFixture<StandIns>
 {
     GraphContactAccount Account(string token) => new(new AccountSettings { Kind = AccountKind.OAuthMicrosoft, UserName = "alice@localhost" },
-        _ => Task.FromResult(token), new HttpClient(new ToStandIn(standIns.GraphRoot)));
+        _ => Task.FromResult(token), standIns.Http);
 
     static ContactData Read(StoredCard card) => ContactReader.Read(VCardParser.ParseOne(card.Vcf));
 
