@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 bash tests/servers/start.sh || exit 1
 dotnet build Contacts.Mail.sln -nologo -v q || exit 1
 log=$(mktemp)
-dotnet test Contacts.Mail.sln --no-build -nologo 2>&1 | tee "$log"
+dotnet test Contacts.Mail.sln --no-build -nologo -m:1 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 passed=$(grep -oE 'Passed: +[0-9]+' "$log" | awk '{s+=$2} END {print s+0}')
 failed=$(grep -oE 'Failed: +[0-9]+' "$log" | awk '{s+=$2} END {print s+0}')
