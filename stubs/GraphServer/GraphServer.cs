@@ -60,6 +60,7 @@ public static class GraphStandIn
                 }
             }
             catch (GraphError e) { reply = Graph.Error(e.Status, e.Code, e.Message); }
+            catch (HttpRequestException e) { reply = Graph.Error(500, "InternalServerError", "The sign-in stand-in didn't answer: " + e.Message); }
             catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
             { reply = Graph.Error(400, "BadRequest", e.Message); }
             cx.Response.StatusCode = reply.Status;
@@ -327,7 +328,7 @@ internal sealed class Graph
             ["isRead"] = m.IsRead, ["isDraft"] = m.IsDraft,
             ["flag"] = new JsonObject { ["flagStatus"] = m.FlagStatus },
             ["hasAttachments"] = m.Parsed.Attachments.Any(),
-            ["internetMessageId"] = "<" + m.Parsed.MessageId + ">"
+            ["internetMessageId"] = m.Parsed.MessageId is { } messageId ? "<" + messageId + ">" : null
         };
     }
 
