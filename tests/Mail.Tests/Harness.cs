@@ -38,8 +38,7 @@ sealed class TestUi : IUiServices
     public List<ComposeViewModel> Composes { get; } = [];
     public List<MessageFileViewModel> Files { get; } = [];
     public List<byte[]> Saved { get; } = [];
-    /// <summary>Fills in the account editor; by default the IMAP account of <see cref="User"/>.</summary>
-    public Action<AccountEditorViewModel>? Fill;
+    /// <summary>The account the editor is filled in with, as a person would type it.</summary>
     public string User = "alice", Password = "alicepw";
     public AccountKind Kind = AccountKind.Imap;
 
@@ -73,20 +72,16 @@ sealed class TestUi : IUiServices
     {
         bool closed = false;
         editor.Close = saved => closed = saved;
-        if (Fill is { } fill) fill(editor);
-        else
-        {
-            editor.Kind = Kind;
-            editor.EmailAddress = User + "@localhost";
-            editor.Password = Password;
-            editor.IncomingHost = "127.0.0.1";
-            editor.IncomingPort = Kind == AccountKind.Pop3 ? "10110" : "10143";
-            editor.IncomingSecurity = SecurityOption.For(ConnectionSecurity.None);
-            editor.IncomingUserName = User;
-            editor.OutgoingHost = "127.0.0.1";
-            editor.OutgoingPort = "10025";
-            editor.OutgoingSecurity = SecurityOption.For(ConnectionSecurity.None);
-        }
+        editor.Kind = Kind;
+        editor.EmailAddress = User + "@localhost";
+        editor.Password = Password;
+        editor.IncomingHost = "127.0.0.1";
+        editor.IncomingPort = Kind == AccountKind.Pop3 ? "10110" : "10143";
+        editor.IncomingSecurity = SecurityOption.For(ConnectionSecurity.None);
+        editor.IncomingUserName = User;
+        editor.OutgoingHost = "127.0.0.1";
+        editor.OutgoingPort = "10025";
+        editor.OutgoingSecurity = SecurityOption.For(ConnectionSecurity.None);
         await editor.SaveCommand.ExecuteAsync(null);
         LastEditor = editor;
         return closed;
