@@ -23,6 +23,9 @@ public class ImapTests
 
         var page = await mail.GetMessagesAsync(folders[0], 0, 10, None);
         Assert.Equal(folders[0].TotalCount, page.Total);
+        // Mail that arrives while the folder is open shows on the next page read.
+        Servers.Seed("bob", Servers.Message(tag + " three"));
+        Assert.Equal(page.Total + 1, (await mail.GetMessagesAsync(folders[0], 0, 10, None)).Total);
         var mine = page.Messages.Where(m => m.Subject.StartsWith(tag)).ToList();
         Assert.Equal([tag + " two", tag + " one"], mine.Select(m => m.Subject));
         Assert.True(mine[1].HasAttachments);

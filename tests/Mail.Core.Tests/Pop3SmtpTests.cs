@@ -20,8 +20,8 @@ public class Pop3SmtpTests
     public async Task Pop3DownloadsIntoLocalStoreLeavingOnServerOrNot()
     {
         var tag = Servers.Tag();
-        Servers.Seed("bob", Servers.Message(tag + " a"), Servers.Message(tag + " b"));
-        var settings = Servers.Account(AccountKind.Pop3, "bob");
+        Servers.Seed("carol", Servers.Message(tag + " a"), Servers.Message(tag + " b"));
+        var settings = Servers.Account(AccountKind.Pop3, "carol");
         await using var mail = Servers.Open(settings);
 
         // Left on the server: a second pass downloads nothing twice.
@@ -30,13 +30,13 @@ public class Pop3SmtpTests
         Assert.Equal(2, stored.Count);
         var inbox = (await mail.GetFoldersAsync(None))[0];
         Assert.Equal(tag + " a", (await mail.GetMessageAsync(inbox, stored.Single(m => m.Subject.EndsWith(" a")).Id, None)).Subject);
-        await using (var other = Servers.Open(Servers.Account(AccountKind.Pop3, "bob")))
+        await using (var other = Servers.Open(Servers.Account(AccountKind.Pop3, "carol")))
             Assert.Equal(2, (await Tagged(other, tag)).Count);
 
         // Not left on the server: the next pass removes them there, the local copies stay.
         settings.Pop3LeaveOnServer = false;
         Assert.Equal(2, (await Tagged(mail, tag)).Count);
-        await using (var other = Servers.Open(Servers.Account(AccountKind.Pop3, "bob")))
+        await using (var other = Servers.Open(Servers.Account(AccountKind.Pop3, "carol")))
             Assert.Empty(await Tagged(other, tag));
     }
 
@@ -67,7 +67,7 @@ public class Pop3SmtpTests
     [InlineData(AccountKind.Pop3)]
     public async Task AccountTestReportsRefusedPasswordInFriendlyWords(AccountKind kind)
     {
-        await using var mail = Servers.Open(Servers.Account(kind, "bob"), password: "wrong");
+        await using var mail = Servers.Open(Servers.Account(kind, "carol"), password: "wrong");
         var e = await Assert.ThrowsAsync<AppException>(() => mail.TestAsync(None));
         Assert.StartsWith("Incoming server: The server didn't accept the user name or password.", e.Message);
     }

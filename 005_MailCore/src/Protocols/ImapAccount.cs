@@ -307,8 +307,10 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
         // INBOX is resolved through client.Inbox, since name matching for it is case-insensitive.
         IMailFolder folder = id.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? client.Inbox : await client.GetFolderAsync(id, ct);
         // Every operation needs write access because flags, moves and expunges all change the
-        // folder. An open read-only folder is reopened.
+        // folder. An open read-only folder is reopened; a folder already open is polled, so its
+        // count takes in mail that arrived since.
         if (!folder.IsOpen || folder.Access != FolderAccess.ReadWrite) await folder.OpenAsync(FolderAccess.ReadWrite, ct);
+        else await client.NoOpAsync(ct);
         return folder;
     }
 
