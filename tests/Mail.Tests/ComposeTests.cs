@@ -11,7 +11,7 @@ public class ComposeTests(AppSession app)
     [Fact]
     public Task SendWithAttachmentReadBackReplyAndForward() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         var account = await p.AddAccountAsync();
         string subject = "send " + Tag();
         var file = Path.Combine(Directory.CreateTempSubdirectory("mail-att-").FullName, "plan.txt");
@@ -52,7 +52,7 @@ public class ComposeTests(AppSession app)
     [Fact]
     public Task SendingAsksAboutAMissingSubjectAndNeedsARecipient() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         await p.AddAccountAsync();
         await p.Vm.NewMessageCommand.ExecuteAsync(null);
         var compose = p.Ui.Composes[0];
@@ -72,7 +72,7 @@ public class ComposeTests(AppSession app)
     [Fact]
     public Task DraftIsSavedReopenedAndLeavesDraftsWhenSent() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         var account = await p.AddAccountAsync();
         string subject = "draft " + Tag();
         await p.Vm.NewMessageCommand.ExecuteAsync(null);
@@ -102,7 +102,7 @@ public class ComposeTests(AppSession app)
     [Fact]
     public Task MailtoLinksAndEmlFilesOpen() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         await p.AddAccountAsync();
         var eml = Path.Combine(Directory.CreateTempSubdirectory("mail-eml-").FullName, "saved.eml");
         string subject = "eml " + Tag();

@@ -93,7 +93,7 @@ sealed class TestUi : IUiServices
 }
 
 /// <summary>The main view model joined as App joins it, on a fresh data folder.</summary>
-sealed class TestProgram
+sealed class TestProgram : IAsyncDisposable
 {
     static readonly string Servers = Environment.GetEnvironmentVariable("IXVAREN_SERVERS") is { Length: > 0 } d ? d : "/tmp/ixvaren-servers";
     static int _seeded;
@@ -110,6 +110,13 @@ sealed class TestProgram
         var secrets = new PlatformSecretStore(store.Directory, MailApp.Identity);
         var factory = new MailAccountFactory(store, secrets, new GraphAuth(store.Directory, ""), new HttpClient());
         return Vm = new MainWindowViewModel(store, factory, Ui);
+    }
+
+    /// <summary>Closes the accounts' connections, as quitting does; dovecot allows a user only a few.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        Vm.Shutdown();
+        await Task.Delay(100);
     }
 
     public static string Tag() => Guid.NewGuid().ToString("N")[..12];

@@ -13,7 +13,7 @@ public class StartTests(AppSession app)
     [Fact]
     public Task AddAccountListsFoldersAndComesBackAfterRestart() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         var account = await p.AddAccountAsync();
         Assert.Null(account.Error);
         Assert.Contains(p.Vm.Mailboxes, n => n.Account == account && n.Folder?.Role == FolderRole.Inbox);
@@ -34,7 +34,7 @@ public class StartTests(AppSession app)
     [Fact]
     public Task WrongPasswordShowsTheMessageAndAddsNothing() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         p.Ui.User = "alice";
         p.Ui.Password = "wrong";
         await p.Vm.AddAccountCommand.ExecuteAsync(null);
@@ -46,7 +46,7 @@ public class StartTests(AppSession app)
     [Fact]
     public Task ReadsAMultipartMessageBlocksRemoteContentAndSavesTheAttachment() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         string subject = "read " + Tag();
         Seed("alice", Message(subject, attachment: true));
         var account = await p.AddAccountAsync();
@@ -73,7 +73,7 @@ public class StartTests(AppSession app)
     [Fact]
     public Task FilterAndPaging() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         string tag = Tag();
         Seed("alice", Enumerable.Range(0, MainWindowViewModel.PageSize + 5).Select(i => Message($"page {tag} {i}")).ToArray());
         await p.AddAccountAsync();
@@ -103,7 +103,7 @@ public class StartTests(AppSession app)
     [Fact]
     public Task Pop3AccountDownloadsItsMessages() => app.Run(async () =>
     {
-        var p = new TestProgram();
+        await using var p = new TestProgram();
         string subject = "pop " + Tag();
         Seed("bob", Message(subject));
         var account = await p.AddAccountAsync("bob", AccountKind.Pop3);
