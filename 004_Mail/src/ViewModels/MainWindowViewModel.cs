@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
     /// <summary>Refills the navigation pane from the accounts' folders, keeping the selection.</summary>
     private void RebuildMailboxes(string? selectKey = null)
     {
-        selectKey ??= SelectedMailbox?.Key;
+        selectKey ??= SelectedMailbox?.Key ?? _state.SelectedMailbox;
         _rebuilding = true;
         try
         {
