@@ -283,7 +283,9 @@ public partial class MainWindow : Window
 			// folder to move to.
 			items.Add(new MenuItem { Header = "No other mailboxes", IsEnabled = false });
 		}
-		flyout.ItemsSource = items;
+		// Items, not ItemsSource: the open flyout's presenter shows only changes to its Items.
+		flyout.Items.Clear();
+		items.ForEach(i => flyout.Items.Add(i));
 	}
 
 	/// <summary>
