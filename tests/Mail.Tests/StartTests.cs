@@ -47,9 +47,10 @@ public class StartTests(AppSession app)
     public Task ReadsAMultipartMessageBlocksRemoteContentAndSavesTheAttachment() => app.Run(async () =>
     {
         await using var p = new TestProgram();
+        var account = await p.AddAccountAsync();
+        // Arrives while the inbox is open: Get Mail shows it.
         string subject = "read " + Tag();
         Seed("alice", Message(subject, attachment: true));
-        var account = await p.AddAccountAsync();
         var item = await p.FindAsync(subject);
         Assert.True(item.IsUnread);
 
