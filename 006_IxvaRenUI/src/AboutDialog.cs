@@ -166,7 +166,7 @@ public static class AboutDialog
 						}
 					}
 				},
-				new TextBlock { Text = about.Tagline, FontSize = 15, Opacity = 0.7 }
+				new TextBlock { Text = about.Tagline, FontSize = 15, Opacity = 0.7, TextWrapping = TextWrapping.Wrap }
 			}
 		};
 	}
