@@ -487,8 +487,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
             RenderedMessage rendered = await Task.Run(() => MessageRenderer.Render(message, options), cts.Token);
             if (cts.IsCancellationRequested) return;
             Reader.Show(message, rendered);
+            // A failed mark goes to the status line; the message stays shown.
             if (_state.MarkReadOnOpen && !item.IsRead)
-                await SetReadAsync([item], true);
+                await RunAsync(() => SetReadAsync([item], true));
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
