@@ -24,11 +24,13 @@ public class StartTests(AppSession app)
         window.Show();
         window.Close();
 
+        await p.OpenAsync(account, FolderRole.Drafts);
         p.Vm.Shutdown();
         var again = p.Start();
         Assert.Equal("alice@localhost", Assert.Single(again.Accounts).Settings.EmailAddress);
         await again.StartAsync();
         Assert.Contains(again.Mailboxes, n => n.Folder?.Role == FolderRole.Inbox);
+        Assert.Equal(FolderRole.Drafts, again.SelectedMailbox?.Folder?.Role);
     });
 
     [Fact]

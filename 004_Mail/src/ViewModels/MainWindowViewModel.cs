@@ -61,7 +61,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
         _checkTimer = new DispatcherTimer();
         _checkTimer.Tick += async (_, _) => await GetMail();
         ApplyCheckInterval();
-        RebuildMailboxes(_state.SelectedMailbox);
+        _restoreKey = _state.SelectedMailbox;
+        RebuildMailboxes();
     }
 
     public AppState State => _state;
@@ -135,7 +136,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
     public void SaveNow()
     {
         _state.NavCollapsed = IsNavCollapsed;
-        _state.SelectedMailbox = SelectedMailbox?.Key ?? _state.SelectedMailbox;
+        _state.SelectedMailbox = _restoreKey ?? SelectedMailbox?.Key ?? _state.SelectedMailbox;
         try { _store.Save(_state); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
@@ -168,7 +169,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
     /// <summary>Refills the navigation pane from the accounts' folders, keeping the selection.</summary>
     private void RebuildMailboxes(string? selectKey = null)
     {
-        selectKey ??= SelectedMailbox?.Key ?? _state.SelectedMailbox;
+        selectKey ??= _restoreKey ?? SelectedMailbox?.Key;
         _rebuilding = true;
         try
         {
@@ -201,8 +202,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
         {
             _rebuilding = false;
         }
-        MailboxNode? keep = Mailboxes.FirstOrDefault(n => n.Key == selectKey && n.IsMailbox)
-            ?? Mailboxes.FirstOrDefault(n => n.IsMailbox);
+        MailboxNode? wanted = Mailboxes.FirstOrDefault(n => n.Key == selectKey && n.IsMailbox);
+        // The mailbox saved last time is looked for until its account has listed its folders.
+        if (wanted is not null) _restoreKey = null;
+        MailboxNode? keep = wanted ?? Mailboxes.FirstOrDefault(n => n.IsMailbox);
         if (keep?.Key == _listKey && keep is not null)
         {
             // The same mailbox again: only the node object changes, the list stays.
@@ -218,6 +221,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
 
     /// <summary>The key of the mailbox the list was last loaded for.</summary>
     private string? _listKey;
+    /// <summary>The mailbox saved last time, until it is found again.</summary>
+    private string? _restoreKey;
 
     partial void OnSelectedMailboxChanged(MailboxNode? value)
     {
