@@ -83,6 +83,11 @@ public class StartTests(AppSession app)
         await p.Vm.GetMailCommand.ExecuteAsync(null);
         Assert.Equal(MainWindowViewModel.PageSize, p.Vm.Messages.Count);
         Assert.True(p.Vm.CanLoadMore);
+        // Reading changes the folder's counts; the badge follows and the next page still comes.
+        int unread = p.Vm.SelectedMailbox!.Unread;
+        await p.ReadAsync(p.Vm.Messages[0]);
+        await Until(() => p.Vm.Messages[0].IsRead);
+        Assert.Equal(unread - 1, p.Vm.SelectedMailbox.Unread);
         await p.Vm.LoadMoreCommand.ExecuteAsync(null);
         Assert.True(p.Vm.Messages.Count > MainWindowViewModel.PageSize);
         Assert.Equal(MainWindowViewModel.PageSize + 5, p.Vm.Messages.Count(m => m.Subject.StartsWith($"page {tag} ")));

@@ -155,7 +155,10 @@ public sealed partial class MainWindowViewModel
                 item.IsRead = read;
                 item.Summary.IsRead = read;
             }
-            group.Key.Folder.UnreadCount = Math.Max(0, group.Key.Folder.UnreadCount + (read ? -group.Count() : group.Count()));
+            // The account's current folder, which the pane shows; a listed message may hold one
+            // from before the last refresh.
+            var folder = group.Key.Account.FolderById(group.Key.Folder.Id) ?? group.Key.Folder;
+            folder.UnreadCount = Math.Max(0, folder.UnreadCount + (read ? -group.Count() : group.Count()));
         }
         UpdateUnread();
         OnPropertyChanged(nameof(ReadToggleLabel));

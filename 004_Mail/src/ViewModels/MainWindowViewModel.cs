@@ -29,8 +29,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
 
     /// <summary>Every message loaded for the current mailbox, before the filter.</summary>
     private readonly List<MessageItemViewModel> _loaded = [];
-    /// <summary>How far each source folder of the list has been read, and its total.</summary>
-    private readonly Dictionary<MailFolder, (int Offset, int Total)> _paging = [];
+    /// <summary>
+    /// How far each source folder of the list has been read, and its total. Keyed by the folder
+    /// object itself: a folder's counts change as it is read, and with them its record equality.
+    /// </summary>
+    private readonly Dictionary<MailFolder, (int Offset, int Total)> _paging = new(ReferenceEqualityComparer.Instance);
     private IReadOnlyList<MessageItemViewModel> _selection = [];
     private CancellationTokenSource? _readCts;
     private int _listVersion;
@@ -271,12 +274,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
             Reader.Clear();
         }
         var counts = sources.ToDictionary(s => s.Folder,
-            s => Math.Max(PageSize, _paging.TryGetValue(s.Folder, out var p) ? p.Offset : 0));
+            s => Math.Max(PageSize, _paging.TryGetValue(s.Folder, out var p) ? p.Offset : 0), ReferenceEqualityComparer.Instance);
         IsLoadingList = true;
         try
         {
             var items = new List<MessageItemViewModel>();
-            var paging = new Dictionary<MailFolder, (int, int)>();
+            var paging = new Dictionary<MailFolder, (int, int)>(ReferenceEqualityComparer.Instance);
             foreach (var (account, folder) in sources)
             {
                 try
