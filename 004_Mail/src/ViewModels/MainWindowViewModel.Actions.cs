@@ -207,8 +207,9 @@ public sealed partial class MainWindowViewModel
         _loaded.RemoveAll(set.Contains);
         foreach (var item in set)
         {
-            if (_paging.TryGetValue(item.Folder, out var p))
-                _paging[item.Folder] = (Math.Max(0, p.Offset - 1), Math.Max(0, p.Total - 1));
+            var folder = item.Account.FolderById(item.Folder.Id) ?? item.Folder;
+            if (_paging.TryGetValue(folder, out var p))
+                _paging[folder] = (Math.Max(0, p.Offset - 1), Math.Max(0, p.Total - 1));
         }
         ApplyFilter();
         if (_selection.Any(set.Contains)) SetSelection([]);
