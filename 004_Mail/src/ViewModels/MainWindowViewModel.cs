@@ -173,33 +173,50 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
     private void RebuildMailboxes(string? selectKey = null)
     {
         selectKey ??= _restoreKey ?? SelectedMailbox?.Key;
+        var fresh = new List<MailboxNode>();
+        if (Accounts.Count > 1)
+        {
+            fresh.Add(new MailboxNode(MailboxKind.AllInboxes, AllInboxesKey, "All Inboxes", Icons.AllInboxes)
+            {
+                Unread = Accounts.Sum(a => a.Folder(FolderRole.Inbox)?.UnreadCount ?? 0),
+            });
+        }
+        foreach (AccountViewModel account in Accounts)
+        {
+            string id = account.Settings.Id.ToString("N");
+            fresh.Add(new MailboxNode(MailboxKind.AccountHeader, id, account.DisplayName, Icons.Account, account)
+            {
+                Error = account.Error,
+            });
+            foreach (MailFolder folder in account.Folders)
+            {
+                fresh.Add(new MailboxNode(MailboxKind.Folder, id + "/" + folder.Id, folder.Name,
+                    Icons.ForRole(folder.Role), account, folder, folder.Depth)
+                {
+                    Unread = folder.UnreadCount,
+                });
+            }
+        }
+        // The same rows for the same accounts: the rows take the new counts in place, so the pane
+        // keeps its scroll and selection through a check for new mail.
+        if (selectKey == SelectedMailbox?.Key && fresh.Count == Mailboxes.Count &&
+            fresh.Zip(Mailboxes).All(p => p.First.Key == p.Second.Key && p.First.Account == p.Second.Account))
+        {
+            foreach (var (now, row) in fresh.Zip(Mailboxes))
+            {
+                row.Folder = now.Folder;
+                row.Label = now.Label;
+                row.Unread = now.Unread;
+                row.Error = now.Error;
+            }
+            if (SelectedMailbox is not null) _restoreKey = null;
+            return;
+        }
         _rebuilding = true;
         try
         {
             Mailboxes.Clear();
-            if (Accounts.Count > 1)
-            {
-                Mailboxes.Add(new MailboxNode(MailboxKind.AllInboxes, AllInboxesKey, "All Inboxes", Icons.AllInboxes)
-                {
-                    Unread = Accounts.Sum(a => a.Folder(FolderRole.Inbox)?.UnreadCount ?? 0),
-                });
-            }
-            foreach (AccountViewModel account in Accounts)
-            {
-                string id = account.Settings.Id.ToString("N");
-                Mailboxes.Add(new MailboxNode(MailboxKind.AccountHeader, id, account.DisplayName, Icons.Account, account)
-                {
-                    Error = account.Error,
-                });
-                foreach (MailFolder folder in account.Folders)
-                {
-                    Mailboxes.Add(new MailboxNode(MailboxKind.Folder, id + "/" + folder.Id, folder.Name,
-                        Icons.ForRole(folder.Role), account, folder, folder.Depth)
-                    {
-                        Unread = folder.UnreadCount,
-                    });
-                }
-            }
+            foreach (MailboxNode node in fresh) Mailboxes.Add(node);
         }
         finally
         {
