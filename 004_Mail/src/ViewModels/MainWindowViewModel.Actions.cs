@@ -162,7 +162,6 @@ public sealed partial class MainWindowViewModel
         }
         UpdateUnread();
         OnPropertyChanged(nameof(ReadToggleLabel));
-        if (Filter == MessageFilter.Unread && read) ApplyFilter();
     }
 
     private async Task RunAsync(Func<Task> action)
@@ -175,7 +174,13 @@ public sealed partial class MainWindowViewModel
     private Task ToggleRead()
     {
         var items = _selection.ToList();
-        return RunAsync(() => SetReadAsync(items, items.Any(m => !m.IsRead)));
+        return RunAsync(async () =>
+        {
+            await SetReadAsync(items, items.Any(m => !m.IsRead));
+            // Under the Unread filter a message marked read leaves the list; one read by opening
+            // it stays until the list is shown again.
+            if (Filter == MessageFilter.Unread) ApplyFilter();
+        });
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
