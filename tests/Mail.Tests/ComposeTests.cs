@@ -67,6 +67,12 @@ public class ComposeTests(AppSession app)
         Assert.Contains("Send without a subject?", p.Ui.Asked);
         Assert.True(compose.HasUnsavedChanges);
         Assert.NotEqual("Message sent.", p.Vm.StatusText);
+
+        // Closing with unsaved changes asks; Cancel keeps the window, Don't Save lets it go.
+        Assert.False(await compose.ConfirmCloseAsync());
+        Assert.Contains("Save this message as a draft?", p.Ui.Asked);
+        p.Ui.Answer = "Don't Save";
+        Assert.True(await compose.ConfirmCloseAsync());
     });
 
     [Fact]
