@@ -41,6 +41,7 @@ sealed class TestUi : IUiServices
     /// <summary>The account the editor is filled in with, as a person would type it.</summary>
     public string User = "alice", Password = "alicepw";
     public AccountKind Kind = AccountKind.Imap;
+    public string EwsUrl = string.Empty;
 
     public Task<string> AskAsync(string title, string message, params string[] buttons)
     {
@@ -82,6 +83,7 @@ sealed class TestUi : IUiServices
         editor.OutgoingHost = "127.0.0.1";
         editor.OutgoingPort = "10025";
         editor.OutgoingSecurity = SecurityOption.For(ConnectionSecurity.None);
+        editor.EwsUrl = EwsUrl;
         await editor.SaveCommand.ExecuteAsync(null);
         LastEditor = editor;
         return closed;
