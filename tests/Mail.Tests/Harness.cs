@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using IxvaRen.Secrets;
+using IxvaRen.SignIn;
 using Mail.Core;
 using Mail.Core.Protocols;
 using Mail.Services;
@@ -42,6 +43,8 @@ sealed class TestUi : IUiServices
     public string User = "alice", Password = "alicepw";
     public AccountKind Kind = AccountKind.Imap;
     public string EwsUrl = string.Empty;
+    /// <summary>"google" or "microsoft": sign in with that provider instead of the password.</summary>
+    public string SignIn = string.Empty;
 
     public Task<string> AskAsync(string title, string message, params string[] buttons)
     {
@@ -76,6 +79,9 @@ sealed class TestUi : IUiServices
         editor.Kind = Kind;
         editor.EmailAddress = User + "@localhost";
         editor.Password = Password;
+        editor.IsGoogleSignIn = SignIn == "google";
+        editor.IsMicrosoftSignIn = SignIn == "microsoft";
+        if (SignIn.Length > 0) (editor.OAuthClientId, editor.OAuthClientSecret) = ("dev", "devsecret");
         editor.IncomingHost = "127.0.0.1";
         editor.IncomingPort = Kind == AccountKind.Pop3 ? "10110" : "10143";
         editor.IncomingSecurity = SecurityOption.For(ConnectionSecurity.None);
@@ -104,13 +110,19 @@ sealed class TestProgram : IAsyncDisposable
     public TestUi Ui { get; } = new();
     public MainWindowViewModel Vm { get; private set; }
 
-    public TestProgram() => Vm = Start();
+    readonly OAuthService? _oauth;
+
+    public TestProgram(OAuthService? oauth = null)
+    {
+        _oauth = oauth;
+        Vm = Start();
+    }
 
     public MainWindowViewModel Start()
     {
         var store = new AppDataStore(DataDir);
         var secrets = new PlatformSecretStore(store.Directory, MailApp.Identity);
-        var factory = new MailAccountFactory(store, secrets, new GraphAuth(store.Directory, ""), new HttpClient());
+        var factory = new MailAccountFactory(store, secrets, new GraphAuth(store.Directory, ""), new HttpClient(), _oauth);
         return Vm = new MainWindowViewModel(store, factory, Ui);
     }
 
