@@ -100,7 +100,8 @@ public class CardTests
     public Task SaveErrorsKeepTheEditorOpen() => TestApp.Run(async () =>
     {
         using DataFolder folder = new();
-        MainWindowViewModel vm = await OpenAsync(folder, new ScriptedUi());
+        ScriptedUi ui = new();
+        MainWindowViewModel vm = await OpenAsync(folder, ui);
 
         await vm.NewContactCommand.ExecuteAsync(null);
         ContactCardViewModel card = vm.Card!;
@@ -111,8 +112,10 @@ public class CardTests
         Assert.True(card.IsEditing && card.HasError);
         Assert.Empty(vm.AllContacts());
 
-        // A card with nothing on it at all is closed without making a contact.
+        // Leaving it asks first; a card with nothing on it at all is closed without making a contact.
+        ui.Answers.Enqueue("Don't Save");
         await vm.NewContactCommand.ExecuteAsync(null);
+        Assert.Contains(ui.Asked, q => q.StartsWith("Save this new contact?"));
         Assert.True(await vm.Card!.SaveAsync());
         Assert.Null(vm.Card);
         Assert.Empty(vm.AllContacts());

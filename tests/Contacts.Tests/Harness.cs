@@ -13,12 +13,16 @@ namespace Contacts.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
 
     /// <summary>Runs a test body on the UI thread of the headless session.</summary>
-    public static Task Run(Func<Task> body) => Session.Dispatch(body, CancellationToken.None);
+    public static Task Run(Func<Task> body) => Session.Dispatch(async () =>
+    {
+        await body();
+        return true;
+    }, CancellationToken.None);
 }
 
 /// <summary>Answers the view model's questions from a script instead of dialogs: each question takes
@@ -31,6 +35,8 @@ public sealed class ScriptedUi : IUiServices
     public List<Uri> Opened { get; } = [];
     public string? Image { get; set; }
     public Func<AccountEditorViewModel, Task<bool>>? EditAccount { get; set; }
+    public Func<SmartGroupEditorViewModel, bool>? EditSmartGroup { get; set; }
+    public string? Saved { get; private set; }
 
     public Task<string> AskAsync(string title, string message, params string[] buttons)
     {
@@ -45,10 +51,14 @@ public sealed class ScriptedUi : IUiServices
         => Task.FromResult(selected);
 
     public Task<IReadOnlyList<string>> PickVCardFilesAsync() => Task.FromResult<IReadOnlyList<string>>([]);
-    public Task<bool> SaveVCardAsync(string suggestedName, string text) => Task.FromResult(true);
+    public Task<bool> SaveVCardAsync(string suggestedName, string text)
+    {
+        Saved = text;
+        return Task.FromResult(true);
+    }
     public Task<string> PickImageAsync() => Task.FromResult(Image!);
     public Task<bool> EditAccountAsync(AccountEditorViewModel editor) => EditAccount?.Invoke(editor) ?? Task.FromResult(false);
-    public Task<bool> EditSmartGroupAsync(SmartGroupEditorViewModel editor) => Task.FromResult(false);
+    public Task<bool> EditSmartGroupAsync(SmartGroupEditorViewModel editor) => Task.FromResult(EditSmartGroup?.Invoke(editor) ?? false);
     public Task ShowSettingsAsync(SettingsViewModel settings) => Task.CompletedTask;
     public bool IsDarkTheme => false;
 
