@@ -130,6 +130,16 @@ public class AccountTests
         AccountViewModel account = Assert.Single(vm.Accounts, a => !a.IsLocal);
         Guid id = account.Settings.Id;
 
+        ui.EditAccount = editor =>
+        {
+            editor.Name = "Alice at home";
+            editor.SaveAnywayCommand.Execute(null);
+            return Task.FromResult(true);
+        };
+        await vm.EditAccountAsync(account);
+        Assert.Equal("Alice at home", account.DisplayName);
+        Assert.False(account.HasError);
+
         vm.MoveAccount(account, -1);
         Assert.Same(account, vm.Accounts[0]);
         Assert.Equal(id, vm.State.Accounts[0].Id);

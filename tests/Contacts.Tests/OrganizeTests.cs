@@ -107,7 +107,7 @@ public class OrganizeTests
     public Task MoveToAnotherBookAndUndoRestoresTheMovedCard() => TestApp.Run(async () =>
     {
         using DataFolder folder = new();
-        folder.SeedLocal(DataFolder.Card("Ada", "Lovelace"), DataFolder.Card("Alan", "Turing"));
+        folder.SeedLocal(DataFolder.Card("Ada", "Lovelace"), DataFolder.Card("Alan", "Turing"), DataFolder.Card("Grace", "Hopper"));
         var (vm, ui) = await OpenAsync(folder);
         AccountViewModel local = Assert.Single(vm.Accounts);
         ui.Prompts.Enqueue("Work");
@@ -117,10 +117,19 @@ public class OrganizeTests
         Assert.Contains(work, vm.TransferTargets([Named(vm, "Ada Lovelace")]));
         await vm.TransferAsync([Named(vm, "Ada Lovelace")], work, move: true);
         Assert.Equal("Work", Named(vm, "Ada Lovelace").Book.Name);
-        Assert.Single(home.Contacts);
+        Assert.Equal(2, home.Contacts.Count);
 
         await vm.TransferAsync([Named(vm, "Alan Turing")], work, move: false);
         Assert.Equal(2, vm.AllContacts().Count(c => c.Display == "Alan Turing"));
+
+        // Moved onto a group of the other book, the card lands in the group.
+        ui.Prompts.Enqueue("Team");
+        await vm.NewGroupAsync(into: work);
+        ContactItem team = Assert.Single(work.Groups);
+        await vm.TransferAsync([Named(vm, "Grace Hopper")], work, move: true, group: team);
+        Assert.Equal("Grace Hopper", Assert.Single(work.Members(Assert.Single(work.Groups))).Display);
+        await vm.UndoCommand.ExecuteAsync(null);
+        await vm.UndoCommand.ExecuteAsync(null);
 
         await vm.UndoCommand.ExecuteAsync(null);
         await vm.UndoCommand.ExecuteAsync(null);

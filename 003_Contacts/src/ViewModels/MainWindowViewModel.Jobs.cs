@@ -282,7 +282,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return made;
     }
 
-    /// <summary>Deletes the originals of cards that were moved.</summary>
+    /// <summary>Deletes the originals of cards that were moved; the copies this step made in the
+    /// group's book join <paramref name="group"/>.</summary>
     private async Task RemoveContactsAsync(List<ContactItem> cards, List<string> skipped, ContactItem? group)
     {
         foreach (ContactItem original in cards)
@@ -290,6 +291,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ContactItem current = original.Book.Contacts.FirstOrDefault(c => c.Stored.Href == original.Stored.Href) ?? original;
             await DeleteStoredAsync(current.Book, current.Stored);
         }
+        if (group is null || _recording is not { } step) return;
+        HashSet<string> made = [.. step.Where(c => c.Before is null && c.BookKey == group.Book.Key && c.After is not null).Select(c => c.After!.Href)];
+        await ChangeMembershipAsync(group, [.. group.Book.Contacts.Where(c => made.Contains(c.Stored.Href))], join: true);
     }
 
     private void ReportError(Exception error) => Status(error.Message, true);
