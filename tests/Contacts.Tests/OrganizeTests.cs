@@ -165,4 +165,28 @@ public class OrganizeTests
         Assert.True(vm.ShowsNav && !vm.ShowsBack);
         Assert.Equal("Groups", vm.BackLabel);
     });
+
+    [Fact]
+    public Task SettingsChangeTheListAndAreKept() => TestApp.Run(async () =>
+    {
+        using DataFolder folder = new();
+        folder.SeedLocal(DataFolder.Card("Ada", "Lovelace"), DataFolder.Card("Zed", "Adams"));
+        var (vm, ui) = await OpenAsync(folder);
+        ui.Prompts.Enqueue("Work");
+        await vm.NewBookAsync(vm.Accounts[0]);
+        vm.SelectedSource = vm.Sources[0];
+
+        SettingsViewModel settings = new(vm);
+        Assert.Equal(["Zed Adams", "Ada Lovelace"], vm.Rows.Where(r => r.IsItem).Select(r => r.Item!.Display));
+        settings.SortChoice = settings.SortOrders.Single(o => o.Value == SortOrder.FirstName);
+        settings.NameChoice = settings.NameOrders.Single(o => o.Value == NameOrder.LastFirst);
+        settings.DefaultBook = settings.WritableBooks.Single(b => b.Name == "Work");
+        settings.SyncInterval = settings.Intervals.Single(i => i.Minutes == 60);
+        Assert.Equal(["Lovelace, Ada", "Adams, Zed"], vm.Rows.Where(r => r.IsItem).Select(r => r.Item!.Display));
+        Assert.Equal("Work", vm.DefaultBook()!.Name);
+
+        AppState saved = folder.Store.Load();
+        Assert.Equal((SortOrder.FirstName, NameOrder.LastFirst, 60), (saved.SortOrder, saved.NameOrder, saved.SyncIntervalMinutes));
+        Assert.EndsWith(settings.DefaultBook.Key, saved.DefaultBook);
+    });
 }
