@@ -223,8 +223,9 @@ public partial class MainWindow : Window
             ContactList.SelectedItems?.Clear();
             foreach (var row in rows) ContactList.SelectedItems?.Add(row);
             // Only the first matching row is scrolled to; with no match the list keeps its
-            // position.
-            if (rows.Count > 0) ContactList.ScrollIntoView(rows[0]);
+            // position. Scrolled once the list has laid out its new rows: before that the list
+            // places the row from estimated heights and leaves a gap above the first one.
+            if (rows.Count > 0) Dispatcher.UIThread.Post(() => ContactList.ScrollIntoView(rows[0]), DispatcherPriority.Loaded);
         }
         finally
         {
