@@ -123,6 +123,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             { Trace.WriteLine($"Couldn't delete the data of {account.DisplayName}: {ex.Message}"); }
             _factory.Secrets.RemovePrefix(SecretKeys.Prefix(account.Settings.Id));
+            if (account.Settings.Kind == AccountKind.OAuthMicrosoft && _factory.Microsoft is { } microsoft)
+            {
+                try { await microsoft.SignOutAsync(account.Settings); }
+                catch (Exception ex) when (ex is AppException or IOException) { Trace.WriteLine($"Couldn't sign out of {account.DisplayName}: {ex.Message}"); }
+            }
         }
         finally { account.Gate.Release(); }
         HashSet<string> keys = [.. account.Books.Select(b => b.Key)];
