@@ -1,0 +1,79 @@
+using Contacts.Core;
+using Contacts.ViewModels;
+using EwsServer;
+
+namespace Contacts.Tests;
+
+/// <summary>Issue 12: an Exchange account against the EWS stand-in (stubs/EwsServer, started here),
+/// added through the editor, its address book shown, a card made, changed and deleted from two data folders.</summary>
+public class ExchangeTests
+{
+    /// <summary>Answers the editor as a person would: Exchange, alice, the password, the stand-in's address typed in.</summary>
+    private static ScriptedUi SignIn(EwsStandIn server, string password, Action<string?> error) => new()
+    {
+        EditAccount = async editor =>
+        {
+            bool saved = false;
+            editor.Close = result => saved = result;
+            editor.IsExchangeChoice = true;
+            editor.UserName = "alice";
+            editor.Password = password;
+            editor.ServerUrl = server.EwsUrl.GetLeftPart(UriPartial.Authority);
+            await editor.SaveCommand.ExecuteAsync(null);
+            error(editor.Error);
+            return saved;
+        },
+    };
+
+    private static async Task<MainWindowViewModel> OpenAsync(DataFolder folder, ScriptedUi ui)
+    {
+        MainWindowViewModel vm = folder.Open(ui);
+        await vm.StartAsync();
+        await vm.AddAccountCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    [Fact]
+    public Task CardsTravelBetweenTwoDataFoldersAndAWrongPasswordIsRefused() => TestApp.Run(async () =>
+    {
+        await using EwsStandIn server = await EwsStandIn.StartAsync(0, null, ["alice:alicepw"]);
+        using DataFolder one = new(), two = new();
+        string? error = null;
+
+        ScriptedUi ui = SignIn(server, "wrong", e => error = e);
+        MainWindowViewModel first = await OpenAsync(one, ui);
+        Assert.DoesNotContain(first.Accounts, a => !a.IsLocal);
+        Assert.Contains("didn't accept the user name or password", error);
+
+        ui.EditAccount = SignIn(server, "alicepw", e => error = e).EditAccount;
+        await first.AddAccountCommand.ExecuteAsync(null);
+        Assert.Null(error);
+        AccountViewModel account = Assert.Single(first.Accounts, a => !a.IsLocal);
+        Assert.Equal(AccountKind.Exchange, account.Settings.Kind);
+        SourceItem book = Assert.Single(first.Sources, s => s.Kind == SourceKind.Book && s.Account == account);
+        Assert.Equal("Contacts", book.Book!.Name);
+        first.SelectedSource = book;
+        await first.NewContactCommand.ExecuteAsync(null);
+        first.Card!.FirstName = "Erik";
+        first.Card.LastName = "Exchange";
+        Assert.True(await first.Card.SaveAsync());
+
+        // The second folder sees the card, changes it; the first sees the change after Refresh.
+        MainWindowViewModel second = await OpenAsync(two, SignIn(server, "alicepw", e => error = e));
+        ContactItem there = Assert.Single(second.AllContacts(), c => !c.Book.Account.IsLocal);
+        Assert.Equal("Erik Exchange", there.Display);
+        await second.SelectionChangedAsync([there]);
+        await second.EditCardCommand.ExecuteAsync(null);
+        second.Card!.Company = "Contoso";
+        Assert.True(await second.Card.SaveAsync());
+        await first.RefreshAccountsCommand.ExecuteAsync(null);
+        ContactItem here = Assert.Single(first.AllContacts(), c => c.Book.Account == account);
+        Assert.Equal("Contoso", here.Data.Company);
+
+        // Deleted here, gone there after Refresh.
+        await first.DeleteContactsAsync([here]);
+        Assert.DoesNotContain(first.AllContacts(), c => c.Book.Account == account);
+        await second.RefreshAccountsCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(second.AllContacts(), c => !c.Book.Account.IsLocal);
+    });
+}
