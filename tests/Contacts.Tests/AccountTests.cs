@@ -14,7 +14,7 @@ public class AccountTests
     private const string Server = "http://127.0.0.1:5232/";
 
     /// <summary>A book of alice's with a name no other test uses, deleted afterwards.</summary>
-    private sealed class RadicaleBook : IAsyncDisposable
+    internal sealed class RadicaleBook : IAsyncDisposable
     {
         private static readonly HttpClient Http = new();
         public string Name { get; } = "Contacts test " + Guid.NewGuid().ToString("N")[..8];

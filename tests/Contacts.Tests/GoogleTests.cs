@@ -1,0 +1,93 @@
+using System.Net.Http;
+using Contacts.Core;
+using Contacts.Core.Accounts;
+using Contacts.ViewModels;
+using IxvaRen.SignIn;
+
+namespace Contacts.Tests;
+
+/// <summary>Issue 14: a Google account with --dev against the sign-in stand-in (127.0.0.1:5300, started by
+/// tests/servers/start.sh) and radicale reached with its token. Development can't be turned off again in this
+/// process; the other Contacts tests read no development setting, so it does them no harm.</summary>
+public class GoogleTests
+{
+    private const string SignInServer = "http://127.0.0.1:5300/";
+
+    /// <summary>The parts App.axaml.cs joins for a --dev launch with CONTACTS_GOOGLE_CLIENT_ID=dev; the browser
+    /// fetches the sign-in page and follows its redirect back, as stubs/SignInServer/browser.sh does, while the
+    /// launcher returns at once.</summary>
+    private static MainWindowViewModel Open(DataFolder folder, ScriptedUi ui)
+    {
+        HttpClient http = CardDavClient.CreateHttpClient("Contacts/tests");
+        OAuthService oauth = new(http, uri => { _ = Task.Run(() => new HttpClient().GetAsync(uri)); return Task.CompletedTask; },
+            new Dictionary<string, OAuthClient> { [SignInProviders.Google.Id] = new("dev", null) }, ContactsApp.Identity);
+        return new MainWindowViewModel(folder.Store, new ContactAccountFactory(folder.Secrets, http, oauth), ui);
+    }
+
+    /// <summary>Chooses Google and signs in (or signs in again), keeping the editor's message.</summary>
+    private static ScriptedUi SignIn(List<string?> errors) => new()
+    {
+        EditAccount = async editor =>
+        {
+            bool saved = false;
+            editor.Close = result => saved = result;
+            if (editor.IsNew) editor.IsGoogleChoice = true;
+            await (editor.IsNew ? editor.SaveCommand : editor.SignInAgainCommand).ExecuteAsync(null);
+            errors.Add(editor.Error);
+            return saved;
+        },
+    };
+
+    [Fact]
+    public Task SignedInCardsTravelAndARefusedSignInIsMadeAgain() => TestApp.Run(async () =>
+    {
+        IxvaRen.AppMode.Initialize(ContactsApp.Identity, ["--dev"]);
+        Environment.SetEnvironmentVariable("CONTACTS_GOOGLE_SIGN_IN_URL", SignInServer);
+        Environment.SetEnvironmentVariable("CONTACTS_GOOGLE_CARDDAV_URL", "http://127.0.0.1:5232/");
+        await using AccountTests.RadicaleBook shared = await AccountTests.RadicaleBook.MakeAsync();
+        using DataFolder one = new(), two = new();
+        List<string?> errors = [];
+
+        MainWindowViewModel first = Open(one, SignIn(errors));
+        await first.StartAsync();
+        await first.AddAccountCommand.ExecuteAsync(null);
+        Assert.Null(Assert.Single(errors));
+        AccountViewModel account = Assert.Single(first.Accounts, a => !a.IsLocal);
+        Assert.Equal((AccountKind.OAuthGoogle, "alice@localhost"), (account.Settings.Kind, account.Settings.UserName));
+        first.SelectedSource = Assert.Single(first.Sources, s => s.Kind == SourceKind.Book && s.Book!.Name == shared.Name);
+        await first.NewContactCommand.ExecuteAsync(null);
+        first.Card!.FirstName = "Gina";
+        first.Card.LastName = "Google";
+        Assert.True(await first.Card.SaveAsync());
+
+        // A second data folder signs in too, sees the card and changes it; the first sees that on Refresh.
+        MainWindowViewModel second = Open(two, SignIn(errors));
+        await second.StartAsync();
+        await second.AddAccountCommand.ExecuteAsync(null);
+        ContactItem there = Assert.Single(second.AllContacts(), c => c.Book.Name == shared.Name);
+        Assert.Equal("Gina Google", there.Display);
+        await second.SelectionChangedAsync([there]);
+        await second.EditCardCommand.ExecuteAsync(null);
+        second.Card!.JobTitle = "Signed in";
+        Assert.True(await second.Card.SaveAsync());
+        await first.RefreshAccountsCommand.ExecuteAsync(null);
+        ContactItem here = Assert.Single(first.AllContacts(), c => c.Book.Name == shared.Name);
+        Assert.Equal("Signed in", here.Data.JobTitle);
+        await first.DeleteContactsAsync([here]);
+        await second.RefreshAccountsCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(second.AllContacts(), c => c.Book.Name == shared.Name);
+
+        // The refresh token refused: the sync says to sign in again, and signing in again brings the account back.
+        string refresh = one.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id))!;
+        using (HttpClient http = new())
+            (await http.PostAsync(SignInServer + "revoke", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = refresh }))).EnsureSuccessStatusCode();
+        await first.RefreshAccountsCommand.ExecuteAsync(null);
+        Assert.True(account.HasError);
+        Assert.Contains("sign in again", account.Error);
+        await first.EditAccountAsync(account);
+        Assert.Null(errors[^1]);
+        Assert.False(account.HasError);
+        Assert.NotEqual(refresh, one.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
+        Assert.Contains(first.Sources, s => s.Kind == SourceKind.Book && s.Book!.Name == shared.Name);
+    });
+}
