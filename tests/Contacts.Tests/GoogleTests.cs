@@ -82,11 +82,11 @@ public class GoogleTests
         using (HttpClient http = new())
             (await http.PostAsync(SignInServer + "revoke", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = refresh }))).EnsureSuccessStatusCode();
         await first.RefreshAccountsCommand.ExecuteAsync(null);
-        Assert.True(account.HasError);
-        Assert.Contains("sign in again", account.Error);
+        Assert.True(account.HasError && first.StatusIsError);
+        Assert.Contains("sign in again", first.StatusText);
         await first.EditAccountAsync(account);
         Assert.Null(errors[^1]);
-        Assert.False(account.HasError);
+        Assert.False(account.HasError || first.StatusIsError);
         Assert.NotEqual(refresh, one.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
         Assert.Contains(first.Sources, s => s.Kind == SourceKind.Book && s.Book!.Name == shared.Name);
     });

@@ -107,6 +107,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         account.NotifyNameChanged();
         SaveNow();
         await SyncAsync(account);
+        // The status line still shows the failure that sent the user here (an expired sign-in, say).
+        Status(account.HasError ? account.DisplayName + ": " + account.Error : string.Empty, account.HasError);
     }
 
     public async Task RemoveAccountAsync(AccountViewModel account)
