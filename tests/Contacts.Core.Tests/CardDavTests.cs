@@ -46,6 +46,7 @@ public class CardDavTests
             var vcf = ContactWriter.Create(ann).Serialize();
             var first = Stored(await mine.PutAsync(book, mine.NewHref(book, ann.Uid), vcf, null, true, default), vcf);
             Assert.NotNull(first.ETag);
+            book.Cards.Add(first);
 
             var other = Open(Alice(), "alicepw");
             var theirs = new AccountData();
@@ -59,6 +60,7 @@ public class CardDavTests
             ContactWriter.Apply(card, changed);
             var second = Stored(await mine.PutAsync(book, first.Href, card.Serialize(), first.ETag, false, default), card.Serialize());
             Assert.NotEqual(first.ETag, second.ETag);
+            book.Cards[0] = second;
             // A write based on the old version is refused rather than overwriting the new one.
             var stale = await Assert.ThrowsAsync<AppException>(() => mine.PutAsync(book, first.Href, vcf, first.ETag, false, default));
             Assert.True(stale.IsConflict);
@@ -67,9 +69,11 @@ public class CardDavTests
             seen = Assert.Single(Assert.Single(theirs.Books, b => b.Id == created.Id).Cards);
             Assert.Equal("Engineer", ContactReader.Read(VCardParser.ParseOne(seen.Vcf)).JobTitle);
 
-            await mine.DeleteAsync(book, second.Href, second.ETag, default);
-            await other.SyncAsync(theirs, default);
-            Assert.Empty(Assert.Single(theirs.Books, b => b.Id == created.Id).Cards);
+            // Deleted on the other side, the book is empty again, as it was at this side's last
+            // sync, and radicale's CTag (a hash of the content) is the same as then.
+            await other.DeleteAsync(theirs.Books.Single(b => b.Id == created.Id), seen.Href, seen.ETag, default);
+            await mine.SyncAsync(data, default);
+            Assert.Empty(Assert.Single(data.Books, b => b.Id == created.Id).Cards);
 
             await mine.RenameBookAsync(book, name + " renamed", default);
             await other.SyncAsync(theirs, default);

@@ -170,6 +170,9 @@ public sealed class CardDavAccount : IContactAccount
 
     public async Task<SavedCard> PutAsync(AddressBookInfo book, string href, string vcf, string? etag, bool isNew, CancellationToken ct)
     {
+        // A CTag can come back to a value already held (radicale's is a hash of the book's
+        // content), so after a write of its own the next sync lists the book rather than trust it.
+        book.CTag = null;
         var (where, token) = await client.PutAsync(new Uri(href), vcf, etag, isNew, ct);
         if (IsGoogle)
         {
@@ -185,8 +188,12 @@ public sealed class CardDavAccount : IContactAccount
         return new SavedCard(where.AbsoluteUri, token, null);
     }
 
-    public Task DeleteAsync(AddressBookInfo book, string href, string? etag, CancellationToken ct) =>
-        client.DeleteAsync(new Uri(href), etag, ct);
+    public Task DeleteAsync(AddressBookInfo book, string href, string? etag, CancellationToken ct)
+    {
+        // As in PutAsync.
+        book.CTag = null;
+        return client.DeleteAsync(new Uri(href), etag, ct);
+    }
 
     public Task<ContactPhoto?> GetPhotoAsync(AddressBookInfo book, string href, CancellationToken ct) =>
         Task.FromResult<ContactPhoto?>(null);

@@ -381,6 +381,9 @@ public sealed class EwsContactAccount : IContactAccount
 
         // An href minted by NewHref has never reached the server, so it is always created.
         isNew |= href.StartsWith("new:", StringComparison.Ordinal);
+        // A card made here after the stored sync state is reported by no later sync if another
+        // client deletes it first, so the next sync replays the folder from nothing.
+        if (isNew) book.CTag = null;
         var stored = isNew ? null : book.Cards.FirstOrDefault(c => c.Href == href);
         var oldCard = stored is null ? null : VCardParser.ParseOne(stored.Vcf);
         var old = oldCard is null ? null : ContactReader.Read(oldCard);
