@@ -58,22 +58,20 @@ public class ExchangeTests
         first.Card.LastName = "Exchange";
         Assert.True(await first.Card.SaveAsync());
 
-        // The second folder sees the card, changes it; the first sees the change after Refresh.
+        // The second folder sees the card and, after Refresh, the first one's change to it.
         MainWindowViewModel second = await OpenAsync(two, SignIn(server, "alicepw", e => error = e));
-        ContactItem there = Assert.Single(second.AllContacts(), c => !c.Book.Account.IsLocal);
-        Assert.Equal("Erik Exchange", there.Display);
-        await second.SelectionChangedAsync([there]);
-        await second.EditCardCommand.ExecuteAsync(null);
-        second.Card!.Company = "Contoso";
-        Assert.True(await second.Card.SaveAsync());
-        await first.RefreshAccountsCommand.ExecuteAsync(null);
-        ContactItem here = Assert.Single(first.AllContacts(), c => c.Book.Account == account);
-        Assert.Equal("Contoso", here.Data.Company);
-
-        // Deleted here, gone there after Refresh.
-        await first.DeleteContactsAsync([here]);
-        Assert.DoesNotContain(first.AllContacts(), c => c.Book.Account == account);
+        Assert.Equal("Erik Exchange", Assert.Single(second.AllContacts(), c => !c.Book.Account.IsLocal).Display);
+        await first.EditCardCommand.ExecuteAsync(null);
+        first.Card!.Company = "Contoso";
+        Assert.True(await first.Card.SaveAsync());
         await second.RefreshAccountsCommand.ExecuteAsync(null);
+        ContactItem there = Assert.Single(second.AllContacts(), c => !c.Book.Account.IsLocal);
+        Assert.Equal("Contoso", there.Data.Company);
+
+        // Deleted there, gone here after Refresh (this side last synced while the book was still empty).
+        await second.DeleteContactsAsync([there]);
         Assert.DoesNotContain(second.AllContacts(), c => !c.Book.Account.IsLocal);
+        await first.RefreshAccountsCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(first.AllContacts(), c => c.Book.Account == account);
     });
 }

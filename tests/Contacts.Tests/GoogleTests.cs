@@ -60,22 +60,21 @@ public class GoogleTests
         first.Card.LastName = "Google";
         Assert.True(await first.Card.SaveAsync());
 
-        // A second data folder signs in too, sees the card and changes it; the first sees that on Refresh.
+        // A second data folder signs in too, sees the card and, after Refresh, the first one's change to it; a delete
+        // there is seen here on Refresh (this side last listed the book while it was still empty).
         MainWindowViewModel second = Open(two, SignIn(errors));
         await second.StartAsync();
         await second.AddAccountCommand.ExecuteAsync(null);
-        ContactItem there = Assert.Single(second.AllContacts(), c => c.Book.Name == shared.Name);
-        Assert.Equal("Gina Google", there.Display);
-        await second.SelectionChangedAsync([there]);
-        await second.EditCardCommand.ExecuteAsync(null);
-        second.Card!.JobTitle = "Signed in";
-        Assert.True(await second.Card.SaveAsync());
-        await first.RefreshAccountsCommand.ExecuteAsync(null);
-        ContactItem here = Assert.Single(first.AllContacts(), c => c.Book.Name == shared.Name);
-        Assert.Equal("Signed in", here.Data.JobTitle);
-        await first.DeleteContactsAsync([here]);
+        Assert.Equal("Gina Google", Assert.Single(second.AllContacts(), c => c.Book.Name == shared.Name).Display);
+        await first.EditCardCommand.ExecuteAsync(null);
+        first.Card!.JobTitle = "Signed in";
+        Assert.True(await first.Card.SaveAsync());
         await second.RefreshAccountsCommand.ExecuteAsync(null);
-        Assert.DoesNotContain(second.AllContacts(), c => c.Book.Name == shared.Name);
+        ContactItem there = Assert.Single(second.AllContacts(), c => c.Book.Name == shared.Name);
+        Assert.Equal("Signed in", there.Data.JobTitle);
+        await second.DeleteContactsAsync([there]);
+        await first.RefreshAccountsCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(first.AllContacts(), c => c.Book.Name == shared.Name);
 
         // The refresh token refused: the sync says to sign in again, and signing in again brings the account back.
         string refresh = one.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id))!;
