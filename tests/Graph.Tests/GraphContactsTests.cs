@@ -11,12 +11,17 @@ using Microsoft.AspNetCore.Builder;
 
 namespace Graph.Tests;
 
-/// <summary>The sign-in stand-in (signing in alice) and the Graph stand-in checking its tokens, on free ports.</summary>
+/// <summary>
+/// The sign-in stand-in (signing in alice) and the Graph stand-in checking its tokens, on free ports over HTTPS, with the
+/// development settings a try sets under --dev and an xdg-open first on PATH that runs stubs/SignInServer/browser.sh.
+/// </summary>
 public sealed class StandIns : IAsyncLifetime
 {
     readonly List<WebApplication> _apps = [];
     public Uri SignIn { get; private set; } = null!;
     public HttpClient Http { get; } = new();
+    static readonly HttpClient NoRedirect = new(new HttpClientHandler { AllowAutoRedirect = false });
+    public const string ClientId = "graph-tests";
 
     static int FreePort()
     {
@@ -30,13 +35,21 @@ public sealed class StandIns : IAsyncLifetime
     public async Task InitializeAsync()
     {
         int signInPort = FreePort(), graphPort = FreePort();
-        _apps.Add(SignInServer.SignInStandIn.Build(signInPort, "alice"));
-        _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"http://127.0.0.1:{signInPort}", Certificate()));
+        var certificate = Certificate();
+        _apps.Add(SignInServer.SignInStandIn.Build(signInPort, "alice", certificate));
+        _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"https://127.0.0.1:{signInPort}", certificate));
         foreach (var app in _apps) await app.StartAsync();
-        SignIn = new Uri($"http://127.0.0.1:{signInPort}/");
+        SignIn = new Uri($"https://127.0.0.1:{signInPort}/");
         // The development settings a try sets under --dev.
         Environment.SetEnvironmentVariable("CONTACTS_GRAPH_ROOT", $"https://127.0.0.1:{graphPort}/v1.0/");
+        Environment.SetEnvironmentVariable("MAIL_GRAPH_ROOT", $"https://127.0.0.1:{graphPort}/v1.0/");
+        Environment.SetEnvironmentVariable("MAIL_MICROSOFT_AUTHORITY", new Uri(SignIn, "common/").ToString());
         AppMode.Initialize(ContactsApp.Identity, ["--dev"]);
+        var bin = Directory.CreateTempSubdirectory("graph-tests-bin-").FullName;
+        var browser = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/SignInServer/browser.sh"));
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nexec sh '{browser}' \"$1\"\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
     /// <summary>
@@ -71,9 +84,14 @@ public sealed class StandIns : IAsyncLifetime
             AuthorizationEndpoint = new Uri(SignIn, p.AuthorizationEndpoint.AbsolutePath),
             TokenEndpoint = new Uri(SignIn, p.TokenEndpoint.AbsolutePath),
         } : null!;
-        var oauth = new OAuthService(Http, uri => { _ = Task.Run(() => Http.GetAsync(uri)); return Task.CompletedTask; },
+        // The browser follows the https sign-in page's redirect to the http loopback address (HttpClient won't by itself).
+        var oauth = new OAuthService(Http, uri =>
+        {
+            _ = Task.Run(async () => await Http.GetAsync((await NoRedirect.GetAsync(uri)).Headers.Location));
+            return Task.CompletedTask;
+        },
             new Dictionary<string, OAuthClient>(), new AppIdentity("Contacts", "com.obtara.contacts"));
-        return (await oauth.SignInAsync(provider, new OAuthClient("graph-tests"), null, Soon)).AccessToken;
+        return (await oauth.SignInAsync(provider, new OAuthClient(ClientId), null, Soon)).AccessToken;
     }
 
     public Task RevokeAsync(string token) => Http.PostAsync(new Uri(SignIn, "revoke"),
@@ -87,7 +105,15 @@ public sealed class StandIns : IAsyncLifetime
     }
 }
 
-public sealed class GraphContactsTests(StandIns standIns) : IClassFixture<StandIns>
+/// <summary>One set of stand-ins for all test classes: the settings are process-wide, and the CA first read is the one trusted.</summary>
+[CollectionDefinition(Name)]
+public sealed class StandInsCollection : ICollectionFixture<StandIns>
+{
+    public const string Name = "stand-ins";
+}
+
+[Collection(StandInsCollection.Name)]
+public sealed class GraphContactsTests(StandIns standIns)
 {
     GraphContactAccount Account(string token) => new(new AccountSettings { Kind = AccountKind.OAuthMicrosoft, UserName = "alice@localhost" },
         _ => Task.FromResult(token), standIns.Http);
