@@ -9,6 +9,8 @@ page=$(curl -sS -L ${SSL_CERT_FILE:+--cacert "$SSL_CERT_FILE"} "$1")
 case "$page" in *'<form method="post"'*) ;; *) exit 0 ;; esac
 action=$(printf '%s' "$page" | sed -n 's/.*<form method="post" action="\([^"]*\)".*/\1/p' | sed 's/&amp;/\&/g')
 set --
+IFS='
+'
 for field in $(printf '%s' "$page" | grep -o '<input type="hidden" name="[^"]*" value="[^"]*"' | sed 's/.*name="\([^"]*\)" value="\([^"]*\)"/\1=\2/'); do
   set -- "$@" --data-urlencode "$field"
 done
