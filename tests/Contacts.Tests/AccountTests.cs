@@ -103,6 +103,8 @@ public class AccountTests
     [Fact]
     public Task WrongPasswordIsRefusedAtSaveAndAtSync() => TestApp.Run(async () =>
     {
+        // An account with no address book is refused at Save, so alice gets one.
+        await using RadicaleBook book = await RadicaleBook.MakeAsync();
         using DataFolder folder = new();
         ScriptedUi ui = SignIn("not-alices");
         MainWindowViewModel vm = await WithAccountAsync(folder, ui);
@@ -124,6 +126,7 @@ public class AccountTests
     [Fact]
     public Task RemovedAccountForgetsItsSecretsAndData() => TestApp.Run(async () =>
     {
+        await using RadicaleBook book = await RadicaleBook.MakeAsync();
         using DataFolder folder = new();
         ScriptedUi ui = SignIn("alicepw");
         MainWindowViewModel vm = await WithAccountAsync(folder, ui);
