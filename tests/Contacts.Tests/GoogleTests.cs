@@ -24,14 +24,15 @@ public class GoogleTests
         return new MainWindowViewModel(folder.Store, new ContactAccountFactory(folder.Secrets, http, oauth), ui);
     }
 
-    /// <summary>Chooses Google and signs in (or signs in again), keeping the editor's message.</summary>
-    private static ScriptedUi SignIn(List<string?> errors) => new()
+    /// <summary>Chooses Google (or Microsoft) and signs in (or signs in again), keeping the editor's message.</summary>
+    internal static ScriptedUi SignIn(List<string?> errors, bool microsoft = false) => new()
     {
         EditAccount = async editor =>
         {
             bool saved = false;
             editor.Close = result => saved = result;
-            if (editor.IsNew) editor.IsGoogleChoice = true;
+            if (editor.IsNew && microsoft) editor.IsMicrosoftChoice = true;
+            else if (editor.IsNew) editor.IsGoogleChoice = true;
             await (editor.IsNew ? editor.SaveCommand : editor.SignInAgainCommand).ExecuteAsync(null);
             errors.Add(editor.Error);
             return saved;

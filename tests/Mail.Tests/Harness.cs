@@ -90,6 +90,7 @@ sealed class TestUi : IUiServices
         editor.OutgoingPort = "10025";
         editor.OutgoingSecurity = SecurityOption.For(ConnectionSecurity.None);
         editor.EwsUrl = EwsUrl;
+        if (Kind == AccountKind.ExchangeOnline) editor.GraphClientId = Graph.Tests.StandIns.ClientId;
         await editor.SaveCommand.ExecuteAsync(null);
         LastEditor = editor;
         return closed;
