@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Avalonia;
@@ -14,9 +12,6 @@ using IxvaRen.UI;
 using IxvaRen.Updates;
 using Mail.Core;
 using Mail.Core.Protocols;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Security;
 
 // APPIMAGE, the development switch and the restart path are process-wide, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -158,10 +153,9 @@ public sealed class TestProgram : IDisposable
 /// </summary>
 public sealed class Feed : IDisposable
 {
-    readonly HttpListener _listener = new();
-    readonly Ed25519PrivateKeyParameters _key = new(new SecureRandom());
-    public Dictionary<string, byte[]> Files { get; } = new();
-    public string Url { get; }
+    readonly IxvaRen.Tests.FeedServer _server = new();
+    public Dictionary<string, byte[]> Files => _server.Files;
+    public string Url => _server.Url;
     public string Dir { get; } = Directory.CreateTempSubdirectory("app-updates-feed-").FullName;
     public string AppImage { get; }
     public string Started => Path.Combine(Dir, "started.txt");
@@ -170,56 +164,25 @@ public sealed class Feed : IDisposable
 
     public Feed(string program)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Serve();
-
         AppImage = Path.Combine(Dir, program + ".AppImage");
         File.WriteAllBytes(AppImage, OldBuild);
         File.SetUnixFileMode(AppImage, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         NewBuild = Encoding.UTF8.GetBytes($"#!/bin/sh\necho \"$@\" > '{Started}'\n");
         Files[$"/{program}-1.3.0.AppImage"] = NewBuild;
         Files[$"/feed/{program}-appcast-{UpdateService.Runtime()}.xml"] = Encoding.UTF8.GetBytes(
-            $"""<?xml version="1.0"?><rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle"><channel><item><sparkle:version>1.3.0</sparkle:version><enclosure url="{Url}{program}-1.3.0.AppImage" length="{NewBuild.Length}" sparkle:os="linux" sparkle:signature="{Sign(NewBuild)}" type="application/octet-stream"/></item></channel></rss>""");
+            $"""<?xml version="1.0"?><rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle"><channel><item><sparkle:version>1.3.0</sparkle:version><enclosure url="{Url}{program}-1.3.0.AppImage" length="{NewBuild.Length}" sparkle:os="linux" sparkle:signature="{_server.Sign(NewBuild)}" type="application/octet-stream"/></item></channel></rss>""");
 
         var prefix = program.ToUpperInvariant();
         Environment.SetEnvironmentVariable("APPIMAGE", AppImage);
-        Environment.SetEnvironmentVariable(prefix + "_UPDATE_PUBLIC_KEY", Convert.ToBase64String(_key.GeneratePublicKey().GetEncoded()));
+        Environment.SetEnvironmentVariable(prefix + "_UPDATE_PUBLIC_KEY", _server.PublicKey);
         Environment.SetEnvironmentVariable(prefix + "_UPDATE_BASE_URL", Url + "feed");
-    }
-
-    string Sign(byte[] data)
-    {
-        var signer = new Ed25519Signer();
-        signer.Init(true, _key);
-        signer.BlockUpdate(data, 0, data.Length);
-        return Convert.ToBase64String(signer.GenerateSignature());
-    }
-
-    async Task Serve()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            if (Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
-                await context.Response.OutputStream.WriteAsync(body);
-            else
-                context.Response.StatusCode = 404;
-            context.Response.Close();
-        }
     }
 
     public void Dispose()
     {
         foreach (var name in new[] { "APPIMAGE", "CONTACTS_UPDATE_PUBLIC_KEY", "CONTACTS_UPDATE_BASE_URL", "MAIL_UPDATE_PUBLIC_KEY", "MAIL_UPDATE_BASE_URL" })
             Environment.SetEnvironmentVariable(name, null);
-        _listener.Close();
+        _server.Dispose();
         Directory.Delete(Dir, true);
     }
 }

@@ -1,11 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using IxvaRen.UI;
 using IxvaRen.Updates;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace IxvaRen.Tests;
@@ -23,19 +18,16 @@ public sealed class UpdateTests : IDisposable
 
     readonly string _dir = Directory.CreateTempSubdirectory("ixvaren-update").FullName;
     readonly string _appImage;
-    readonly Ed25519PrivateKeyParameters _key = new(new SecureRandom());
-    readonly string _publicKey;
-    readonly FileServer _server = new();
+    readonly FeedServer _server = new();
 
     public UpdateTests()
     {
         _appImage = Path.Combine(_dir, "Contacts.AppImage");
         File.WriteAllBytes(_appImage, OldBuild);
         Environment.SetEnvironmentVariable("APPIMAGE", _appImage);
-        _publicKey = Convert.ToBase64String(_key.GeneratePublicKey().GetEncoded());
         // The newest item is for Windows (no os attribute), so 1.5.0 is the one for this copy.
         var item = (string version, string os, byte[] file) =>
-            $"""<item><sparkle:version>{version}</sparkle:version><enclosure url="{_server.Url}Contacts-{version}.AppImage" length="{file.Length}" {os} sparkle:signature="{Sign(file)}" type="application/octet-stream"/></item>""";
+            $"""<item><sparkle:version>{version}</sparkle:version><enclosure url="{_server.Url}Contacts-{version}.AppImage" length="{file.Length}" {os} sparkle:signature="{_server.Sign(file)}" type="application/octet-stream"/></item>""";
         _server.Files["/feed/" + $"Contacts-appcast-{UpdateService.Runtime()}.xml"] = Encoding.UTF8.GetBytes(
             """<?xml version="1.0"?><rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle"><channel>"""
             + item("1.3.0", "sparkle:os=\"linux\"", OldBuild) + item("1.6.0", "", NewBuild)
@@ -50,16 +42,8 @@ public sealed class UpdateTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    string Sign(byte[] data)
-    {
-        var signer = new Ed25519Signer();
-        signer.Init(true, _key);
-        signer.BlockUpdate(data, 0, data.Length);
-        return Convert.ToBase64String(signer.GenerateSignature());
-    }
-
     UpdateService Service(string version = "1.4.2", string? key = null) =>
-        new(Product, version, key ?? _publicKey, _server.Url + "feed");
+        new(Product, version, key ?? _server.PublicKey, _server.Url + "feed");
 
     static AppUpdates Updates(UpdateService service, List<string> said, Action? close = null) =>
         new(service, Product, () => false, _ => { },
@@ -108,39 +92,5 @@ public sealed class UpdateTests : IDisposable
 
         Assert.Contains(expected, Assert.Single(said));
         Assert.Equal(OldBuild, File.ReadAllBytes(_appImage));
-    }
-
-    /// <summary>Serves fixed files over HTTP on 127.0.0.1.</summary>
-    sealed class FileServer : IDisposable
-    {
-        readonly HttpListener _listener = new();
-        public Dictionary<string, byte[]> Files { get; } = new();
-        public string Url { get; }
-
-        public FileServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    if (Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
-                        await context.Response.OutputStream.WriteAsync(body);
-                    else
-                        context.Response.StatusCode = 404;
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }
