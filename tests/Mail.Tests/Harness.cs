@@ -104,9 +104,6 @@ sealed class TestUi : IUiServices
 /// <summary>The main view model joined as App joins it, on a fresh data folder.</summary>
 sealed class TestProgram : IAsyncDisposable
 {
-    static readonly string Servers = Environment.GetEnvironmentVariable("IXVAREN_SERVERS") is { Length: > 0 } d ? d : "/tmp/ixvaren-servers";
-    static int _seeded;
-
     public string DataDir { get; } = Directory.CreateTempSubdirectory("mail-app-").FullName;
     public TestUi Ui { get; } = new();
     public MainWindowViewModel Vm { get; private set; }
@@ -138,13 +135,7 @@ sealed class TestProgram : IAsyncDisposable
 
     public static void Seed(string user, params MimeMessage[] messages)
     {
-        var dir = Path.Combine(Servers, "mail", user, "Maildir");
-        foreach (var m in messages)
-        {
-            var name = $"{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.M{DateTime.UtcNow.Ticks}_{Interlocked.Increment(ref _seeded):D6}.mailtests";
-            m.WriteTo(Path.Combine(dir, "tmp", name));
-            File.Move(Path.Combine(dir, "tmp", name), Path.Combine(dir, "new", name));
-        }
+        Mail.Core.Tests.Servers.Seed(user, messages);
         // Dovecot notices new files by the folder's time, in whole seconds.
         Thread.Sleep(1100);
     }
