@@ -17,11 +17,7 @@ internal static class Program
                 args))
             return;
 
-        AppBuilder.Configure<App>()
-            .UsePlatformDetect()
-            .WithInterFont()
-            .LogToTrace()
-            .StartWithClassicDesktopLifetime(args);
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // Runs only after the app's main loop has ended.
         IxvaRen.UI.AppUpdates.RestartIfUpdated(args);
     }
