@@ -120,7 +120,7 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
     public Task<MessagePage> GetMessagesAsync(MailFolder folder, int offset, int count, CancellationToken ct) =>
         RunAsync(async client =>
         {
-            IMailFolder imapFolder = await OpenAsync(client, folder.Id, ct);
+            IMailFolder imapFolder = await OpenAsync(client, folder.Id, ct, poll: true);
             folder.TotalCount = imapFolder.Count;
             folder.UnreadCount = imapFolder.Unread;
             // An offset at or past the end yields an empty page, not an error; the total is still
@@ -302,15 +302,15 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
 
     private static UniqueId Uid(string id) => new(uint.Parse(id, CultureInfo.InvariantCulture));
 
-    private static async Task<IMailFolder> OpenAsync(ImapClient client, string id, CancellationToken ct)
+    private static async Task<IMailFolder> OpenAsync(ImapClient client, string id, CancellationToken ct, bool poll = false)
     {
         // INBOX is resolved through client.Inbox, since name matching for it is case-insensitive.
         IMailFolder folder = id.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? client.Inbox : await client.GetFolderAsync(id, ct);
         // Every operation needs write access because flags, moves and expunges all change the
-        // folder. An open read-only folder is reopened; a folder already open is polled, so its
-        // count takes in mail that arrived since.
+        // folder. An open read-only folder is reopened; for a listing, a folder already open is
+        // polled, so its count takes in mail that arrived since.
         if (!folder.IsOpen || folder.Access != FolderAccess.ReadWrite) await folder.OpenAsync(FolderAccess.ReadWrite, ct);
-        else await client.NoOpAsync(ct);
+        else if (poll) await client.NoOpAsync(ct);
         return folder;
     }
 
