@@ -68,7 +68,7 @@ public sealed class WindowUiServices(Window window) : IUiServices
         }
     }
     
-    private static readonly string TempRoot =
+    internal static readonly string TempRoot =
         Path.Combine(Path.GetTempPath(), $"Mail-{Environment.UserName}", "attachments");
 
     public async Task OpenAttachmentAsync(AttachmentInfo attachment)

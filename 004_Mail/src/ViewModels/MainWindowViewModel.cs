@@ -138,7 +138,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
 
     public void SaveNow()
     {
-        _state.NavCollapsed = IsNavCollapsed;
         _state.SelectedMailbox = _restoreKey ?? SelectedMailbox?.Key ?? _state.SelectedMailbox;
         try { _store.Save(_state); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
@@ -241,6 +240,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
 
     /// <summary>The key of the mailbox the list was last loaded for.</summary>
     private string? _listKey;
+    /// <summary>The list load a change of mailbox started.</summary>
+    private Task _listLoad = Task.CompletedTask;
     /// <summary>The mailbox saved last time, until it is found again.</summary>
     private string? _restoreKey;
 
@@ -250,7 +251,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
         // The list box may report a header row or a cleared selection while it refills.
         if (value is null || value.IsHeader) return;
         _searching = false;
-        _ = LoadMessagesAsync(reset: true);
+        _listLoad = LoadMessagesAsync(reset: true);
     }
 
     partial void OnFilterChanged(MessageFilter value) => ApplyFilter();
@@ -441,8 +442,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
         try
         {
             await Task.WhenAll(Accounts.ToList().Select(RefreshAccountAsync));
+            int listed = _listVersion;
             RebuildMailboxes();
-            if (SelectedMailbox is { IsMailbox: true } && !_searching)
+            // A rebuild that selected another mailbox has started its list already.
+            if (_listVersion != listed) await _listLoad;
+            else if (SelectedMailbox is { IsMailbox: true } && !_searching)
                 await LoadMessagesAsync(reset: _listKey != SelectedMailbox.Key);
             var failed = Accounts.FirstOrDefault(a => a.Error is not null);
             StatusText = failed is not null
