@@ -277,16 +277,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 cards.Remove(original);
                 continue;
             }
-            if (string.IsNullOrWhiteSpace(data.Uid) || existing.Contains(ContactReader.NormalizeUid(data.Uid)))
-            {
-                data.Uid = Guid.NewGuid().ToString().ToUpperInvariant();
-                card.SetText("UID", data.Uid);
-            }
-            existing.Add(ContactReader.NormalizeUid(data.Uid));
+            TakeFreshUid(card, data, existing);
             ContactWriter.Apply(card, data, false);
             made.Add(await PutNewAsync(target, target.Account.Account.NewHref(target.Info, data.Uid), card.Serialize()));
         }
         return made;
+    }
+
+    /// <summary>Gives a card without a UID, or with one already in <paramref name="taken"/>, a new one, and
+    /// adds its UID to <paramref name="taken"/>, so two cards of one batch don't share a UID either.</summary>
+    private static void TakeFreshUid(VCardDocument card, ContactData data, HashSet<string> taken)
+    {
+        if (string.IsNullOrWhiteSpace(data.Uid) || taken.Contains(ContactReader.NormalizeUid(data.Uid)))
+        {
+            data.Uid = Guid.NewGuid().ToString().ToUpperInvariant();
+            card.SetText("UID", data.Uid);
+        }
+        taken.Add(ContactReader.NormalizeUid(data.Uid));
     }
 
     /// <summary>Deletes the originals of cards that were moved; the copies this step made in the
@@ -367,26 +374,31 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 problems.Add(IOPath.GetFileName(path) + ": " + ex.Message);
             }
         }
-        if (cards.Count > 0 && await ImportCardsAsync(cards, problems)) return;
+        if (cards.Count > 0)
+        {
+            await ImportCardsAsync(cards, problems);
+            return;
+        }
         if (problems.Count > 0)
             await _ui.AskAsync(Fmt.Count(problems.Count, "file couldn't", "files couldn't") + " be imported",
                 string.Join("\n", problems.Take(8)) + (problems.Count > 8 ? $"\n…and {problems.Count - 8} more." : ""), "OK");
     }
 
-    /// <summary>False when the cards were left alone: no book to put them in, or the choice was cancelled.</summary>
-    private async Task<bool> ImportCardsAsync(List<VCardDocument> cards, List<string> problems)
+    /// <summary>Puts the cards in the default or a chosen address book, then says what couldn't be imported, the
+    /// files' <paramref name="problems"/> included. With no book to put them in, or the choice cancelled, nothing is imported.</summary>
+    private async Task ImportCardsAsync(List<VCardDocument> cards, List<string> problems)
     {
         List<BookViewModel> books = [.. WritableBooks()];
         BookViewModel? book = DefaultBook();
         if (book is null)
         {
             await _ui.AskAsync("No address book to add to", "All your address books are read-only. Add an account, or use Local Contacts.", "OK");
-            return true;
+            return;
         }
         if (books.Count > 1)
             book = await _ui.ChooseBookAsync("Import " + Fmt.Count(cards.Count, "card", "cards"),
                 "Choose the address book the cards go in.", books, book, "Import");
-        if (book is null || !await ConfirmLeaveCardAsync()) return true;
+        if (book is null || !await ConfirmLeaveCardAsync()) return;
         if (Card is { IsEditing: true }) CloseCard();
         HashSet<string> existing = [.. book.Contacts.Concat(book.Groups).Select(c => c.NormalizedUid)];
         List<StoredCard> made = [];
@@ -403,12 +415,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         problems.Add(ContactNames.Display(data, NameOrder) + ": " + why);
                         continue;
                     }
-                    if (string.IsNullOrWhiteSpace(data.Uid) || existing.Contains(ContactReader.NormalizeUid(data.Uid)))
-                    {
-                        data.Uid = Guid.NewGuid().ToString().ToUpperInvariant();
-                        card.SetText("UID", data.Uid);
-                    }
-                    existing.Add(ContactReader.NormalizeUid(data.Uid));
+                    TakeFreshUid(card, data, existing);
                     made.Add(await PutNewAsync(book, book.Account.Account.NewHref(book.Info, data.Uid), card.Serialize()));
                 }
             });
@@ -426,7 +433,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (problems.Count > 0)
             await _ui.AskAsync(Fmt.Count(problems.Count, "card or file wasn't", "cards or files weren't") + " imported",
                 string.Join("\n", problems.Take(8)) + (problems.Count > 8 ? $"\n…and {problems.Count - 8} more." : ""), "OK");
-        return true;
     }
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
