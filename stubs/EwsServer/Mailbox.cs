@@ -111,32 +111,32 @@ sealed class Server(Dictionary<string, string> passwords)
             var box = _mailboxes[user];
             body = op is null || op.Name.Namespace != M ? null : op.Name.LocalName switch
             {
-                "GetFolder" => Each(op, "GetFolder", op.Element(M + "FolderIds")?.Elements(),
+                "GetFolder" => Each(op, op.Element(M + "FolderIds")?.Elements(),
                     id => new XElement(M + "Folders", FolderXml(box, FolderOf(box, id), op.Element(M + "FolderShape")))),
-                "FindFolder" => Each(op, "FindFolder", [op], _ => FindFolder(box, op)),
-                "CreateFolder" => Each(op, "CreateFolder", op.Element(M + "Folders")?.Elements(),
+                "FindFolder" => Each(op, [op], _ => FindFolder(box, op)),
+                "CreateFolder" => Each(op, op.Element(M + "Folders")?.Elements(),
                     f => new XElement(M + "Folders", FolderXml(box, CreateFolder(box, op, f), null))),
-                "UpdateFolder" => Each(op, "UpdateFolder", op.Element(M + "FolderChanges")?.Elements(T + "FolderChange"),
+                "UpdateFolder" => Each(op, op.Element(M + "FolderChanges")?.Elements(T + "FolderChange"),
                     c => new XElement(M + "Folders", FolderXml(box, UpdateFolder(box, c), null))),
-                "DeleteFolder" => Each(op, "DeleteFolder", op.Element(M + "FolderIds")?.Elements(),
+                "DeleteFolder" => Each(op, op.Element(M + "FolderIds")?.Elements(),
                     id => DeleteFolder(box, FolderOf(box, id), op.Attribute("DeleteType")?.Value)),
-                "SyncFolderItems" => Each(op, "SyncFolderItems", [op], _ => SyncFolderItems(box, op)),
-                "FindItem" => Each(op, "FindItem", [op], _ => FindItem(box, op)),
-                "GetItem" => Each(op, "GetItem", op.Element(M + "ItemIds")?.Elements(),
+                "SyncFolderItems" => Each(op, [op], _ => SyncFolderItems(box, op)),
+                "FindItem" => Each(op, [op], _ => FindItem(box, op)),
+                "GetItem" => Each(op, op.Element(M + "ItemIds")?.Elements(),
                     id => new XElement(M + "Items", ItemXml(ItemOf(box, id), op.Element(M + "ItemShape")))),
-                "CreateItem" => Each(op, "CreateItem", op.Element(M + "Items")?.Elements(),
+                "CreateItem" => Each(op, op.Element(M + "Items")?.Elements(),
                     i => new XElement(M + "Items", CreateItem(box, op, i) is { } item ? ItemXml(item, null) : null)),
-                "UpdateItem" => Each(op, "UpdateItem", op.Element(M + "ItemChanges")?.Elements(T + "ItemChange"),
+                "UpdateItem" => Each(op, op.Element(M + "ItemChanges")?.Elements(T + "ItemChange"),
                     c => new XElement(M + "Items", ItemXml(UpdateItem(box, op, c), null))),
-                "MoveItem" => Each(op, "MoveItem", op.Element(M + "ItemIds")?.Elements(),
+                "MoveItem" => Each(op, op.Element(M + "ItemIds")?.Elements(),
                     id => new XElement(M + "Items", ItemXml(Move(box, ItemOf(box, id), FolderOf(box, op.Element(M + "ToFolderId")?.Elements().FirstOrDefault())), null))),
-                "DeleteItem" => Each(op, "DeleteItem", op.Element(M + "ItemIds")?.Elements(),
+                "DeleteItem" => Each(op, op.Element(M + "ItemIds")?.Elements(),
                     id => DeleteItem(box, ItemOf(box, id), op.Attribute("DeleteType")?.Value)),
-                "CreateAttachment" => Each(op, "CreateAttachment", op.Element(M + "Attachments")?.Elements(),
+                "CreateAttachment" => Each(op, op.Element(M + "Attachments")?.Elements(),
                     a => CreateAttachment(ItemOf(box, op.Element(M + "ParentItemId")), a)),
-                "GetAttachment" => Each(op, "GetAttachment", op.Element(M + "AttachmentIds")?.Elements(),
+                "GetAttachment" => Each(op, op.Element(M + "AttachmentIds")?.Elements(),
                     id => GetAttachment(box, id)),
-                "DeleteAttachment" => Each(op, "DeleteAttachment", op.Element(M + "AttachmentIds")?.Elements(),
+                "DeleteAttachment" => Each(op, op.Element(M + "AttachmentIds")?.Elements(),
                     id => DeleteAttachment(box, id)),
                 _ => null,
             };
@@ -157,9 +157,10 @@ sealed class Server(Dictionary<string, string> passwords)
         new XElement(S + "Body", body));
 
     /// <summary>One response message per element of <paramref name="parts"/>, each a success or its own error.</summary>
-    static XElement? Each(XElement op, string name, IEnumerable<XElement>? parts, Func<XElement, object?> answer)
+    static XElement? Each(XElement op, IEnumerable<XElement>? parts, Func<XElement, object?> answer)
     {
         if (parts is null) return null;
+        var name = op.Name.LocalName;
         var messages = new List<XElement>();
         foreach (var part in parts)
         {

@@ -57,7 +57,8 @@ public class AccountTests
         },
     };
 
-    private static async Task<MainWindowViewModel> WithAccountAsync(DataFolder folder, ScriptedUi ui)
+    /// <summary>Opens the data folder and adds the account <paramref name="ui"/>'s editor fills in.</summary>
+    internal static async Task<MainWindowViewModel> WithAccountAsync(DataFolder folder, ScriptedUi ui)
     {
         MainWindowViewModel vm = folder.Open(ui);
         await vm.StartAsync();

@@ -25,14 +25,6 @@ public class ExchangeTests
         },
     };
 
-    private static async Task<MainWindowViewModel> OpenAsync(DataFolder folder, ScriptedUi ui)
-    {
-        MainWindowViewModel vm = folder.Open(ui);
-        await vm.StartAsync();
-        await vm.AddAccountCommand.ExecuteAsync(null);
-        return vm;
-    }
-
     [Fact]
     public Task CardsTravelBetweenTwoDataFoldersAndAWrongPasswordIsRefused() => TestApp.Run(async () =>
     {
@@ -41,7 +33,7 @@ public class ExchangeTests
         string? error = null;
 
         ScriptedUi ui = SignIn(server, "wrong", e => error = e);
-        MainWindowViewModel first = await OpenAsync(one, ui);
+        MainWindowViewModel first = await AccountTests.WithAccountAsync(one, ui);
         Assert.DoesNotContain(first.Accounts, a => !a.IsLocal);
         Assert.Contains("didn't accept the user name or password", error);
 
@@ -59,7 +51,7 @@ public class ExchangeTests
         Assert.True(await first.Card.SaveAsync());
 
         // The second folder sees the card and, after Refresh, the first one's change to it.
-        MainWindowViewModel second = await OpenAsync(two, SignIn(server, "alicepw", e => error = e));
+        MainWindowViewModel second = await AccountTests.WithAccountAsync(two, SignIn(server, "alicepw", e => error = e));
         Assert.Equal("Erik Exchange", Assert.Single(second.AllContacts(), c => !c.Book.Account.IsLocal).Display);
         await first.EditCardCommand.ExecuteAsync(null);
         first.Card!.Company = "Contoso";

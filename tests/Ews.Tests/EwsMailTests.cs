@@ -1,8 +1,6 @@
 using EwsServer;
 using IxvaRen;
-using IxvaRen.Secrets;
 using Mail.Core;
-using Mail.Core.Protocols;
 using MimeKit;
 
 namespace Ews.Tests;
@@ -20,10 +18,7 @@ public class EwsMailTests
             Kind = AccountKind.ExchangeServer, FullName = user, EmailAddress = user + "@localhost",
             EwsUrl = url ?? server.EwsUrl.AbsoluteUri,
         };
-        var secrets = new MemorySecretStore();
-        secrets.Set(SecretKeys.Incoming(settings.Id), password ?? user + "pw");
-        var dir = Directory.CreateTempSubdirectory("ews-mail-").FullName;
-        return new MailAccountFactory(new AppDataStore(dir), secrets, new GraphAuth(dir, ""), new HttpClient()).Create(settings);
+        return Mail.Core.Tests.Servers.Open(settings, password ?? user + "pw");
     }
 
     static MimeMessage Message(string subject, params string[] to)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Mail.Core.Tests;
 
-/// <summary>The local dovecot (IMAP 10143, POP3 10110) and SMTP (10025) from tests/servers/start.sh. Mail.Tests takes this file too.</summary>
+/// <summary>The local dovecot (IMAP 10143, POP3 10110) and SMTP (10025) from tests/servers/start.sh. Mail.Tests and Ews.Tests take this file too.</summary>
 static class Servers
 {
     static readonly string Root = Environment.GetEnvironmentVariable("IXVAREN_SERVERS") is { Length: > 0 } d ? d : "/tmp/ixvaren-servers";
