@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Mail.Core;
 using Mail.ViewModels;
 using Xunit;
@@ -18,7 +19,9 @@ public class ActionTests(AppSession app)
     {
         await using var p = new TestProgram();
         string tag = Tag();
-        Seed("alice", Enumerable.Range(0, 5).Select(i => Message($"act {tag} {i}")).ToArray());
+        var newest = Message($"act {tag} 0");
+        newest.Date = DateTimeOffset.Now.AddMinutes(1);
+        Seed("alice", [newest, .. Enumerable.Range(1, 4).Select(i => Message($"act {tag} {i}"))]);
         var account = await p.AddAccountAsync();
         await p.Vm.GetMailCommand.ExecuteAsync(null);
         MessageItemViewModel Item(int i) => p.Vm.Messages.First(m => m.Subject == $"act {tag} {i}");
@@ -38,9 +41,13 @@ public class ActionTests(AppSession app)
         await p.Vm.ToggleReadCommand.ExecuteAsync(null);
         Assert.False((await OnServer(account, FolderRole.Inbox, tag)).Single(m => m.Subject.EndsWith(" 0")).IsRead);
 
+        // The archived row comes off where it stands; the rows around it don't move.
         p.Vm.SetSelection([a]);
+        var changes = new List<NotifyCollectionChangedAction>();
+        p.Vm.Messages.CollectionChanged += (_, e) => changes.Add(e.Action);
         await p.Vm.ArchiveCommand.ExecuteAsync(null);
         Assert.DoesNotContain(a, p.Vm.Messages);
+        Assert.Equal([NotifyCollectionChangedAction.Remove], changes);
         Assert.Single(await OnServer(account, FolderRole.Archive, tag));
 
         p.Vm.SetSelection([b]);

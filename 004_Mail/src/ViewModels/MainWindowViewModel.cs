@@ -354,6 +354,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
     private void ApplyFilter()
     {
         var wanted = _loaded.Where(Matches).ToList();
+        var keep = wanted.ToHashSet();
+        for (int i = Messages.Count - 1; i >= 0; i--)
+            if (!keep.Contains(Messages[i])) Messages.RemoveAt(i);
         for (int i = 0; i < wanted.Count; i++)
         {
             if (i < Messages.Count && ReferenceEquals(Messages[i], wanted[i])) continue;
@@ -361,7 +364,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IComposeHost
             if (at > i) Messages.Move(at, i);
             else Messages.Insert(i, wanted[i]);
         }
-        while (Messages.Count > wanted.Count) Messages.RemoveAt(Messages.Count - 1);
     }
 
     [RelayCommand(CanExecute = nameof(CanLoadMore))]
