@@ -269,7 +269,7 @@ public sealed class AppDataStore {
     } catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) {
 
       // The unreadable file is copied aside before a later save can overwrite it.
-      if (keepBackup) try { File.Copy(path, path + ".bak", true); } catch (IOException) { }
+      if (keepBackup) try { File.Copy(path, path + ".bak", true); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
       return null;
     }
   }

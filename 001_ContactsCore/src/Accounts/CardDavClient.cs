@@ -305,8 +305,8 @@ public sealed class CardDavClient
         }
 
         // A Location header means the server stored the card elsewhere; a relative one is resolved
-        // against the address written to.
-        var location = response.Headers.Location is { } loc ? loc.IsAbsoluteUri ? loc : new Uri(resource, loc) : resource;
+        // against the address written to, and like an href it has to stay on the same site.
+        var location = response.Headers.Location is { } loc ? Resolve(resource, loc.OriginalString) : resource;
         var newETag = response.Headers.ETag;
         // The returned ETag is trusted only when strong and belonging to the same URL; a moved
         // card's ETag describes the new address.
@@ -397,7 +397,7 @@ public sealed class CardDavClient
             throw FriendlyErrors.ForStatus(response.StatusCode, home.Host, "make an address book");
         }
 
-        var location = response.Headers.Location is { } loc ? loc.IsAbsoluteUri ? loc : new Uri(target, loc) : target;
+        var location = response.Headers.Location is { } loc ? Resolve(target, loc.OriginalString) : target;
         return location;
     }
 

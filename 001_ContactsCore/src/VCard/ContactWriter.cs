@@ -115,7 +115,7 @@ namespace Contacts.Core.VCard
 
             // FN is derived; recompute it whenever any input to it changed.
             if (nameChanged || cur.Company != next.Company || cur.IsCompany != next.IsCompany || cur.Nickname != next.Nickname
-                || card["FN"] == null)
+                || cur.Emails.FirstOrDefault()?.Value != next.Emails.FirstOrDefault()?.Value || card["FN"] == null)
             {
                 string fn = next.IsCompany && next.Company.Trim().Length > 0 ? next.Company.Trim()
                       : next.FullName is { Length: > 0 } n ? n

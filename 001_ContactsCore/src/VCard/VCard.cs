@@ -174,6 +174,13 @@ public static class VCardParser
             }
         }
 
+        // A card whose END line is missing (a cut-off file) is kept as far as it goes.
+        if (current is not null)
+        {
+            Normalize(current);
+            cards.Add(current);
+        }
+
         // An error is raised only when the text has content but no BEGIN:VCARD anywhere. Empty
         // text returns an empty list instead.
         if (cards.Count == 0 && !text.Contains("BEGIN:VCARD", StringComparison.OrdinalIgnoreCase) && text.Trim().Length > 0)
