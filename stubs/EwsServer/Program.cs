@@ -7,8 +7,8 @@
 //   dotnet run --project stubs/EwsServer -- --port 10080 [--https-port 10443] --user alice:alicepw --user bob:bobpw
 //       [--host ews.test ...] [--cert-out FILE]
 //
-// --port: plain HTTP. --https-port: HTTPS too, with a certificate made at start for localhost, 127.0.0.1 and
-// every --host (and autodiscover.HOST); --cert-out writes that certificate (never its key) as PEM, to be
+// --port: plain HTTP. --https-port: HTTPS too, with a certificate made once per process for localhost, 127.0.0.1
+// and every --host (and autodiscover.HOST); --cert-out writes that certificate (never its key) as PEM, to be
 // trusted through SSL_CERT_DIR or SSL_CERT_FILE. Sign-in is HTTP Basic: a request without credentials gets
 // 401 with a Basic challenge. A login may be the user name, name@any.domain or DOMAIN\name.
 using System.Net;
@@ -37,12 +37,12 @@ public sealed class EwsStandIn : IAsyncDisposable
         Certificate = certificate;
     }
 
-    /// <summary>http://127.0.0.1:PORT/EWS/Exchange.asmx</summary>
+    /// <summary>https://127.0.0.1:PORT/EWS/Exchange.asmx with HTTPS, else http://127.0.0.1:PORT/EWS/Exchange.asmx</summary>
     public Uri EwsUrl { get; private set; } = null!;
 
     public int HttpsPort { get; private set; }
 
-    /// <summary>The HTTPS certificate (made at start), or null without HTTPS.</summary>
+    /// <summary>The HTTPS certificate (<see cref="CertificateFor"/>), or null without HTTPS.</summary>
     public X509Certificate2? Certificate { get; }
 
     public static async Task Main(string[] args)
@@ -82,7 +82,7 @@ public sealed class EwsStandIn : IAsyncDisposable
     public static async Task<EwsStandIn> StartAsync(int port, int? httpsPort, IEnumerable<string> users,
         IEnumerable<string>? hosts = null, string? certOut = null)
     {
-        var certificate = httpsPort is null ? null : MakeCertificate(hosts ?? []);
+        var certificate = httpsPort is null ? null : CertificateFor(hosts ?? []);
         if (certOut != null) await File.WriteAllTextAsync(certOut, certificate!.ExportCertificatePem() + "\n");
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -98,10 +98,17 @@ public sealed class EwsStandIn : IAsyncDisposable
         await app.StartAsync();
         var ports = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
             .Features.Get<IServerAddressesFeature>()!.Addresses.Select(a => new Uri(a)).ToList();
-        standIn.EwsUrl = new Uri(ports.First(u => u.Scheme == "http"), "/EWS/Exchange.asmx");
+        standIn.EwsUrl = new Uri(ports.OrderBy(u => u.Scheme != "https").First(), "/EWS/Exchange.asmx");
         standIn.HttpsPort = ports.FirstOrDefault(u => u.Scheme == "https")?.Port ?? 0;
         return standIn;
     }
+
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> Made = new();
+
+    /// <summary>The certificate for these host names, made once per process, so that a test process can trust it
+    /// before its first stand-in starts.</summary>
+    public static X509Certificate2 CertificateFor(IEnumerable<string> hosts) =>
+        Made.GetOrAdd(string.Join(' ', hosts), _ => MakeCertificate(hosts));
 
     static X509Certificate2 MakeCertificate(IEnumerable<string> hosts)
     {
@@ -203,6 +210,5 @@ public sealed class EwsStandIn : IAsyncDisposable
     {
         await _app.StopAsync();
         await _app.DisposeAsync();
-        Certificate?.Dispose();
     }
 }

@@ -28,7 +28,7 @@ public class ExchangeTests
     [Fact]
     public Task CardsTravelBetweenTwoDataFoldersAndAWrongPasswordIsRefused() => TestApp.Run(async () =>
     {
-        await using EwsStandIn server = await EwsStandIn.StartAsync(0, null, ["alice:alicepw"]);
+        await using EwsStandIn server = await Ews.Tests.EwsHttps.StartAsync("alice:alicepw");
         using DataFolder one = new(), two = new();
         string? error = null;
 

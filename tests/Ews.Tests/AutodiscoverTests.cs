@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Contacts.Core;
 using Contacts.Core.Accounts;
 using EwsServer;
@@ -14,17 +13,11 @@ public class AutodiscoverTests
 {
     static readonly CancellationToken None = CancellationToken.None;
 
-    [DllImport("libc", EntryPoint = "setenv")]
-    static extern int SetEnv(string name, string value, int overwrite);
-
     [Fact]
     public async Task AnAddressAtTheStandInsDomainFindsItsEwsAddress()
     {
-        // Trusted as a try trusts it: the certificate alone in the directory SSL_CERT_DIR names, read at this
-        // process's first TLS use (set natively: .NET keeps its own copy of the environment).
-        var dir = Directory.CreateTempSubdirectory("ews-cert-").FullName;
-        SetEnv("SSL_CERT_DIR", dir, 1);
-        await using var server = await EwsStandIn.StartAsync(0, 0, ["alice:alicepw"], ["ews.test"], Path.Combine(dir, "ews-stand-in.pem"));
+        // Its certificate, for ews.test too, is trusted as EwsHttps sets it up.
+        await using var server = await EwsHttps.StartAsync("alice:alicepw");
 
         // ews.test is in no DNS: every name is dialled at the stand-in, as a hosts entry would. The rest is the
         // default handler's: no redirects followed, the credentials for that address only.

@@ -12,12 +12,12 @@ public class EwsContactsTests
 {
     static readonly CancellationToken None = CancellationToken.None;
 
-    public static Task<EwsStandIn> StartAsync() => EwsStandIn.StartAsync(0, null, ["alice:alicepw", "bob:bobpw"]);
+    public static Task<EwsStandIn> StartAsync() => EwsHttps.StartAsync("alice:alicepw", "bob:bobpw");
 
     /// <summary>The account the way the program makes it: through the factory, its password in the store.</summary>
     static IContactAccount Open(EwsStandIn server, string user = "alice", string? password = null)
     {
-        // Typed into the editor as a bare http address: the client adds the EWS path itself.
+        // Typed into the editor as a bare https address: the client adds the EWS path itself.
         var settings = new AccountSettings { Kind = AccountKind.Exchange, UserName = user, ServerUrl = server.EwsUrl.GetLeftPart(UriPartial.Authority) };
         var secrets = new MemorySecretStore();
         secrets.Set(SecretKeys.Password(settings.Id), password ?? user + "pw");
@@ -93,6 +93,9 @@ public class EwsContactsTests
         await using var server = await StartAsync();
         var wrong = await Assert.ThrowsAsync<AppException>(() => ((EwsContactAccount)Open(server, password: "nope")).VerifyAsync(None));
         Assert.True(wrong.IsAuthentication);
+        // Over plain http the password doesn't go out with Basic, so a server that asks only for Basic refuses it.
+        await using (var plain = await EwsStandIn.StartAsync(0, null, ["alice:alicepw"]))
+            Assert.True((await Assert.ThrowsAsync<AppException>(() => ((EwsContactAccount)Open(plain)).VerifyAsync(None))).IsAuthentication);
 
         // Bob's mailbox is his own: alice's folders and contacts are not in it.
         var alice = Open(server);

@@ -40,7 +40,7 @@ public class StandIns : IAsyncLifetime
     public async Task InitializeAsync()
     {
         int signInPort = FreePort(), graphPort = FreePort();
-        var certificate = Certificate();
+        var certificate = s_certificate;
         _apps.Add(SignInServer.SignInStandIn.Build(signInPort, "alice", certificate, _expiresIn));
         _apps.Add(GraphServer.GraphStandIn.Build(graphPort, $"https://127.0.0.1:{signInPort}", certificate));
         foreach (var app in _apps) await app.StartAsync();
@@ -57,6 +57,12 @@ public class StandIns : IAsyncLifetime
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
+
+    static X509Certificate2 s_certificate = null!;
+
+    /// <summary>Made when the test assembly loads, before this process's first TLS use reads SSL_CERT_FILE.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Trust() => s_certificate = Certificate();
 
     /// <summary>
     /// A certificate for 127.0.0.1 and localhost from a new CA, written to the SSL_CERT_FILE the test host was started

@@ -12,7 +12,7 @@ public class ExchangeTests(AppSession app)
     [Fact]
     public Task ExchangeAccountSendsToItselfReadsFlagsMovesAndDeletes() => app.Run(async () =>
     {
-        await using var server = await EwsStandIn.StartAsync(0, null, ["alice:alicepw"]);
+        await using var server = await Ews.Tests.EwsHttps.StartAsync("alice:alicepw");
         await using var p = new TestProgram();
         p.Ui.EwsUrl = server.EwsUrl.AbsoluteUri;
         p.Ui.Kind = AccountKind.ExchangeServer;

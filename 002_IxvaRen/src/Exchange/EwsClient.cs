@@ -43,8 +43,10 @@ public sealed class EwsClient : IDisposable
                 // Only for the server address the password was typed for.
                 { url, "NTLM", credential },
                 { url, "Negotiate", credential }, // Kerberos, where the domain runs it
-                { url, "Basic", credential },
             };
+            // Basic sends the password itself, so only over https.
+            if (url.Scheme == Uri.UriSchemeHttps)
+                credentials.Add(url, "Basic", credential);
             handler = new SocketsHttpHandler
             {
                 Credentials = credentials,
