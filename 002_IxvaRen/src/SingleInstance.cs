@@ -98,8 +98,8 @@ public sealed class SingleInstance : IDisposable
             return false;
 
         // Losing the claim means another copy owns the directory, so this launch only forwards its
-        // files; false after ten seconds lets the caller run anyway.
-        return TryHandOff(PipeName(app, dataDirectory), FilesIn(args), TimeSpan.FromSeconds(10));
+        // files; with no answer after ten seconds the caller runs only if the claim is free by then.
+        return TryHandOff(PipeName(app, dataDirectory), FilesIn(args), TimeSpan.FromSeconds(10)) || !TryClaim(dataDirectory);
     }
 
     /// <summary>

@@ -48,10 +48,17 @@ public sealed class OAuthServiceTests(StandIn standIn) : IClassFixture<StandIn>
     /// What the launcher does: starts the browser and returns; the browser (here a fetch that follows
     /// the redirect, as stubs/SignInServer/browser.sh does) lands on the loopback address later.
     /// </summary>
-    OAuthService Service() => new(_http, uri =>
+    OAuthService Service(bool preconnect = false) => new(_http, async uri =>
     {
+        if (preconnect)
+        {
+            // A browser's preconnect: a connection to the loopback address, reset unused.
+            var redirect = new Uri(System.Web.HttpUtility.ParseQueryString(uri.Query)["redirect_uri"]!);
+            using var probe = new TcpClient();
+            await probe.ConnectAsync(redirect.Host, redirect.Port);
+            probe.LingerState = new LingerOption(true, 0);
+        }
         _ = Task.Run(() => _http.GetAsync(uri));
-        return Task.CompletedTask;
     }, new Dictionary<string, OAuthClient>(), App);
 
     async Task<JsonNode> IntrospectAsync(string token)
@@ -66,7 +73,7 @@ public sealed class OAuthServiceTests(StandIn standIn) : IClassFixture<StandIn>
     [Fact]
     public async Task SignInReturnsTokensForTheSignedInUser()
     {
-        var signIn = await Service().SignInAsync(On(OAuthProvider.Google("https://www.googleapis.com/auth/carddav")), Client, "alice@localhost", Soon);
+        var signIn = await Service(preconnect: true).SignInAsync(On(OAuthProvider.Google("https://www.googleapis.com/auth/carddav")), Client, "alice@localhost", Soon);
 
         Assert.Equal("alice@localhost", signIn.Email);
         Assert.NotNull(signIn.RefreshToken);

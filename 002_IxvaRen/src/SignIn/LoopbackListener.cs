@@ -73,7 +73,8 @@ sealed class LoopbackListener : IDisposable
             // flight. A stray connection must not end the wait.
             if (path is null || (!query.ContainsKey("code") && !query.ContainsKey("error")))
             {
-                await WriteAsync(stream, "404 Not Found", string.Empty, ct);
+                // One that closed or reset the connection can't be answered.
+                try { await WriteAsync(stream, "404 Not Found", string.Empty, ct); } catch (IOException) { }
                 continue;
             }
             await WriteAsync(stream, "200 OK", respond(query), ct);
@@ -106,6 +107,11 @@ sealed class LoopbackListener : IDisposable
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
+            return null;
+        }
+        catch (IOException)
+        {
+            // Closed or reset before its request came (a browser's preconnect).
             return null;
         }
         // "GET /?code=...&session_state=...&... HTTP/1.1"
