@@ -137,7 +137,7 @@ public static partial class MessageRenderer
                 // An attached message is named after its Content-Disposition file name, then its
                 // subject, then "Message", and always ends in .eml.
                 var name = (message.ContentDisposition?.FileName ?? (string.IsNullOrWhiteSpace(subject) ? "Message" : subject)).Trim();
-                if (!name.EndsWith(".eml", StringComparison.OrdinalIgnoreCase)) name += ".eml";
+                if (!name.EndsWith(".eml", StringComparison.OrdinalIgnoreCase)) name = name[..Math.Min(name.Length, 176)] + ".eml";
                 return new(SafeFileName(name), "message/rfc822", -1L, entity);
             }
             case MimePart part:
