@@ -41,7 +41,7 @@ public class AccountTests
     }
 
     /// <summary>Answers the account editor as a person would: other CardDAV server, alice, the given password.</summary>
-    private static ScriptedUi SignIn(string password) => new()
+    internal static ScriptedUi SignIn(string password) => new()
     {
         EditAccount = async editor =>
         {

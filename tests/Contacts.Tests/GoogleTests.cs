@@ -89,5 +89,27 @@ public class GoogleTests
         Assert.False(account.HasError || first.StatusIsError);
         Assert.NotEqual(refresh, one.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
         Assert.Contains(first.Sources, s => s.Kind == SourceKind.Book && s.Book!.Name == shared.Name);
+
+        // A password account turned into a Google one signs in at Save, with Sign In Again off meanwhile.
+        using DataFolder three = new();
+        ScriptedUi ui = AccountTests.SignIn("alicepw");
+        MainWindowViewModel third = Open(three, ui);
+        await third.StartAsync();
+        await third.AddAccountCommand.ExecuteAsync(null);
+        AccountViewModel turned = Assert.Single(third.Accounts, a => !a.IsLocal);
+        bool toldBusy = false;
+        ui.EditAccount = async editor =>
+        {
+            bool saved = false;
+            editor.Close = result => saved = result;
+            editor.IsGoogleChoice = true;
+            editor.SignInAgainCommand.CanExecuteChanged += (_, _) => toldBusy |= !editor.SignInAgainCommand.CanExecute(null);
+            await editor.SaveCommand.ExecuteAsync(null);
+            return saved;
+        };
+        await third.EditAccountAsync(turned);
+        Assert.True(toldBusy);
+        Assert.Equal((AccountKind.OAuthGoogle, "alice@localhost"), (turned.Settings.Kind, turned.Settings.UserName));
+        Assert.NotNull(three.Secrets.Get(SecretKeys.RefreshToken(turned.Settings.Id)));
     });
 }

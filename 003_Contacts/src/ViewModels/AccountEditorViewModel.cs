@@ -68,7 +68,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HasError))]
     private string? _error;
 
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(SaveCommand))] private bool _isWorking;
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(SaveCommand), nameof(SignInAgainCommand))] private bool _isWorking;
     [ObservableProperty] private string _progress = string.Empty;
 
     /// <summary>
@@ -410,11 +410,11 @@ public sealed partial class AccountEditorViewModel : ObservableObject
         // changed is read from it.
         var candidate = BuildSettings();
 
-        // Changing which client an existing account signs in with has to sign in
-        // again with it, or the account's refresh token (issued for the old
-        // client) can't be refreshed with the new one.
+        // Changing which client an existing account signs in with, or turning it into a Google or
+        // Microsoft account, has to sign in again with it, or the account's refresh token (issued
+        // for the old client, or none at all) can't be refreshed with the new one.
         if (candidate.Kind is AccountKind.OAuthGoogle or AccountKind.OAuthMicrosoft
-            && candidate.ClientId != Settings.ClientId)
+            && (candidate.ClientId != Settings.ClientId || candidate.Kind != Settings.Kind))
             signIn = true;
 
         // An OAuth account edited without signing in has nothing to check over the network, so it
@@ -430,6 +430,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
         // The browser wait gets six minutes because a person has to finish signing in; a server
         // check gets sixty seconds. Either running out lands in the OperationCanceledException
         // handler below.
+        _cts?.Dispose();
         _cts = new CancellationTokenSource(candidate.Kind is AccountKind.OAuthGoogle or AccountKind.OAuthMicrosoft
             ? TimeSpan.FromMinutes(6) : TimeSpan.FromSeconds(60));
         try

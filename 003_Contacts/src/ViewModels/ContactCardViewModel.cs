@@ -815,6 +815,8 @@ public sealed partial class ContactCardViewModel: ObservableObject
         IsEditing = false;
         IsDirty   = false;
         Error     = null;
+        // A picture chosen while editing is dropped, so a picture arriving later shows again.
+        _photoChanged = false;
         // Every box is put back to the baseline, which also throws away lines added or removed
         // while editing.
         Load(_original);

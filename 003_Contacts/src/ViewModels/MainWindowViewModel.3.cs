@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             // One undo puts every one of them back.
             await RecordAsync("Merge Cards", async () => {
                 foreach (IReadOnlyList<ContactItem> set in sets) {
-                    Status(sets.Count > 1 ? $"Merging {merged + 1} of {sets.Count}…" : "Merging…");
+                    Status(sets.Count > 1 ? $"Merging {merged + skipped.Count + 1} of {sets.Count}…" : "Merging…");
                     if (await MergeOneAsync(set, skipped) is { } keptOne) {
                         kept.Add(keptOne);
                         merged++;

@@ -89,6 +89,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         await ChangeMembershipAsync(members, created, true);
                 }
             }
+            if (skipped.Count > 0)
+                Status(Fmt.Count(skipped.Count, "card wasn't", "cards weren't") + " " + (move ? "moved" : "copied") + ": " + string.Join("; ", skipped), true);
         }
         catch (Exception ex) { ReportError(ex); }
     }

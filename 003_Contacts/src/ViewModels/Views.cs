@@ -77,7 +77,7 @@ public static class Fmt
             // parsing assumes the current one, which would reject 29 February in a non-leap year.
             if (DateTime.TryParseExact(t, pattern, Culture,
                     System.Globalization.DateTimeStyles.AllowWhiteSpaces, out var md)
-                || DateTime.TryParseExact(t + "/2000", pattern + "/yyyy", Culture,
+                || DateTime.TryParseExact(t + "/2000", pattern + "'/'yyyy", Culture,
                     System.Globalization.DateTimeStyles.AllowWhiteSpaces, out md))
             {
                 // Only month and day are kept, so the placeholder year never reaches the result.

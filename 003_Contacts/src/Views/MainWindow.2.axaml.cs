@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             // Save is bound only here; the macOS native menu has no Save item.
             found.Add(new KeyBinding
             {
-                Gesture = new KeyGesture(Key.Y, cmd),
+                Gesture = new KeyGesture(Key.S, cmd),
                 Command = new RelayAction(SaveClicked)
             });
         }

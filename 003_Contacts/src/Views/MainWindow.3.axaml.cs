@@ -95,13 +95,6 @@ public partial class MainWindow : Window {
 			x => Compact(x).OfType<StackPanel>().Class("cardEdit"),
 			new Setter(Layoutable.MarginProperty, new Thickness(10, 14, 12, 14))));
 		this.Styles.Add(Rule(
-			x => Compact(x).OfType<ComboBox>().Class("label"),
-			new Setter(Layoutable.WidthProperty, 96d),
-			new Setter(Layoutable.MinWidthProperty, 96d)));
-		this.Styles.Add(Rule(
-			x => Compact(x).OfType<TextBox>().Class("edit"),
-			new Setter(Layoutable.MinHeightProperty, 40d)));
-		this.Styles.Add(Rule(
 			x => Compact(x).OfType<Button>().Class("command"),
 			new Setter(Layoutable.MinHeightProperty, 40d)));
 		this.Styles.Add(Rule(
@@ -214,6 +207,14 @@ public partial class MainWindow : Window {
 			new Setter(Layoutable.MinHeightProperty, 30d),
 			new Setter(TemplatedControl.PaddingProperty, new Thickness(8, 5, 8, 5)),
 			new Setter(Layoutable.MarginProperty, new Thickness(0, 2, 0, 2))));
+		// The compact sizes come after the general label and edit rules, so that they win.
+		this.Styles.Add(Rule(
+			x => Compact(x).OfType<ComboBox>().Class("label"),
+			new Setter(Layoutable.WidthProperty, 96d),
+			new Setter(Layoutable.MinWidthProperty, 96d)));
+		this.Styles.Add(Rule(
+			x => Compact(x).OfType<TextBox>().Class("edit"),
+			new Setter(Layoutable.MinHeightProperty, 40d)));
 		this.Styles.Add(Rule(
 			x => x.OfType<TextBlock>().Class("editCaption"),
 			new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("FieldLabelForeground")),

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         string parsed = e.Key == Key.Decimal ? "." : (e.Key.ToString() ?? "");
 
         // Matching is done on the key's enum name, so each physical key that shares an action
-        // needs its own name listed.
+        // needs its own name listed, and so does each alias of one value (Return, Prior, Next).
         switch (parsed)
         {
             case "Delete" or "NumPadDelete":
@@ -83,6 +83,7 @@ public partial class MainWindow : Window
                 break;
 
             case "Enter":
+            case "Return":
             case "NumPadEnter":
                 // A focused button keeps Enter for its own activation, so the card does not also
                 // enter edit mode.
@@ -104,7 +105,7 @@ public partial class MainWindow : Window
                 break;
 
             // Alt+PageUp/PageDown moves between cards.
-            case "PageUp":
+            case "PageUp" or "Prior":
                 // PageUp and PageDown without Alt are left unhandled for the default scrolling.
                 if ((e.KeyModifiers & KeyModifiers.Alt) != 0)
                 {
@@ -113,7 +114,7 @@ public partial class MainWindow : Window
                 }
                 break;
 
-            case "PageDown":
+            case "PageDown" or "Next":
                 if ((e.KeyModifiers & KeyModifiers.Alt) != 0)
                 {
                     vm.SelectNextCommand.Execute(null);

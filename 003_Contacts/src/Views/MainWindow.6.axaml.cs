@@ -38,9 +38,9 @@ namespace Contacts.Views
             });
             OcrErrorHandler.OnError = ex => Dispatcher.UIThread.Post(async () =>
             {
-                // Without the view model as content, the error is dropped with no crash file or
-                // message.
-                if (Content is not MainWindowViewModel vm) return;
+                // Without the view model as data context, the error is dropped with no crash file
+                // or message.
+                if (DataContext is not MainWindowViewModel vm) return;
                 var path = await OcrException.WriteCrashFileAsync(
                     ex, vm._currentPath, vm.UseHybridOcr, vm.IsMassachusetts);
                 vm.ErrorMessage = $"{ex.Message}\n(Details saved to {path})";

@@ -140,9 +140,9 @@ public partial class MainWindow : Window
         // Even then, a shell that was found, or no known host, keeps the close mediated.
         if (!mediationActive)
             mediationActive = shell != null || !AppShellViewModel.HasKnownHost();
-        if (!mediationActive)
+        if (!mediationActive || shell is null)
         {
-            // Nothing mediates the close, so let it proceed.
+            // Nothing mediates the close (or no shell is there to), so let it proceed.
             e.Cancel = false;
             return;
         }
