@@ -2,6 +2,9 @@ using Mail.Core;
 using Mail.ViewModels;
 using Mail.Views;
 using Xunit;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using static Mail.Tests.TestProgram;
 
 namespace Mail.Tests;
@@ -22,6 +25,15 @@ public class StartTests(AppSession app)
         // The main window loads over the view model as App shows it.
         var window = new MainWindow { DataContext = p.Vm };
         window.Show();
+        // The More menu, opened while no message is selected, offers Reply once one is.
+        var more = window.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "More");
+        more.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var reply = window.GetVisualDescendants().OfType<MenuItem>().Single(m => m.Header as string == "Reply");
+        Assert.False(reply.IsEffectivelyEnabled);
+        string subject = "menu " + Tag();
+        Seed("alice", Message(subject));
+        p.Vm.SetSelection([await p.FindAsync(subject)]);
+        Assert.True(reply.IsEffectivelyEnabled);
         window.Close();
 
         await p.OpenAsync(account, FolderRole.Drafts);

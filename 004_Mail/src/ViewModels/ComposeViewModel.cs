@@ -103,7 +103,7 @@ public sealed partial class ComposeViewModel : ObservableObject
 			Attachments.Add(new AttachmentViewModel(
 				info.Name,
 				info.Exists ? info.Length : -1,
-				new OutgoingAttachment(info.Name, path, size: info.Length)));
+				new OutgoingAttachment(info.Name, path, size: info.Exists ? info.Length : -1)));
 		}
 	}
 

@@ -154,6 +154,7 @@ public sealed partial class ReaderViewModel : ObservableObject
         IsLoading = false;
         HasBlockedContent = false;
         Attachments.Clear();
+        OnPropertyChanged(nameof(HasAttachments));
         // A count of 0 or 1 shows "No message selected"; 3 shows "3 messages selected".
         SelectionCount = selectionCount;
     }

@@ -9,11 +9,11 @@ namespace Mail.Views
 		private sealed record Shortcut(string Menu, string Header, Key Key, KeyModifiers Modifiers, ICommand Command);
 
 		/// <summary>
-		/// IsEnabled is read once from CanExecute(null) at build time; later CanExecuteChanged is
-		/// not re-read here. InputGesture only shows the shortcut text.
+		/// The item is enabled as its command can execute, following CanExecuteChanged. InputGesture
+		/// only shows the shortcut text.
 		/// </summary>
 		internal static MenuItem Item(string header,ICommand command,Key? key=null,KeyModifiers mods=KeyModifiers.None)
-			=> new MenuItem { Header=header,Command=command,IsEnabled=command.CanExecute(null),InputGesture=key.HasValue ? new KeyGesture(key.Value,mods) : null };
+			=> new MenuItem { Header=header,Command=command,InputGesture=key.HasValue ? new KeyGesture(key.Value,mods) : null };
 
 		/// <summary>
 		/// The "p" format gives the platform-specific gesture text, e.g. Ctrl+N on Windows, ⌘N on

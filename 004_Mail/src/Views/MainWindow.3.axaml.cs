@@ -72,8 +72,8 @@ public partial class MainWindow : Window
                 new (Context.EDIT_MENU, Context.EDIT_DELETE, Key.Delete, KeyModifiers.None, ci.Messages.DeleteCommand),
                 new (Context.EDIT_MENU, Context.EDIT_FIND, Key.F, KeyModifiers.Control, ci.Messages.ShowSearchCommand),
 
-                new (Context.VIEW_MENU, Context.VIEW_PREVIOUS, Key.OemPeriod, KeyModifiers.Control, ci.Messages.MoveToPreviousMessageCommand),
-                new (Context.VIEW_MENU, Context.VIEW_NEXT, Key.OemComma, KeyModifiers.Control, ci.Messages.MoveToNextMessageCommand),
+                new (Context.VIEW_MENU, Context.VIEW_PREVIOUS, Key.OemComma, KeyModifiers.Control, ci.Messages.MoveToPreviousMessageCommand),
+                new (Context.VIEW_MENU, Context.VIEW_NEXT, Key.OemPeriod, KeyModifiers.Control, ci.Messages.MoveToNextMessageCommand),
 
                 new (Context.MESSAGE_MENU, Context.MESSAGE_REPLY, Key.R, KeyModifiers.Control, ci.Messages.ReplyMessageCommand),
                 new (Context.MESSAGE_MENU, Context.MESSAGE_REPLY_ALL, Key.R, KeyModifiers.Shift|KeyModifiers.Control, ci.Messages.ReplyAllMessageCommand),
