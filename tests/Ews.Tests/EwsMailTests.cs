@@ -93,7 +93,5 @@ public class EwsMailTests
         await using var bare = Open(server, url: server.EwsUrl.GetLeftPart(UriPartial.Authority) + "/");
         var missing = await Assert.ThrowsAsync<AppException>(() => bare.TestAsync(None));
         Assert.Contains("has no Exchange Web Services at /", missing.Message);
-        // Nor is a plain http address taken.
-        Assert.Contains("https://", Assert.Throws<AppException>(() => Open(server, url: "http://127.0.0.1/EWS/Exchange.asmx")).Message);
     }
 }

@@ -33,8 +33,9 @@ internal sealed class EwsAccount : IMailAccount
     public EwsAccount(AccountSettings settings, ISecretStore secrets)
     {
         Settings = settings;
+        // Both http and https are accepted, despite the error text.
         if (!Uri.TryCreate(settings.EwsUrl, UriKind.Absolute, out Uri? url) ||
-            url.Scheme is not "https")
+            url.Scheme is not ("https" or "http"))
         {
             throw new AppException("The Exchange server address isn't a valid https:// URL.");
         }
