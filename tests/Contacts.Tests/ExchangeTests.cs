@@ -30,6 +30,8 @@ public class ExchangeTests
     {
         await using EwsStandIn server = await Ews.Tests.EwsHttps.StartAsync("alice:alicepw");
         using DataFolder one = new(), two = new();
+        one.SeedLocal(DataFolder.Card("Ann", "Plenty", "EMAIL:a@x.example", "EMAIL:b@x.example", "EMAIL:c@x.example", "EMAIL:d@x.example"),
+            DataFolder.Card("Bo", "Few", "EMAIL:bo@x.example"));
         string? error = null;
 
         ScriptedUi ui = SignIn(server, "wrong", e => error = e);
@@ -65,5 +67,11 @@ public class ExchangeTests
         Assert.DoesNotContain(second.AllContacts(), c => !c.Book.Account.IsLocal);
         await first.RefreshAccountsCommand.ExecuteAsync(null);
         Assert.DoesNotContain(first.AllContacts(), c => c.Book.Account == account);
+
+        // Moved in with a card Exchange can't keep (four emails), that one is skipped, said, and stays where it was.
+        await first.TransferAsync([.. first.AllContacts().Where(c => c.Book.Account.IsLocal)], book.Book, move: true);
+        Assert.Contains("1 card wasn't moved", ui.Asked[^1]);
+        Assert.Equal(("Ann Plenty", "Bo Few"), (Assert.Single(first.AllContacts(), c => c.Book.Account.IsLocal).Display,
+            Assert.Single(first.AllContacts(), c => c.Book.Account == account).Display));
     });
 }
