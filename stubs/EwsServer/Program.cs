@@ -30,20 +30,16 @@ public sealed class EwsStandIn : IAsyncDisposable
     readonly WebApplication _app;
     readonly Server _server;
 
-    EwsStandIn(WebApplication app, Server server, X509Certificate2? certificate)
+    EwsStandIn(WebApplication app, Server server)
     {
         _app = app;
         _server = server;
-        Certificate = certificate;
     }
 
     /// <summary>https://127.0.0.1:PORT/EWS/Exchange.asmx with HTTPS, else http://127.0.0.1:PORT/EWS/Exchange.asmx</summary>
     public Uri EwsUrl { get; private set; } = null!;
 
     public int HttpsPort { get; private set; }
-
-    /// <summary>The HTTPS certificate (<see cref="CertificateFor"/>), or null without HTTPS.</summary>
-    public X509Certificate2? Certificate { get; }
 
     public static async Task Main(string[] args)
     {
@@ -93,7 +89,7 @@ public sealed class EwsStandIn : IAsyncDisposable
         });
         var app = builder.Build();
         var server = new Server(users.Select(u => u.Split(':', 2)).ToDictionary(u => u[0], u => u[1], StringComparer.OrdinalIgnoreCase));
-        var standIn = new EwsStandIn(app, server, certificate);
+        var standIn = new EwsStandIn(app, server);
         app.Run(standIn.HandleAsync);
         await app.StartAsync();
         var ports = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
