@@ -211,9 +211,9 @@ public sealed class CardDavAccount : IContactAccount
         if (stop != null)
             return stop;
         if (book.ReadOnly)
-            return "This address book is read-only.";
+            return BookRules.ReadOnly;
         return delete && book.IsDefault
-            ? "This is the account's main address book, which can't be deleted."
+            ? BookRules.MainBook
             : null;
     }
 

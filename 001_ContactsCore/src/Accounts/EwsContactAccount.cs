@@ -481,8 +481,8 @@ public sealed class EwsContactAccount : IContactAccount
     public string? CheckCanChangeBook(AddressBookInfo book, bool delete)
     {
         // The default folder is refused before the read-only check, whatever its rights.
-        if (book.IsDefault) return "This is the account's main Contacts folder, which can't be renamed or deleted.";
-        return book.ReadOnly ? "This address book is read-only." : null;
+        if (book.IsDefault) return BookRules.MainFolder;
+        return book.ReadOnly ? BookRules.ReadOnly : null;
     }
 
     public async Task<AddressBookInfo> CreateBookAsync(string name, CancellationToken ct)

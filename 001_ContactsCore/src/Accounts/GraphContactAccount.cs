@@ -305,7 +305,7 @@ public sealed class GraphContactAccount : IContactAccount
     public string? CheckCanCreateBooks() => null;
     public string? CheckCanChangeBook(AddressBookInfo book, bool delete)
         => book.Id == DefaultBookId
-            ? "This is the account's main Contacts folder, which can't be renamed or deleted."
+            ? BookRules.MainFolder
             : null;
 
     public async Task<AddressBookInfo> CreateBookAsync(string name, CancellationToken ct)
