@@ -136,7 +136,7 @@ public static class ContactLabels
     /// this order.
     /// </summary>
     public static IReadOnlyList<string> Phone { get; } =
-        ["mobile", IPhone, Home, Work, Main, HomeFax, WorkFax, OtherFax, Pager, Other];
+        [Mobile, IPhone, Home, Work, Main, HomeFax, WorkFax, OtherFax, Pager, Other];
 
     public static IReadOnlyList<string> Email { get; } = [Home, Work, School, Other];
 

@@ -206,7 +206,7 @@ namespace Contacts.Core.VCard
                     var p = new VProperty("BDAY", v4 ? b.ToVCard4() : b.ToVCard3());
                     // On 3.0 a year-less birthday gets the X-APPLE-OMIT-YEAR parameter; 4.0 writes
                     // the year-less form directly through ToVCard4.
-                    if (!v4 && b.Year == null) p.SetParam("X-APPLE-OMIT-YEAR", 1604.ToString(CultureInfo.InvariantCulture));
+                    if (!v4 && b.Year == null) p.SetParam("X-APPLE-OMIT-YEAR", PartialDate.AppleNoYear.ToString(CultureInfo.InvariantCulture));
                     if (!v4) p.SetParam("VALUE", "date");
                     props.Add(p);
                 }
@@ -233,7 +233,7 @@ namespace Contacts.Core.VCard
                     // earlier in this loop, as the old properties are still present until Replace
                     // runs.
                     var p = new VProperty("X-ABDATE", d.Date.ToVCard3(), NewGroupExcept(card, props));
-                    if (d.Date.Year == null) p.SetParam("X-APPLE-OMIT-YEAR", 1604.ToString(CultureInfo.InvariantCulture));
+                    if (d.Date.Year == null) p.SetParam("X-APPLE-OMIT-YEAR", PartialDate.AppleNoYear.ToString(CultureInfo.InvariantCulture));
                     props.Add(p);
                     props.Add(VProperty.FromText("X-ABLabel", ContactLabels.ToApple(d.Label), p.Group));
                 }
