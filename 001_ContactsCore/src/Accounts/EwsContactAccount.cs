@@ -109,7 +109,7 @@ public sealed class EwsContactAccount : IContactAccount
     private async Task<List<EwsFolder>> ListFoldersAsync(CancellationToken ct)
     {
         // Item errors aren't thrown here: a folder the server can't resolve simply comes back as null.
-        var defaultId = (await CallAsync(new X.XElement(M + "GetFolder",
+        var folderIds = (await CallAsync(new X.XElement(M + "GetFolder",
                 new X.XElement(M + "FolderShape", new X.XElement(T + "BaseShape", "IdOnly")),
                 new X.XElement(M + "FolderIds",
                     new X.XElement(T + "DistinguishedFolderId", new X.XAttribute("Id", "contacts")),
@@ -121,8 +121,8 @@ public sealed class EwsContactAccount : IContactAccount
             .ToList();
         // Entries follow the FolderIds order of the request: contacts first, then deleteditems. An
         // unresolved folder is null.
-        var defaultFolderId = defaultId.ElementAtOrDefault(0);
-        var deletedId = defaultId.ElementAtOrDefault(1);
+        var defaultFolderId = folderIds.ElementAtOrDefault(0);
+        var deletedId = folderIds.ElementAtOrDefault(1);
 
         // Going deep under msgfolderroot reaches the contact folders wherever the user put them — and their
         // subfolders.
@@ -631,10 +631,10 @@ public sealed class EwsContactAccount : IContactAccount
     private static bool IsMobile(string label) => Is(label, "mobile") || Is(label, "iPhone");
 
     /// <summary>
-    /// Only `a` is trimmed, and the comparison ignores case. `b` is always one of this class's own
+    /// Only `label` is trimmed, and the comparison ignores case. `builtIn` is always one of this class's own
     /// labels.
     /// </summary>
-    private static bool Is(string a, string b) => string.Equals(a.Trim(), b, StringComparison.OrdinalIgnoreCase);
+    private static bool Is(string label, string builtIn) => string.Equals(label.Trim(), builtIn, StringComparison.OrdinalIgnoreCase);
 
     private static List<LabeledValue> NonBlank(IEnumerable<LabeledValue> values)
         => values.Where(v => v.Value.Trim().Length > 0).ToList();
@@ -656,13 +656,13 @@ public sealed class EwsContactAccount : IContactAccount
             : company.Length > 0 ? company
             : c.Nickname.Trim().Length > 0 ? c.Nickname.Trim()
             : NonBlank(c.Emails).FirstOrDefault()?.Value ?? "";
-        var surnameFirst = string.Join(' ', new[] { c.FirstName, c.MiddleName }
+        var givenNames = string.Join(' ', new[] { c.FirstName, c.MiddleName }
             .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
         // Example: Smith, John, Paul gives "Smith, John Paul". With no names at all it falls back
         // to DisplayName.
         string fileAs = c.IsCompany && company.Length > 0 ? company
-            : c.LastName.Trim().Length > 0 && surnameFirst.Length > 0 ? c.LastName.Trim() + ", " + surnameFirst
-            : c.LastName.Trim().Length > 0 ? c.LastName.Trim() : surnameFirst.Length > 0 ? surnameFirst : display;
+            : c.LastName.Trim().Length > 0 && givenNames.Length > 0 ? c.LastName.Trim() + ", " + givenNames
+            : c.LastName.Trim().Length > 0 ? c.LastName.Trim() : givenNames.Length > 0 ? givenNames : display;
         Set("contacts:FileAs", fileAs);
         Set("contacts:DisplayName", display);
         Set("contacts:GivenName", c.FirstName);
