@@ -409,11 +409,11 @@ namespace Contacts.Core.VCard
             System.Func<string, IEnumerable<string>> types, IReadOnlyList<string> asType, bool v4)
         {
             var props = new List<VProperty>();
-            bool header = true;
+            bool preferred = true;
             foreach (var v in values.Where(v => v.Value.Trim().Length > 0))
             {
-                AddLabel(card, props, VProperty.FromText(name, v.Value.Trim()), v.Label, types, asType, header, v4);
-                header = false;
+                AddLabel(card, props, VProperty.FromText(name, v.Value.Trim()), v.Label, types, asType, preferred, v4);
+                preferred = false;
             }
             return props;
         }
