@@ -397,8 +397,7 @@ public sealed class CardDavClient
             throw FriendlyErrors.ForStatus(response.StatusCode, home.Host, "make an address book");
         }
 
-        var location = response.Headers.Location is { } loc ? Resolve(target, loc.OriginalString) : target;
-        return location;
+        return response.Headers.Location is { } loc ? Resolve(target, loc.OriginalString) : target;
     }
 
     public async Task RenameCollectionAsync(Uri collection, string name, CancellationToken ct)
