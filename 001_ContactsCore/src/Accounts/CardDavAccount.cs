@@ -1,5 +1,3 @@
-using Contacts.Core.Accounts;
-
 namespace Contacts.Core.Accounts;
 
 /// <summary>An account synced over CardDAV (<see cref="AccountKind.CardDav"/> or <see cref="AccountKind.OAuthGoogle"/>).</summary>
