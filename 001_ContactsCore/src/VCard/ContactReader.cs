@@ -8,7 +8,7 @@ public static class ContactReader
     {
         var data = new ContactData { Uid = card.Text("UID")?.Trim() ?? string.Empty };
 
-        //  A group card is a plain list of members. Member references may follow Apple's older convention ⟦X-ADDRESSBOOKSERVER-MEMBER⟧ rather than RFC 6350 ⟦MEMBER⟧, so both are accepted. A card can also declare itself a group with ⟦KIND:group⟧.
+        // A group card is a plain list of members. Member references may follow Apple's older convention X-ADDRESSBOOKSERVER-MEMBER rather than RFC 6350 MEMBER, so both are accepted. A card can also declare itself a group with KIND:group.
         var kind = card.Text("KIND") ?? card.Text("X-ADDRESSBOOKSERVER-KIND");
         data.IsGroup = string.Equals(kind?.Trim(), "group", StringComparison.OrdinalIgnoreCase);
 
@@ -51,7 +51,7 @@ public static class ContactReader
             StringComparison.OrdinalIgnoreCase)
             || string.Equals(kind?.Trim(), "org", StringComparison.OrdinalIgnoreCase);
 
-        //  A card with neither a person's name nor a company carries its name in ⟦FN⟧.
+        // A card with neither a person's name nor a company carries its name in FN.
         if (!data.HasPersonName && string.IsNullOrWhiteSpace(data.Company))
         {
             var full = card.Text("FN")?.Trim();
@@ -89,7 +89,7 @@ public static class ContactReader
             var v = p.Text.Trim();
             if (v.Length > 0) data.RelatedNames.Add(new LabeledValue(GroupLabel(card, p) ?? "other", v));
         }
-        //  Relations can also be a RELATED whose value is a name rather than ⟦urn:uuid:⟧. The TYPE is then the relation ("FATHER RELATED:BOB") rather than a delivery preference.
+        // Relations can also be a RELATED whose value is a name rather than a "urn:uuid:" reference. The TYPE is then the relation ("FATHER RELATED:BOB") rather than a delivery preference.
         foreach (var p in card.All("RELATED"))
         {
             var v = p.Text.Trim();
@@ -127,7 +127,7 @@ public static class ContactReader
     /// <summary>A UID with its scheme removed and its case folded, for comparing references written in different dialects.</summary>
     public static string NormalizeUid(string uid) => MemberUid(uid).ToLowerInvariant();
 
-    /// <summary>The user part of a ⟦X-SOCIALPROFILE⟧ — the ⟦X-USER⟧ parameter when present, otherwise the value with any ⟦x-apple:⟧ prefix removed.</summary>
+    /// <summary>The user part of a <c>X-SOCIALPROFILE</c> — the <c>X-USER</c> parameter when present, otherwise the value with any <c>x-apple:</c> prefix removed.</summary>
     static string SocialUser(VProperty p)
     {
         if (p.Param("X-USER") is { Length: > 0 } user) return user.Trim();
@@ -146,7 +146,7 @@ public static class ContactReader
             : null;
     }
 
-    /// <summary>A phone's ⟦TEL⟧ value, either a bare number or a ⟦tel:⟧ URI reduced to its unescaped number.</summary>
+    /// <summary>A phone's <c>TEL</c> value, either a bare number or a <c>tel:</c> URI reduced to its unescaped number.</summary>
     static string PhoneValue(VProperty p)
     {
         var v = p.Text.Trim();
@@ -192,7 +192,7 @@ public static class ContactReader
             street, At(3), At(4), At(5), At(6));
     }
 
-    /// <summary>Instant messaging from both dialects. RFC 6350 ⟦IMPP⟧ carries a URI whose scheme names the service (⟦xmpp:⟧, ⟦aim:⟧, ⟦irc:⟧, ⟦x-skype:⟧) or, optionally, a service type; Contacts.app's older form is a vendor property per service (⟦X-AIM⟧, ⟦X-JABBER⟧, ⟦X-ICQ⟧, ⟦X-MSN⟧, ⟦X-YAHOO⟧). Both are read, since cards on other platforms use either.</summary>
+    /// <summary>Instant messaging from both dialects. RFC 6350 <c>IMPP</c> carries a URI whose scheme names the service (<c>xmpp:</c>, <c>aim:</c>, <c>irc:</c>, <c>x-skype:</c>) or, optionally, a service type; Contacts.app's older form is a vendor property per service (<c>X-AIM</c>, <c>X-JABBER</c>, <c>X-ICQ</c>, <c>X-MSN</c>, <c>X-YAHOO</c>). Both are read, since cards on other platforms use either.</summary>
     static IEnumerable<LabeledValue> InstantMessages(VCardDocument card)
     {
         // The seen set is shared across both passes, so a handle given both as IMPP and as a
@@ -260,7 +260,7 @@ public static class ContactReader
             if (encoding is not null && (encoding.Equals("b", StringComparison.OrdinalIgnoreCase)
                 || encoding.Equals("base64", StringComparison.OrdinalIgnoreCase)))
             {
-                //  An encoded body may be folded across lines, so unfold and strip blanks before decoding.
+                // An encoded body may be folded across lines, so unfold and strip blanks before decoding.
                 var body = new string(value.Where(ch => !char.IsWhiteSpace(ch)).ToArray());
                 var t = photo.Types.FirstOrDefault() ?? "jpeg";
                 // A TYPE of "png" becomes "image/png", while a full media type such as "image/png"
