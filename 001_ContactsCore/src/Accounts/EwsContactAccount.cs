@@ -349,7 +349,7 @@ public sealed class EwsContactAccount : IContactAccount
         var related = NonBlank(contact.RelatedNames);
         var lostRelation = related.FirstOrDefault(r => !RelatedLabels.Contains(r.Label, StringComparer.OrdinalIgnoreCase));
         if (lostRelation is not null)
-            return $"Exchange keeps only a spouse, children, an assistant and a manager among related names. "
+            return "Exchange keeps only a spouse, children, an assistant and a manager among related names. "
                 + $"Change or remove “{lostRelation.Label}”.";
         foreach (var single in new[] { "spouse", "assistant", "manager" })
             if (related.Count(r => Is(r.Label, single)) > 1) return $"Exchange keeps one {single} for a contact.";

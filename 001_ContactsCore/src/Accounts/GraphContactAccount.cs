@@ -185,7 +185,7 @@ public sealed class GraphContactAccount : IContactAccount
         var addresses = contact.Addresses.Where(a => !a.IsEmpty).ToList();
         var unsupported = addresses.FirstOrDefault(a => AddressProperty(a.Label) is null);
         if (unsupported is not null)
-            return $"Microsoft 365 keeps home, work and other addresses only. " +
+            return "Microsoft 365 keeps home, work and other addresses only. " +
                    $"Change the label of the “{unsupported.Label}” address.";
         // By this point every address maps to a property, so the ! can't meet null. Two "Home"
         // addresses, for example, would collide in homeAddress.
@@ -193,7 +193,7 @@ public sealed class GraphContactAccount : IContactAccount
             return $"Microsoft 365 keeps one {slot.First().Label.ToLowerInvariant()} address for a contact.";
 
         if (NonBlank(contact.Urls).Count > 1)
-            return $"Microsoft 365 keeps one web address for a contact.";
+            return "Microsoft 365 keeps one web address for a contact.";
 
         var related = NonBlank(contact.RelatedNames);
         var unsupportedRelated = related.FirstOrDefault(r => !Is(r.Label, "spouse") && !Is(r.Label, "child"));
@@ -201,7 +201,7 @@ public sealed class GraphContactAccount : IContactAccount
             return "Microsoft 365 keeps only a spouse and children among related names. " +
                    $"Change or remove “{unsupportedRelated.Label}”.";
         if (related.Count(r => Is(r.Label, "spouse")) > 1)
-            return $"Microsoft 365 keeps one spouse for a contact.";
+            return "Microsoft 365 keeps one spouse for a contact.";
 
         if (NonBlank(contact.InstantMessages).Count > 3)
             return "Microsoft 365 keeps up to three instant messaging addresses for a contact.";
