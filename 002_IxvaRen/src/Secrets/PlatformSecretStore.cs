@@ -44,15 +44,15 @@ public sealed class PlatformSecretStore : ISecretStore
     public static StorageCreationProperties Properties(
         string directory, string fileName, string keychainAccount, bool unprotected, AppIdentity app)
     {
-        var b = new StorageCreationPropertiesBuilder(fileName, directory)
+        var builder = new StorageCreationPropertiesBuilder(fileName, directory)
             .WithMacKeyChain(app.ServiceName, keychainAccount);
-        b = unprotected
-            ? b.WithLinuxUnprotectedFile()
-            : b.WithLinuxKeyring(app.ServiceName + ".secrets", "default",
+        builder = unprotected
+            ? builder.WithLinuxUnprotectedFile()
+            : builder.WithLinuxKeyring(app.ServiceName + ".secrets", "default",
                 app.Name + " " + keychainAccount,
                 new KeyValuePair<string, string>("app", app.Name),
                 new KeyValuePair<string, string>("kind", keychainAccount));
-        return b.Build();
+        return builder.Build();
     }
 
     Storage Create(string directory, string fileName, string account, bool unprotected)
