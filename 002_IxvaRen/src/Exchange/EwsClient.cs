@@ -66,12 +66,12 @@ public sealed class EwsClient : IDisposable
     /// <summary>Normalize the server field into an EWS URL.</summary>
     public static Uri NormalizeUrl(string text)
     {
-        var t = text.Trim();
-        if (t.Length == 0)
+        var address = text.Trim();
+        if (address.Length == 0)
             throw new AppException("Enter the Exchange server's address, such as mail.example.com.");
-        if (!t.Contains("://", StringComparison.Ordinal))
-            t = "https://" + t;
-        if (!Uri.TryCreate(t, UriKind.Absolute, out var uri) ||
+        if (!address.Contains("://", StringComparison.Ordinal))
+            address = "https://" + address;
+        if (!Uri.TryCreate(address, UriKind.Absolute, out var uri) ||
             (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
             throw new AppException("Enter the Exchange server's address, such as mail.example.com.");
         // A bare host is the common case: point at the EWS endpoint itself.
