@@ -125,10 +125,10 @@ sealed class LoopbackListener : IDisposable
     internal static Dictionary<string, string> ParseQuery(string? path)
     {
         var result = new Dictionary<string, string>(StringComparer.Ordinal);
-        var q = path?.IndexOf('?') ?? -1;
-        if (q < 0) return result;
+        var queryStart = path?.IndexOf('?') ?? -1;
+        if (queryStart < 0) return result;
         // Empty pairs such as "a=1&&b=2" are skipped, and a repeated key keeps its last value.
-        foreach (var pair in path![(q + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var pair in path![(queryStart + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var kv = pair.Split('=', 2);
             result[Uri.UnescapeDataString(kv[0])] =
