@@ -38,14 +38,14 @@ public partial class MainWindow
     private Control BuildContactCardTemplate() => new ContactCardView();
 
     /// <summary>Find: to the search box.</summary>
-    private void MoreStuff()
+    private void FocusSearch()
     {
         SearchBox.Focus();
         SearchBox.SelectAll();
     }
 
     /// <summary>Saves the card being edited.</summary>
-    private void SaveClicked()
+    private void SaveEditedCard()
     {
         if (Vm?.Card is { IsEditing: true } card) card.SaveCommand.Execute(null);
     }

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         found.Add(new KeyBinding
         {
             Gesture = new KeyGesture(Key.F, cmd),
-            Command = new RelayAction(MoreStuff)
+            Command = new RelayAction(FocusSearch)
         });
         if (OperatingSystem.IsMacOS())
         {
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
             found.Add(new KeyBinding
             {
                 Gesture = new KeyGesture(Key.S, cmd),
-                Command = new RelayAction(SaveClicked)
+                Command = new RelayAction(SaveEditedCard)
             });
         }
         // These gestures repeat the New Card, New Group and Refresh rows above and have to be
