@@ -56,9 +56,9 @@ public static class PhotoTools
 
         // Quality 88 on SkiaSharp's 0 to 100 scale; a null result means encoding failed and is
         // raised as the same exception type as a failed decode.
-        using var decoded = bitmap.Encode(SKEncodedImageFormat.Jpeg, 88)
+        using var encoded = bitmap.Encode(SKEncodedImageFormat.Jpeg, 88)
             ?? throw new InvalidDataException("Contacts couldn't prepare the picture.");
 
-        return (decoded.ToArray(), "image/jpeg");
+        return (encoded.ToArray(), "image/jpeg");
     }
 }

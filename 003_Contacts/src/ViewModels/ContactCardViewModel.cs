@@ -701,13 +701,13 @@ public sealed partial class ContactCardViewModel: ObservableObject
         // The summary line shows or hides the nickname, the phonetic name and the
         // things to call or to email, so they update as those fields change.
 
-        foreach (string name2 in new[]
+        foreach (string property in new[]
             {
             nameof(HasSubtitle), nameof(HasNote), nameof(HasNickname), nameof(NicknameText),
             nameof(HasPhonetic), nameof(PhoneticText), nameof(CanEmail), nameof(CanCall),
             nameof(FirstEmail), nameof(FirstPhone), nameof(Photo), nameof(HasPhoto), nameof(BookName)
             })
-            OnPropertyChanged(name2);
+            OnPropertyChanged(property);
         }
 
     /// <summary>

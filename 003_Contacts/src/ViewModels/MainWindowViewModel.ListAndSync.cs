@@ -111,8 +111,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		// false marks this as a restore rather than a new choice.
 		if (Card is { IsEditing: true, IsDirty: true } && !await ConfirmLeaveCardAsync())
 		{
-			var id = Card?.Item;
-			SelectionRequested?.Invoke(id is null ? Array.Empty<ContactItem>() : [id], false);
+			var shown = Card?.Item;
+			SelectionRequested?.Invoke(shown is null ? Array.Empty<ContactItem>() : [shown], false);
 			return;
 		}
 		SelectedContacts = selected;

@@ -136,14 +136,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var into = _recording;
         if (into is null) return;
         CardState? from = before is null ? null : new CardState(before.Href, before.ETag, before.Vcf);
-        CardState? a = after is null ? null : new CardState(after.Href, after.ETag, after.Vcf);
+        CardState? to = after is null ? null : new CardState(after.Href, after.ETag, after.Vcf);
         if (from is not null) {
             // Matched on the later state's Href, so a card written twice in one step folds into
             // one change whose Before is its state before the step and whose After is its latest
             // state.
             var existing = into.FirstOrDefault(c => c.BookKey == book.Key && c.After?.Href == from.Href);
             if (existing is not null) {
-                existing.After = a;
+                existing.After = to;
                 // A card created and then deleted in the same step leaves no trace, so the step
                 // records nothing for it.
                 if (existing.Before is null && existing.After is null) {
@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return;
             }
         }
-        into.Add(new CardChange(book.Key, from, a));
+        into.Add(new CardChange(book.Key, from, to));
     }
 
     [RelayCommand(CanExecute = nameof(CanUndo))]
