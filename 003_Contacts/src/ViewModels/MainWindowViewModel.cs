@@ -456,7 +456,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		string? selected = SelectedSource?.Key;
 		var sources = new List<SourceItem>
 		{
-			new() { Kind = SourceKind.All, Key = "all", Title = "All Contacts", Count = CountText(AllContacts().Count()) },
+			new() { Kind = SourceKind.All, Key = SourceItem.AllKey, Title = "All Contacts", Count = CountText(AllContacts().Count()) },
 		};
 		foreach (AccountViewModel account in Accounts)
 		{

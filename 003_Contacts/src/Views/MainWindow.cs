@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         // A width of zero means the window has not been measured yet, so it stays in the wide
         // layout rather than flashing to one column. Below 720 a window of 719 is compact and one
         // of 720 is not.
-        var compact = width > 0 && width < 720;
+        var compact = width > 0 && width < MainWindowViewModel.CompactWidth;
         // The column count is checked as well as the flag, because IsCompact can already match
         // while the grid still holds the other layout, as on the first call from Wire.
         if (compact == vm.IsCompact && Body.ColumnDefinitions.Count == (compact ? 1 : 3)) return;
