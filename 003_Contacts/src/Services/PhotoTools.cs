@@ -4,11 +4,11 @@ using SkiaSharp;
 
 namespace Contacts.Services;
 
-/// <summary>Gets a chosen picture into the shape a card stores it in (§9.5).</summary>
+/// <summary>Gets a chosen picture into the shape a card stores it in.</summary>
 /// <remarks>
 /// Stored resized and re-encoded: a vCard's PHOTO is a base64 blob inline in the file, so a
 /// full-size camera photo would be exchanged on every sync. The decode goes through SkiaSharp,
-/// which is already here (§8).
+/// which is already here.
 /// </remarks>
 public static class PhotoTools
 {
@@ -27,7 +27,7 @@ public static class PhotoTools
         using var source = SKBitmap.Decode(path)
             ?? throw new InvalidDataException("This file isn't a picture Contacts can read. Choose a JPEG, PNG, HEIC or similar.");
 
-        // The middle square, so the picture keeps its shape when the card draws it in a circle (§9.5).
+        // The middle square, so the picture keeps its shape when the card draws it in a circle.
         var side = Math.Min(source.Width, source.Height);
         // Left, top, right, bottom of the centred square: a 4000×3000 picture gives side 3000 and
         // the rect (500, 0, 3500, 3000).

@@ -8,7 +8,7 @@ namespace Contacts.ViewModels;
 public sealed partial class MainWindowViewModel : ObservableObject
 {
     // ----------------------------------------------------------------------
-    // Things actions
+    // Adding, copying and moving contacts
     // ----------------------------------------------------------------------
 
     /// <summary>Copies or moves the selected contacts into another address book, optionally into a

@@ -6,7 +6,7 @@ using Contacts.Core;
 
 namespace Contacts.ViewModels;
 
-/// <summary>One condition in the smart group editor (§10.1).</summary>
+/// <summary>One condition in the smart group editor.</summary>
 /// <remarks>
 /// The sheet edits a working copy — nothing becomes a rule until Save, and the rules already
 /// present at open are untouchable until then. So a condition holds its own choices as
@@ -91,7 +91,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
         _text = IsChoice ? string.Empty : rule.Value;
 
         // A group or book that was deleted survives as a "(deleted)" row holding its stored
-        // value — the rule still exists and Contacts never silently deletes one (§10.2).
+        // value — the rule still exists and Contacts never silently deletes one.
         _choice = _choices.FirstOrDefault(c => c.Value == rule.Value) ?? MissingChoice(rule.Value);
         _loading = false;
     }
@@ -125,7 +125,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
         _ => [],
     };
 
-    /// <summary>Adds a row for a stored value the library can no longer offer, so the rule keeps a place to live (§10.2).</summary>
+    /// <summary>Adds a row for a stored value the library can no longer offer, so the rule keeps a place to live.</summary>
     private Choice<string>? MissingChoice(string value)
     {
         // Typed fields, and a choice field with no stored value, take the first offered choice, or
@@ -140,7 +140,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
         return missing;
     }
 
-    /// <summary>Whether this field's value is something to pick rather than to type (§10.1: pickers, not text).</summary>
+    /// <summary>Whether this field's value is something to pick rather than to type.</summary>
     private bool IsChoice => Field.Value is SmartField.Group or SmartField.AddressBook or SmartField.CardType;
 
     public bool ShowsChoices => IsChoice;
@@ -161,7 +161,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
     /// <summary>Shown in an empty group picker — a group hasn't been made yet.</summary>
     public string? Placeholder => Field.Value == SmartField.Group && Choices.Count == 0 ? "No groups yet" : null;
 
-    /// <summary>A group needs at least one row: with none it matches nothing and can never match anyone (§10.1).</summary>
+    /// <summary>A group needs at least one row: with none it matches nothing and can never match anyone.</summary>
     public bool CanRemove => _editor.CanRemoveRules;
 
     /// <summary>Called by the editor as rows are added and removed, so the minus sign knows to appear.</summary>
@@ -240,7 +240,7 @@ public sealed partial class SmartRuleEditor : ObservableObject
             _editor.Recount();
     }
 
-    /// <summary>Adds a row directly after this one, so an OR rule lands where the user asked (§11).</summary>
+    /// <summary>Adds a row directly after this one, so an OR rule lands where the user asked.</summary>
     [RelayCommand]
     private void Add() => _editor.AddAfter(this);
 
