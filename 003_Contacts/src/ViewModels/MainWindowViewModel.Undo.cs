@@ -9,7 +9,7 @@ using Contacts.Core.VCard;
 
 namespace Contacts.ViewModels;
 
-/// <summary>The single window's view model. It never touches a visual element, and it knows nothing of dialogs or of any particular window: what it needs asking is asked through the <see cref="IAppUi"/> the window supplies. The window itself is three panes — the navigation, the list, and the card — and which of them are shown, and whether the card is open, is all in here: the UI owns what the screen looks like, the core owns what is true.</summary>
+/// <summary>The single window's view model. It never touches a visual element, and it knows nothing of dialogs or of any particular window: what it needs asking is asked through the <see cref="Services.IUiServices"/> the window supplies. The window itself is three panes — the navigation, the list, and the card — and which of them are shown, and whether the card is open, is all in here: the UI owns what the screen looks like, the core owns what is true.</summary>
 public sealed partial class MainWindowViewModel : ObservableObject
 {
     partial void OnIsNavCollapsedChanged(bool value)
