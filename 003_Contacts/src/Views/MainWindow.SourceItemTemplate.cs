@@ -4,7 +4,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Contacts.Views
@@ -61,7 +60,7 @@ namespace Contacts.Views
             sourceRow.Bind(Visual.IsVisibleProperty, new Binding("IsRow"));
             sourceRow.ColumnDefinitions = new ColumnDefinitions("3,*,Auto");
             sourceRow.Classes.Add("sourceRow");
-            sourceRow.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            sourceRow.Background = Brushes.Transparent;
 
             var indicator = new Border();
             sourceRow.Children.Add(indicator);
