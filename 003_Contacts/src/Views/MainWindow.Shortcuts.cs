@@ -66,13 +66,13 @@ public partial class MainWindow : Window
             new Shortcut("View", "Show or Hide Groups", Key.L,
                 cmd | KeyModifiers.Alt, vm.ToggleNavCommand),
         };
-        var found = KeyBindings;
+        var bindings = KeyBindings;
         // Existing bindings are dropped first so a new view model does not leave the previous
         // one's commands bound.
-        found.Clear();
+        bindings.Clear();
         // Find stays a key binding on every platform, since it is not listed among the menu
         // shortcuts.
-        found.Add(new KeyBinding
+        bindings.Add(new KeyBinding
         {
             Gesture = new KeyGesture(Key.F, cmd),
             Command = new RelayAction(FocusSearch)
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 // other ways.
                 if (shortcut.Key is { } key)
                 {
-                    found.Add(new KeyBinding
+                    bindings.Add(new KeyBinding
                     {
                         Gesture = new KeyGesture(key, shortcut.Modifiers),
                         Command = shortcut.Command
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
                 }
             }
             // Save is bound only here; the macOS native menu has no Save item.
-            found.Add(new KeyBinding
+            bindings.Add(new KeyBinding
             {
                 Gesture = new KeyGesture(Key.S, cmd),
                 Command = new RelayAction(SaveEditedCard)
