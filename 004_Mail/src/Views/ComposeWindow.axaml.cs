@@ -142,7 +142,7 @@ public partial class ComposeWindow : Window
             .OfType<string>());
     }
 
-    private sealed class SendCommand(ComposeWindow w) : System.Windows.Input.ICommand
+    private sealed class SendCommand(ComposeWindow window) : System.Windows.Input.ICommand
     {
         /// <summary>
         /// CanExecute is always true, so there is nothing to raise and subscriptions are ignored;
@@ -150,15 +150,15 @@ public partial class ComposeWindow : Window
         /// </summary>
         public event EventHandler? CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object? parameter) => true;
-        public void Execute(object? parameter) => w.Vm?.SendCommand.Execute(null);
+        public void Execute(object? parameter) => window.Vm?.SendCommand.Execute(null);
     }
 
-    private sealed class SaveDraftCommand(ComposeWindow w)
+    private sealed class SaveDraftCommand(ComposeWindow window)
         : System.Windows.Input.ICommand
     {
         public event EventHandler? CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object? parameter) => true;
         public void Execute(object? parameter)
-            => w.Vm?.SaveDraftCommand.Execute(null);
+            => window.Vm?.SaveDraftCommand.Execute(null);
     }
 }
