@@ -84,11 +84,11 @@ public partial class MainWindow : Window
                 new (Context.HELP_MENU, Context.HELP_ABOUT, Key.F1, KeyModifiers.None, ci.App.AboutCommand),
             };
             ci.Mail.Log($"Register {items.Length} keyboard shortcuts");
-            foreach (var c in items)
+            foreach (var shortcut in items)
             {
-                // Each foreach iteration captures its own c, so every action calls its own
+                // Each foreach iteration captures its own shortcut, so every action calls its own
                 // command. The command parameter is always null.
-                _ = UI.AttachKeyboardShortcut(panel, c.Menu, c.Header, c.Key, c.Modifiers, new RelayAction(() => c.Command.Execute(null), () => c.Command.CanExecute(null)));
+                _ = UI.AttachKeyboardShortcut(panel, shortcut.Menu, shortcut.Header, shortcut.Key, shortcut.Modifiers, new RelayAction(() => shortcut.Command.Execute(null), () => shortcut.Command.CanExecute(null)));
             }
         }
         base.OnAttachedToVisualTree(e);
