@@ -52,7 +52,7 @@ public static class MessageComposer
   {
     // Everything below assumes the signature is already trimmed: an empty signature adds nothing,
     // and a non-empty one always brings its own two leading newlines.
-    var d = new Draft();
+    var draft = new Draft();
     var sig = account.Signature.Trim();
     var signature = sig.Length > 0 ? "\n\n" + sig : string.Empty;
 
@@ -61,26 +61,26 @@ public static class MessageComposer
     {
       // The extra leading newline leaves a blank first line for typing above the signature, giving
       // "\n\n\n" plus the signature text.
-      d.Body = signature.Length > 0 ? "\n" + signature : string.Empty;
-      return d;
+      draft.Body = signature.Length > 0 ? "\n" + signature : string.Empty;
+      return draft;
     }
 
     if (mode == ComposeMode.Draft)
     {
       // A draft keeps all its recipients, not just the visible ones.
-      d.To = Format(original.To);
-      d.Cc = Format(original.Cc);
-      d.Bcc = Format(original.Bcc);
-      d.Subject = original.Subject ?? string.Empty;
-      d.Body = MessageRenderer.PlainText(original);
-      d.InReplyTo = original.InReplyTo;
-      d.References.AddRange(original.References);
-      d.DraftId = summary?.Id;
+      draft.To = Format(original.To);
+      draft.Cc = Format(original.Cc);
+      draft.Bcc = Format(original.Bcc);
+      draft.Subject = original.Subject ?? string.Empty;
+      draft.Body = MessageRenderer.PlainText(original);
+      draft.InReplyTo = original.InReplyTo;
+      draft.References.AddRange(original.References);
+      draft.DraftId = summary?.Id;
 
       // Attachments ride along as the parts they already are.
       foreach (var attachment in MessageRenderer.Render(original, new RenderOptions()).Attachments)
       {
-        d.Attachments.Add(
+        draft.Attachments.Add(
           new OutgoingAttachment(
             attachment.FileName,
             null,
@@ -89,7 +89,7 @@ public static class MessageComposer
           )
         );
       }
-      return d;
+      return draft;
     }
 
     var self = new HashSet<string>(
@@ -99,7 +99,7 @@ public static class MessageComposer
 
     if (mode == ComposeMode.Reply || mode == ComposeMode.ReplyAll)
     {
-      d.Subject = Prefixed("Re:", original.Subject);
+      draft.Subject = Prefixed("Re:", original.Subject);
 
       // When the account sent the original, replying goes back to its To list rather than to
       // itself.
@@ -138,36 +138,36 @@ public static class MessageComposer
           cc.Add(m);
       }
 
-      d.To = Format(to);
-      d.Cc = Format(cc);
-      d.InReplyTo = original.MessageId;
-      d.References.AddRange(original.References);
+      draft.To = Format(to);
+      draft.Cc = Format(cc);
+      draft.InReplyTo = original.MessageId;
+      draft.References.AddRange(original.References);
       // References gets the original's Message-Id appended after its own references, so the chain
       // stays in order; a missing or empty id is skipped.
       if (original.MessageId is { Length: > 0 } mid)
-        d.References.Add(mid);
+        draft.References.Add(mid);
 
       // The cursor lands on the blank line above the signature, with the quoted original below the
       // attribution.
-      d.Body = "\n" + signature + "\n\n" + Attribution(original) + "\n" + Quote(
+      draft.Body = "\n" + signature + "\n\n" + Attribution(original) + "\n" + Quote(
         MessageRenderer.PlainText(original)
       );
-      d.RepliedTo = summary;
+      draft.RepliedTo = summary;
     }
     else
     {
-      d.Subject = Prefixed("Fwd:", original.Subject);
-      d.Body = "\n" + signature + "\n\n" + ForwardHeader(original) + "\n"
+      draft.Subject = Prefixed("Fwd:", original.Subject);
+      draft.Body = "\n" + signature + "\n\n" + ForwardHeader(original) + "\n"
         + MessageRenderer.PlainText(original).TrimEnd();
 
       // Forwards carry the attachments along — unlike replies, which
       // don't. Re-use the parts that are already in the original, so
       // nothing gets decoded and encoded again on the way through.
       foreach (var a in MessageRenderer.Render(original, new RenderOptions()).Attachments)
-        d.Attachments.Add(new OutgoingAttachment(a.FileName, null, a.Entity, a.Size));
+        draft.Attachments.Add(new OutgoingAttachment(a.FileName, null, a.Entity, a.Size));
     }
 
-    return d;
+    return draft;
   }
 
   public static string Prefixed(string prefix, string? subject)
@@ -300,9 +300,9 @@ public static class MessageComposer
   /// </summary>
   public static MimeMessage Build(Draft draft, AccountSettings account, bool requireRecipients = true)
   {
-    var m = new MimeMessage();
+    var message = new MimeMessage();
     // The From address comes from the account settings, not from the draft.
-    m.From.Add(new MailboxAddress(account.FullName, account.EmailAddress));
+    message.From.Add(new MailboxAddress(account.FullName, account.EmailAddress));
 
     void Add(InternetAddressList list, string? field, string label)
     {
@@ -311,27 +311,27 @@ public static class MessageComposer
       list.AddRange(parsed);
     }
 
-    Add(m.To, draft.To, "To");
-    Add(m.Cc, draft.Cc, "Cc");
-    Add(m.Bcc, draft.Bcc, "Bcc");
+    Add(message.To, draft.To, "To");
+    Add(message.Cc, draft.Cc, "Cc");
+    Add(message.Bcc, draft.Bcc, "Bcc");
 
     // Saving a draft can be half-finished — a subject and nobody's name on
     // it yet. Sending one never should be.
-    if (requireRecipients && m.To.Count + m.Cc.Count + m.Bcc.Count == 0)
+    if (requireRecipients && message.To.Count + message.Cc.Count + message.Bcc.Count == 0)
       throw new AppException("Add at least one recipient.");
 
-    m.Subject = draft.Subject.Trim();
-    m.Date = DateTimeOffset.Now;
-    m.MessageId = MimeUtils.GenerateMessageId(
+    message.Subject = draft.Subject.Trim();
+    message.Date = DateTimeOffset.Now;
+    message.MessageId = MimeUtils.GenerateMessageId(
       account.EmailAddress.Split('@').LastOrDefault() is { Length: > 0 } host ? host : "localhost"
     );
     if (draft.InReplyTo is { Length: > 0 } r)
-      m.InReplyTo = r;
+      message.InReplyTo = r;
     // References that came from both the original and a draft are only written once.
     foreach (var reference in draft.References.Distinct())
-      m.References.Add(reference);
+      message.References.Add(reference);
 
-    m.Headers.Add(HeaderId.XMailer, "Mail");
+    message.Headers.Add(HeaderId.XMailer, "Mail");
 
     // Line endings are normalised to CRLF: the body is first reduced to bare "\n" so "\r\n" input
     // doesn't become "\r\r\n".
@@ -339,7 +339,7 @@ public static class MessageComposer
     body.ContentTransferEncoding = ContentEncoding.QuotedPrintable;
 
     if (draft.Attachments.Count == 0)
-      m.Body = body;
+      message.Body = body;
     else
     {
       var mixed = new Multipart("mixed");
@@ -370,9 +370,9 @@ public static class MessageComposer
         part.FileName = a.FileName;
         mixed.Add(part);
       }
-      m.Body = mixed;
+      message.Body = mixed;
     }
-    return m;
+    return message;
   }
 
   public static IEnumerable<string> Recipients(MimeMessage message) =>
