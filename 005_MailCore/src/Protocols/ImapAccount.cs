@@ -60,7 +60,7 @@ internal sealed class ImapAccount : IMailAccount, IAsyncDisposable
         var list = new List<MailFolder>();
         IMailFolder inbox = client.Inbox;
         // INBOX is fetched and given status separately so it always comes first, even when the
-        // namespace listing omits it. Line 66 then skips its duplicate.
+        // namespace listing omits it. The loop below then skips its duplicate.
         await inbox.StatusAsync(StatusItems.Unread | StatusItems.Count, ct);
         list.Add(ToFolder(inbox, ns));
         foreach (IMailFolder folder in folders)
