@@ -48,10 +48,10 @@ public sealed class GraphAuth
 		{
 			// Only the sign-in-again failure starts interactive sign-in; the mailbox address is
 			// passed as the login hint.
-			var (acct, _) = await SignInAsync(ClientIdFor(account), account.EmailAddress, ct);
+			var (homeAccountId, _) = await SignInAsync(ClientIdFor(account), account.EmailAddress, ct);
 			// Saves the signed-in account ID on the settings so the retry and later silent calls
 			// use the account just signed in.
-			account.GraphAccountId = acct;
+			account.GraphAccountId = homeAccountId;
 			// A second authentication failure here is not caught and reaches the caller.
 			return await _signIn.GetTokenAsync(Of(account), ct);
 		}
