@@ -185,10 +185,10 @@ public sealed class AppUpdates : INotifyPropertyChanged
 	/// </summary>
 	public async Task CheckNowAsync()
 	{
-		if (_service.Reason is { } cannot)
+		if (_service.Reason is { } reason)
 		{
 			// The service's own words for why it cannot update.
-			await _ask("Check for Updates", cannot, new[] { "OK" });
+			await _ask("Check for Updates", reason, new[] { "OK" });
 			return;
 		}
 		_setStatus("Checking for updates…");
@@ -223,7 +223,7 @@ public sealed class AppUpdates : INotifyPropertyChanged
 		// installing.
 		if (Available is not { } update || IsInstalling) return;
 		var name = Product.Name;
-		var ask = await _ask(
+		var choice = await _ask(
 			"Install Update",
 			$"{name} {update.Version} is available (this is {_service.Version}).\n\n" +
 			$"Install it now? It's downloaded and checked first; then the AppImage is " +
@@ -231,7 +231,7 @@ public sealed class AppUpdates : INotifyPropertyChanged
 			new[] { "Install", "Later" });
 		// Declining, or a copy not started from an AppImage, leaves Available set so the button
 		// can be used later.
-		if (ask != "Install" || UpdateService.AppImagePath is not { } appImage) return;
+		if (choice != "Install" || UpdateService.AppImagePath is not { } appImage) return;
 
 		IsInstalling = true;
 		try
