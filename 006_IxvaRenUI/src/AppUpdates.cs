@@ -50,9 +50,9 @@ public sealed class AppUpdates : INotifyPropertyChanged
 	/// <summary>Whether this copy runs as an AppImage, the only kind this installs over.</summary>
 	public bool IsAppImage => _service.Kind == InstallKind.AppImage;
 
-	private IxvaRen.Updates.AvailableUpdate? _available;
+	private AvailableUpdate? _available;
 
-	public IxvaRen.Updates.AvailableUpdate? Available
+	public AvailableUpdate? Available
 	{
 		get => _available;
 		private set
@@ -226,7 +226,7 @@ public sealed class AppUpdates : INotifyPropertyChanged
 		var choice = await _ask(
 			"Install Update",
 			$"{name} {update.Version} is available (this is {_service.Version}).\n\n" +
-			$"Install it now? It's downloaded and checked first; then the AppImage is " +
+			"Install it now? It's downloaded and checked first; then the AppImage is " +
 			$"replaced and {name} starts again. {KeptNote}",
 			new[] { "Install", "Later" });
 		// Declining, or a copy not started from an AppImage, leaves Available set so the button
