@@ -46,7 +46,6 @@ public static class AboutDialog
 		lines.AddRange(about.Details);
 		lines.Add(copyright);
 		lines.AddRange(about.Contacts);
-		var content = lines.ToArray();
 
 		var dialog = new Window
 		{
@@ -91,7 +90,7 @@ public static class AboutDialog
 				new SelectableTextBlock
 				{
 					Text = string.Join("\n",
-						content.Where(line => line.Length > 0)),
+						lines.Where(line => line.Length > 0)),
 					Opacity = 0.8,
 					LineHeight = 20,
 					TextWrapping = TextWrapping.Wrap
